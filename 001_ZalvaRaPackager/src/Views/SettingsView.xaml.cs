@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace ZalvaRa.Packager.Views;
+
+internal sealed partial class SettingsView : UserControl
+{
+    /// <summary>
+    /// All layout and bindings live in the XAML.
+    /// </summary>
+    public SettingsView()
+        => InitializeComponent();
+}

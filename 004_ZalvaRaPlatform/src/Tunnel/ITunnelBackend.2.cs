@@ -1,0 +1,28 @@
+using ZalvaRa.Core.Tunnels;
+
+namespace ZalvaRa.Platform.Tunnel;
+
+/// <summary>
+/// Faulted is separate from Stopped so that a failed tunnel can be told apart from one stopped on
+/// purpose.
+/// </summary>
+public enum TunnelState
+{
+    Stopped,
+    Starting,
+    Running,
+    Stopping,
+    Faulted,
+}
+
+public interface ITunnelBackend
+{
+    Task StartAsync(TunnelDefinition definition, CancellationToken cancellationToken);
+
+    /// <summary>
+    /// Stop and status look a tunnel up by name, so names must be unique per backend.
+    /// </summary>
+    Task StopAsync(string tunnelName, CancellationToken cancellationToken);
+
+    Task<TunnelStatus> GetStatusAsync(string tunnelName, CancellationToken cancellationToken);
+}

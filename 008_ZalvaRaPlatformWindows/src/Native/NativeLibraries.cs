@@ -1,0 +1,20 @@
+namespace ZalvaRa.Platform.Windows.Native;
+
+/// <summary>Names of the Windows DLLs loaded by P/Invoke.</summary>
+internal static class NativeLibraries
+{
+    /// <summary>Tunnel key and service API.</summary>
+    public const string Tunnel = "tunnel.dll";
+
+    /// <summary>Network adapter API.</summary>
+    public const string Adapter = "wireguard.dll";
+
+    /// <summary>Security, service, and named-pipe Win32 API.</summary>
+    public const string Advapi32 = "advapi32.dll";
+
+    /// <summary>Certificate path-validation Win32 API.</summary>
+    public const string Crypt32 = "crypt32.dll";
+
+    /// <summary>Process, file, and event Win32 API.</summary>
+    public const string Kernel32 = "kernel32.dll";
+}

@@ -1,0 +1,47 @@
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+
+namespace ZalvaRa.Packaging.Api;
+
+// Source-generated metadata lets these types be serialized without runtime reflection; a type
+// missing from this list has no generated metadata here, and using this context for it fails. Null
+// properties are omitted when writing, so a reader gets an absent field rather than an explicit
+// null. Reading or writing stops with an exception once nesting exceeds 16 levels.
+[JsonSourceGenerationOptions(
+    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+    MaxDepth = 16)]
+[JsonSerializable(typeof(PeerRecord))]
+[JsonSerializable(typeof(List<PeerRecord>))]
+[JsonSerializable(typeof(List<TenantRecord>))]
+[JsonSerializable(typeof(TenantTunnelName))]
+[JsonSerializable(typeof(DirectoryUser))]
+[JsonSerializable(typeof(DirectorySearchResult))]
+[JsonSerializable(typeof(DirectoryOuList))]
+[JsonSerializable(typeof(ApiStatusInfo))]
+[JsonSerializable(typeof(HealthInfo))]
+[JsonSerializable(typeof(ChallengeInfo))]
+[JsonSerializable(typeof(ClaimInfo))]
+[JsonSerializable(typeof(ConfirmInfo))]
+[JsonSerializable(typeof(TokenInfo))]
+[JsonSerializable(typeof(List<ProfileSummary>))]
+[JsonSerializable(typeof(AdminProfile))]
+[JsonSerializable(typeof(List<AdminProfile>))]
+[JsonSerializable(typeof(List<DestinationRecord>))]
+[JsonSerializable(typeof(ConfiguratorCodeRecord))]
+[JsonSerializable(typeof(List<ConfiguratorCodeRecord>))]
+[JsonSerializable(typeof(IssuedConfiguratorCode))]
+[JsonSerializable(typeof(AppEnrollmentRecord))]
+[JsonSerializable(typeof(List<AppEnrollmentRecord>))]
+[JsonSerializable(typeof(IssuedAppEnrollment))]
+[JsonSerializable(typeof(ApiClientRecord))]
+[JsonSerializable(typeof(List<ApiClientRecord>))]
+[JsonSerializable(typeof(IssuedApiClient))]
+[JsonSerializable(typeof(List<TenantAdminRecord>))]
+[JsonSerializable(typeof(NewPeerRequest))]
+[JsonSerializable(typeof(InstallKeyRequest))]
+[JsonSerializable(typeof(WelcomeData))]
+[JsonSerializable(typeof(ProfileRequest))]
+[JsonSerializable(typeof(ConfiguratorCodeRequest))]
+[JsonSerializable(typeof(AppEnrollmentRequest))]
+[JsonSerializable(typeof(ApiClientRequest))]
+internal sealed partial class ApiJsonContext : JsonSerializerContext;

@@ -1,0 +1,30 @@
+using System.Text.Json.Serialization;
+using ZalvaRa.Ipc.Messages;
+namespace ZalvaRa.Cli.Output.Json
+{
+    [JsonSerializable(typeof(ProfileResult))]
+    [JsonSerializable(typeof(StatusOutput))]
+    [JsonSerializable(typeof(TunnelListOutput))]
+    [JsonSerializable(typeof(TunnelSavedOutput))]
+    [JsonSerializable(typeof(TunnelRemovedOutput))]
+    [JsonSerializable(typeof(ErrorOutput))]
+    [JsonSerializable(typeof(DiagnosticsReceipt))]
+    [JsonSerializable(typeof(PackageReport))]
+    [JsonSerializable(typeof(KeyGeneratedOutput))]
+    [JsonSerializable(typeof(SignedOutput))]
+    [JsonSerializable(typeof(InstallKeyOutput))]
+    [JsonSerializable(typeof(SupportContactOutput))]
+    [JsonSerializable(typeof(VerifyOutput))]
+    [JsonSerializable(typeof(UpdateStatus))]
+    [JsonSerializable(typeof(UpdateKeyGeneratedOutput))]
+    [JsonSerializable(typeof(UpdateKeysCheckedOutput))]
+    [JsonSerializable(typeof(ManifestSignedOutput))]
+    [JsonSerializable(typeof(MsiVerificationOutput))]
+    [JsonSourceGenerationOptions(
+        PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase,
+        WriteIndented = true,
+        DefaultIgnoreCondition = JsonIgnoreCondition.Never)]
+    internal sealed partial class CliJsonContext : JsonSerializerContext
+    {
+    }
+}
