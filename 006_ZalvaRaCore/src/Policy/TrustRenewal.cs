@@ -9,6 +9,20 @@ using System.Text;
 using System.Text.Json;
 
 /// <summary>
+/// The result of verifying a trust renewal: the new anchor and the key that endorsed it.
+/// </summary>
+public sealed record TrustRenewalResult (TrustRenewalContent? Content, string? Error, string? Detail)
+{
+    public static TrustRenewalResult Fail (string error, string detail) => new (null, error, detail);
+
+    [System.Diagnostics.CodeAnalysis.MemberNotNullWhen (true, nameof(Content))]
+    public bool Succeeded => Content is not null && Error is null;
+
+    /// <summary>The key of the current anchor that signed the renewal.</summary>
+    public string? KeyId { get; init; }
+}
+
+/// <summary>
 /// Requests for renewal of the trust anchor (point 24.4). The file almost always comes
 /// through a side channel and its authenticity is in the signature, not in the path where it
 /// was taken: an attacker who replaces the file does not know the current private key.
@@ -121,6 +135,14 @@ public static class TrustRenewal
             return false;
         }
     }
+
+    /// <summary>
+    /// Verifies a renewal against the keys of the current anchor: signature, type, purpose, the
+    /// dates and the new anchor's content.
+    /// </summary>
+    public static TrustRenewalResult Verify (
+        string? token, IReadOnlyList<PolicyTrustKey> currentKeys, DateTimeOffset now)
+        => throw new NotImplementedException ();
 
     private static string? Validate (TrustRenewalContent content)
     {

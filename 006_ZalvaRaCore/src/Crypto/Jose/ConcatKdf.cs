@@ -15,6 +15,12 @@ namespace ZalvaRa.Core.Crypto.Jose;
 public static class ConcatKdf
 {
     /// <summary>
+    /// Derives a 256-bit key with empty PartyUInfo and PartyVInfo (no <c>apu</c>/<c>apv</c>).
+    /// </summary>
+    public static byte[] Derive(ReadOnlySpan<byte> sharedSecret, string algorithm) =>
+        Derive(sharedSecret, algorithm, [], [], 256);
+
+    /// <summary>
     /// Derives <paramref name="keyBits"/> bits of key material.
     /// </summary>
     /// <param name="sharedSecret">The ECDH shared secret Z.</param>
