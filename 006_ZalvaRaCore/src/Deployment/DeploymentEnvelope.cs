@@ -116,7 +116,7 @@ public static partial class DeploymentEnvelope
     /// Opens a JWE with the private key selected by the header's key ID. A
     /// matching ID cannot fall through to decryption by another key.
     /// </summary>
-    public static string TryOpen(
+    public static string? TryOpen(
         string package,
         IReadOnlyList<DeploymentPrivateKey> keys,
         out string? innerToken,

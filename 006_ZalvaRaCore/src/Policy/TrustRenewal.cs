@@ -142,7 +142,68 @@ public static class TrustRenewal
     /// </summary>
     public static TrustRenewalResult Verify (
         string? token, IReadOnlyList<PolicyTrustKey> currentKeys, DateTimeOffset now)
-        => throw new NotImplementedException ();
+    {
+        ArgumentNullException.ThrowIfNull (currentKeys);
+
+        // The type keeps a policy, or any other token of the same key, from passing as a renewal.
+        var verified = CompactJws.Verify (token, Type, currentKeys, false, MaxLength);
+        if (!verified.Succeeded)
+            return TrustRenewalResult.Fail (verified.Error ?? "trust_renewal_invalid", verified.Detail ?? "Invalid token.")
+                with { KeyId = verified.KeyId };
+
+        try
+        {
+            using var document = JsonDocument.Parse (verified.Payload, new JsonDocumentOptions { AllowDuplicateProperties = false });
+            var root = document.RootElement;
+
+            // Every claim of the signer is known, and all but policyUrl are required.
+            if (root.ValueKind != JsonValueKind.Object
+                || root.EnumerateObject ().Any (claim => !_claims.Contains (claim.Name))
+                || !Is (root, "purpose", JsonValueKind.String) || root.GetProperty ("purpose").GetString () != Purpose
+                || !Is (root, "iat", JsonValueKind.Number) || !Is (root, "exp", JsonValueKind.Number)
+                || !Is (root, "jti", JsonValueKind.String) || !Is (root, "serial", JsonValueKind.Number)
+                || !Is (root, "replaces", JsonValueKind.String) || !Is (root, "keys", JsonValueKind.Array)
+                || !Is (root, "requireSignature", JsonValueKind.True, JsonValueKind.False)
+                || root.TryGetProperty ("policyUrl", out _) && !Is (root, "policyUrl", JsonValueKind.String)
+                || root.GetProperty ("keys").EnumerateArray ().Any (key => key.ValueKind != JsonValueKind.String))
+                return TrustRenewalResult.Fail ("trust_renewal_invalid",
+                    $"The renewal must hold purpose {Purpose}, iat, exp, jti, serial, replaces, keys and requireSignature, and no other claim.");
+
+            // GetInt64 throws FormatException for a fraction or an overflow, caught below.
+            var iat = root.GetProperty ("iat").GetInt64 ();
+            var exp = root.GetProperty ("exp").GetInt64 ();
+            if (iat is < 0 or > MaxUnixTime || exp is < 0 or > MaxUnixTime)
+                return TrustRenewalResult.Fail ("trust_renewal_invalid", "A date claim is out of range.");
+
+            var issuedAt = DateTimeOffset.FromUnixTimeSeconds (iat);
+            var expiresAt = DateTimeOffset.FromUnixTimeSeconds (exp);
+            if (expiresAt <= issuedAt || expiresAt - issuedAt > MaxLifetime)
+                return TrustRenewalResult.Fail ("trust_renewal_invalid", "A renewal expires after its signature and at most 90 days later.");
+
+            if (issuedAt > now + PolicyJwt.ClockSkew)
+                return TrustRenewalResult.Fail ("trust_renewal_invalid", "The renewal is not valid yet (iat in the future).");
+
+            if (now >= expiresAt + PolicyJwt.ClockSkew)
+                return TrustRenewalResult.Fail ("trust_renewal_expired", "The renewal has expired.");
+
+            var content = new TrustRenewalContent (
+                root.GetProperty ("serial").GetInt64 (),
+                root.GetProperty ("keys").EnumerateArray ().Select (key => key.GetString ()!).ToList (),
+                root.GetProperty ("replaces").GetString ()!,
+                root.TryGetProperty ("policyUrl", out var policyUrl) ? policyUrl.GetString () : null,
+                root.GetProperty ("requireSignature").GetBoolean ());
+
+            // The new anchor is held to the same rules as when it was signed.
+            if (Validate (content) is { } error)
+                return TrustRenewalResult.Fail ("trust_renewal_invalid", error);
+
+            return new TrustRenewalResult (content, null, null) { KeyId = verified.KeyId };
+        }
+        catch (Exception exception) when (CompactJws.IsDecodingFailure (exception))
+        {
+            return TrustRenewalResult.Fail ("trust_renewal_invalid", "The claims of the renewal are not valid JSON.");
+        }
+    }
 
     private static string? Validate (TrustRenewalContent content)
     {
