@@ -14,7 +14,8 @@ public enum UpdateFetchFailure
     RedirectRefused,
     TooLarge,
     Truncated,
-    NotSupported,
+    SchemeNotSupported,
+    PackageMissing,
 }
 
 public interface IUpdateSource

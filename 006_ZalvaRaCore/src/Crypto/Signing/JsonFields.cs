@@ -9,7 +9,7 @@ internal static class JsonFields
     /// This succeeds only for a string member that decodes to a well-formed UTF-16 string. A
     /// missing member or one of another type returns false.
     /// </summary>
-    public static bool TryGetString(JsonElement owner, string name, [NotNullWhen(true)] out string? value)
+    public static bool TryGetString(this JsonElement owner, string name, [NotNullWhen(true)] out string? value)
     {
         value = null;
         if (!owner.TryGetProperty(name, out var field) || field.ValueKind != JsonValueKind.String)
@@ -33,7 +33,7 @@ internal static class JsonFields
     /// An owner that is not an object makes EnumerateObject throw, and that case is reported as
     /// true.
     /// </summary>
-    public static bool HasDuplicateMembers(JsonElement owner)
+    public static bool HasDuplicateMembers(this JsonElement owner)
     {
         var names = new HashSet<string>(StringComparer.Ordinal);
         try

@@ -35,22 +35,3 @@ public sealed record SigningKeyRingUpdate(
     /// <summary>Whether the update was applied.</summary>
     public bool IsAccepted => Rejection == SigningKeyRingRejection.None;
 }
-
-/// <summary>Why a signing-key ring state was refused.</summary>
-public enum SigningKeyRingRejection
-{
-    /// <summary>The state carried no rejection because it was accepted.</summary>
-    None = 0,
-
-    /// <summary>The state's key set or retired-key list is malformed.</summary>
-    Invalid,
-
-    /// <summary>The new state would not retire some key the current state retires.</summary>
-    RetirementRolledBack,
-
-    /// <summary>The new state would revive a key the current state retires.</summary>
-    RetiredKeyRevived,
-
-    /// <summary>The new state would change the root public key a ring is pinned to.</summary>
-    RootChanged
-}

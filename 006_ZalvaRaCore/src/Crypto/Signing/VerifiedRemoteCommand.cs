@@ -15,13 +15,3 @@ public sealed record VerifiedRemoteCommand(
     JsonElement Payload,
     DateTimeOffset IssuedAt,
     DateTimeOffset ExpiresAt);
-
-/// <summary>The state of a signing-key ring this build may interpret.</summary>
-public enum SigningKeyRingStatus
-{
-    /// <summary>Every configured key is a well-formed P-256 public key.</summary>
-    Trusted = 0,
-
-    /// <summary>A configured key is not a well-formed uncompressed P-256 point.</summary>
-    Invalid
-}
