@@ -17,4 +17,16 @@ internal static class NativeLibraries
 
     /// <summary>Process, file, and event Win32 API.</summary>
     public const string Kernel32 = "kernel32.dll";
+
+    /// <summary>Authenticode trust verification API.</summary>
+    public const string WinTrust = "wintrust.dll";
+
+    /// <summary>Windows Installer database API.</summary>
+    public const string Msi = "msi.dll";
+
+    /// <summary>Remote Desktop Services session API.</summary>
+    public const string WtsApi32 = "wtsapi32.dll";
+
+    /// <summary>User environment block API.</summary>
+    public const string UserEnv = "userenv.dll";
 }

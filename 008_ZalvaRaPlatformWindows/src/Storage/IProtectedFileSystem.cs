@@ -31,9 +31,10 @@ public interface IProtectedFileSystem
     bool Delete(string path);
 
     /// <summary>
-    /// Reports what a write or read would find at the path.
+    /// Reports what a write or read would find at the path, or <see langword="null"/> when
+    /// nothing is there.
     /// </summary>
-    ProtectedEntry Inspect(string path);
+    ProtectedEntry? Inspect(string path);
 
     /// <summary>
     /// Lists the full paths of a directory's entries, directories and files alike. Returns
@@ -42,9 +43,8 @@ public interface IProtectedFileSystem
     IReadOnlyList<string> ListEntries(string directory);
 
     /// <summary>
-    /// Sets an existing path aside to a unique sibling name, with its security intact, so
-    /// that the caller's retry starts from an empty path. Fails when there is nothing left
-    /// to reset.
+    /// Takes ownership of an existing path and replaces its access list with the protected
+    /// one, so that its entries can be read and removed.
     /// </summary>
     void Reset(string path, bool isDirectory);
 

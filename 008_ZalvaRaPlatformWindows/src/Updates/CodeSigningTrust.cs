@@ -94,6 +94,36 @@ public sealed partial class CodeSigningTrust
         byte[]? Certificate(string name) => ReadResource(assembly, CertificatePrefix + name);
     }
 
+    /// <summary>Reads a description, fetching each certificate it names through <paramref name="readCertificate"/>.</summary>
+    /// <exception cref="InvalidDataException">The description or a certificate is malformed, or its format is newer than this reader.</exception>
+    private static CodeSigningTrust Parse(byte[] manifest, Func<string, byte[]?> readCertificate)
+    {
+        try
+        {
+            using var document = JsonDocument.Parse(manifest);
+            var root = document.RootElement;
+            RefuseUnknownMembers(root, _rootMembers, "the description");
+            var version = root.GetProperty("formatVersion").GetInt32();
+            if (version > CurrentFormatVersion)
+            {
+                throw new InvalidDataException($"The description format {version} is newer than this build.");
+            }
+
+            var publishers = root.TryGetProperty("publishers", out var list)
+                ? list.EnumerateArray().Select(publisher => ReadPublisher(publisher, version)).ToList()
+                : [];
+            return new CodeSigningTrust(
+                ReadCertificates(readCertificate, root, "roots"),
+                ReadCertificates(readCertificate, root, "intermediates"),
+                publishers);
+        }
+        catch (Exception exception) when (exception is JsonException or KeyNotFoundException
+            or InvalidOperationException or FormatException or CryptographicException)
+        {
+            throw new InvalidDataException("The code signing trust description is malformed.", exception);
+        }
+    }
+
     private static CodeSigningPublisher ReadPublisher(JsonElement publisher, int version)
     {
         // Any version below the current one is read with the format 1 member set, including zero

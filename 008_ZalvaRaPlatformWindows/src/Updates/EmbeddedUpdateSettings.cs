@@ -111,9 +111,9 @@ public sealed class EmbeddedUpdateSettings
         }
 
         using var reader = new StreamReader(stream, System.Text.Encoding.ASCII);
-        return UpdateSigningKey.TryParseList(reader.ReadToEnd(), ref keys);
+        return UpdateSigningKey.TryParseList(reader.ReadToEnd(), out keys);
     }
 
-    private static string? Metadata(IReadOnlyDictionary<string, string> metadata, string name) =>
+    private static string? Metadata(IReadOnlyDictionary<string, string?> metadata, string name) =>
         metadata.TryGetValue(MetadataPrefix + name, out var value) && !string.IsNullOrWhiteSpace(value) ? value : null;
 }

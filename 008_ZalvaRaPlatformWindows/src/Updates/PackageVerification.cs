@@ -7,7 +7,7 @@ namespace ZalvaRa.Platform.Windows.Updates;
 /// informations du paquet et détail.
 /// </summary>
 public sealed record PackageVerification(
-    PackageRejection Rejection, AuthenticodeResult Signature, MsiPackageInfo Package, string Detail)
+    PackageRejection Rejection, AuthenticodeResult? Signature, MsiPackageInfo? Package, string? Detail)
 {
     /// <summary>Vrai si aucun motif de refus n’a été retenu.</summary>
     public bool IsValid => Rejection == PackageRejection.None;

@@ -112,8 +112,8 @@ public static class PinnedChainValidator
         // instead of refusing.
         var revocationUnknown = (status & SoftRevocationFlags) != 0;
         return new AuthenticodeResult(AuthenticodeFailure.None, subject,
-                                      Timestamp: null, RevocationUnknown: revocationUnknown,
-                                      PublisherOverrideApplied: false,
+                                      SigningTime: null, RevocationUnknown: revocationUnknown,
+                                      UnsignedAccepted: false,
                                       Detail: $"Publisher {publisher.Name}.");
     }
 
