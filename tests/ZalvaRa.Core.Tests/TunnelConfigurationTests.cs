@@ -1,5 +1,7 @@
+using System.Globalization;
 using System.Text;
 using ZalvaRa.Core.Crypto;
+using ZalvaRa.Core.Resources;
 using ZalvaRa.Core.Tunnels;
 
 namespace ZalvaRa.Core.Tests;
@@ -101,5 +103,25 @@ public sealed class TunnelConfigurationTests
         };
 
         Assert.Throws<ArgumentException>(() => ConfWriter.WriteUtf8(configuration));
+    }
+
+    [Fact]
+    public void IssueTextFollowsTheUserLanguage()
+    {
+        var culture = CultureInfo.CurrentUICulture;
+        try
+        {
+            CultureInfo.CurrentUICulture = new CultureInfo("fr-CA");
+
+            Assert.Equal("Ligne 3 : La clé PostUp n’est pas prise en charge et a été ignorée.",
+                LocalizedMessages.Format("Conf_LineFormat", 3, LocalizedMessages.Format("Conf_KeyIgnored", "PostUp")));
+            // A service-side issue carries no bounds: the text is shown unformatted rather than failing.
+            Assert.Equal("Le MTU doit être compris entre {0} et {1}.", LocalizedMessages.Format("Tunnel_MtuOutOfRange", ""));
+            Assert.Equal("Unknown_Code", LocalizedMessages.Format("Unknown_Code"));
+        }
+        finally
+        {
+            CultureInfo.CurrentUICulture = culture;
+        }
     }
 }

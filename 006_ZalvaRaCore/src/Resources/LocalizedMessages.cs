@@ -13,12 +13,25 @@ public static class LocalizedMessages
 
     /// <summary>
     /// The text of <paramref name="key"/> in the current UI culture, formatted with
-    /// <paramref name="arguments"/>; a key without text is returned as it stands.
+    /// <paramref name="arguments"/>; a key without text is returned as it stands, and a text
+    /// given fewer arguments than it has places for is returned unformatted.
     /// </summary>
     public static string Format(string key, params object?[] arguments)
     {
         ArgumentNullException.ThrowIfNull(key);
         var text = _resources.GetString(key, CultureInfo.CurrentUICulture);
-        return text is null ? key : string.Format(CultureInfo.CurrentCulture, text, arguments);
+        if (text is null)
+        {
+            return key;
+        }
+        try
+        {
+            return string.Format(CultureInfo.CurrentCulture, text, arguments);
+        }
+        catch (FormatException)
+        {
+            // A service-side issue comes with its parser key only, never the rule's bounds.
+            return text;
+        }
     }
 }
