@@ -52,7 +52,7 @@ public sealed class IpcClient : IAsyncDisposable
 
     public bool IsConnected => Volatile.Read(in _closed) == 0;
 
-    public static async Task<IpcClient> ConnectAsync(IIpcStreamFactory factory, CancellationToken cancellationToken)
+    public static async Task<IpcClient> ConnectAsync(IIpcStreamFactory factory, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(factory);
         return new IpcClient(await factory.ConnectAsync(cancellationToken).ConfigureAwait(false));

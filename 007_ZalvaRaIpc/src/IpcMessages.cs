@@ -72,7 +72,7 @@ public static class IpcMessages
         new(
             IpcProtocol.CurrentVersion,
             type,
-            correlationId: 0,
+            CorrelationId: 0,
             JsonSerializer.SerializeToUtf8Bytes(payload, typeInfo));
 
     /// <summary>

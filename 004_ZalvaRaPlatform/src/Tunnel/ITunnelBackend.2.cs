@@ -13,6 +13,17 @@ public enum TunnelState
     Running,
     Stopping,
     Faulted,
+
+    // The same states under the names the service and the service control manager use for them:
+    // a tunnel whose service is stopped has no device, and one still starting waits for the
+    // network.
+    Off = Stopped,
+    NoDevice = Stopped,
+    WaitNet = Starting,
+    Up = Running,
+    Active = Running,
+    Failed = Faulted,
+    Error = Faulted,
 }
 
 public interface ITunnelBackend

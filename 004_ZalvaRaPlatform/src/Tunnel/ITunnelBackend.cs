@@ -4,16 +4,6 @@ using System.Threading.Tasks;
 
 namespace ZalvaRa.Platform.Tunnel;
 
-/// <summary>
-/// WireGuard backend.
-/// </summary>
-public interface ITunnelBackend : IAsyncDisposable
-{
-    Task StartAsync(TunnelDefinition definition, CancellationToken ct);
-    Task StopAsync(CancellationToken ct);
-    Task<TunnelStatus> GetStatusAsync(CancellationToken ct);
-}
-
 public sealed class TunnelBackendException : Exception
 {
     public TunnelBackendException() { }
