@@ -375,8 +375,8 @@ internal class Program
             new DiagnosticsCollector(paths.Logs, paths.History),
             new EditionDiagnosticsSender(typeof(TunnelManager).Assembly),
             () => ZalvaRa.Core.Diagnostics.DiagnosticDestination.Choose(
-                null, autoUploadEnabled: false,
-                embeddedEndpoint: ZalvaRa.Core.Diagnostics.DiagnosticUpload.ConfiguredEndpoint(
+                null, hasDeviceToken: false,
+                anonymousEndpoint: ZalvaRa.Core.Diagnostics.DiagnosticUpload.ConfiguredEndpoint(
                     typeof(TunnelManager).Assembly)),
             diagnosticsTemplate,
             TimeProvider.System,

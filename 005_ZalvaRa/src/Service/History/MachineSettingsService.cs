@@ -104,11 +104,19 @@ public sealed partial class MachineSettingsService : IDisposable
     public async Task<MachineSettings> GetAsync(IpcPeer peer, CancellationToken cancellationToken)
     {
         var document = await LoadAsync(cancellationToken).ConfigureAwait(false);
-        return new MachineSettings(
-            document.AutoConnect,
-            document.LastTunnelId,
-            document.LastTunnelName,
-            ReadStartup());
+        // An imposed value replaces the stored one and locks the setting.
+        var imposedConnect = ImposedAutoConnect();
+        var imposedStart = ImposedStartWithWindows();
+        return new MachineSettings
+        {
+            AutoConnect = imposedConnect ?? document.AutoConnect,
+            AutoConnectLocked = imposedConnect is not null,
+            StartWithWindows = imposedStart ?? ReadStartup(),
+            StartWithWindowsLocked = imposedStart is not null,
+            LastTunnelId = document.LastTunnelId,
+            LastTunnelName = document.LastTunnelName,
+            CanChange = CallerAuthorization.Can("edit", peer, _devicePolicy.Current, _tunnelPolicy.Current.Policy),
+        };
     }
 
     /// <summary>

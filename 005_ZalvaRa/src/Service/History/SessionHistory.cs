@@ -150,7 +150,7 @@ public sealed class SessionHistory : ISessionStartSource, IDisposable
     /// Ended sessions must carry an end time and known cause; the open one must carry neither.
     /// </summary>
     internal static bool IsValid(SessionHistoryDocument document) =>
-        document.Version == CurrentVersion &&
+        document.Version == SessionHistoryDocument.CurrentVersion &&
         document.Sessions is not null &&
         document.Sessions.All(session => session is not null && IsValid(session, true)) &&
         (document.Current is null || IsValid(document.Current, false));

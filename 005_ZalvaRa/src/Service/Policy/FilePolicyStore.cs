@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using ZalvaRa.Core.Policy;
-using ZalvaRa.Core.Preferences;
 using ZalvaRa.Platform.Windows.Storage;
 
 namespace ZalvaRa.Service.Policy;

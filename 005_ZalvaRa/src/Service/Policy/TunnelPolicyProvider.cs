@@ -47,6 +47,13 @@ public sealed partial class TunnelPolicyProvider : ITunnelPolicyProvider, IDispo
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
+            // A cached result stands while the policy files are unchanged and it is younger than
+            // MaxAge; Invalidate clears the stamp, so the next refresh resolves again.
+            if (_stamp is not null && _time.GetUtcNow() - _resolvedAt < MaxAge && _stamp == SafeStamp())
+            {
+                return _current;
+            }
+
             // The identity update reads the persisted state through the same store path that
             // writes it, so the last accepted serial seen here is the one a concurrent writer
             // left.
@@ -55,23 +62,23 @@ public sealed partial class TunnelPolicyProvider : ITunnelPolicyProvider, IDispo
 
             // Only an accepted policy that carries a serial raises the floor; a refused or
             // serial-less policy leaves the recorded serial untouched.
-            if (resolved.IsAccepted && resolved.Policy.Serial is { } serial)
+            if (resolved.Error is null && resolved.Policy.Serial is { } serial)
             {
                 await RecordSerialAsync(serial, resolved.Source, cancellationToken).ConfigureAwait(false);
             }
-            else if (resolved.ErrorCode is { } code)
+            else if (resolved.Error is { } code)
             {
                 LogPolicyRefused(_logger, code, resolved.Detail ?? string.Empty);
             }
 
-            var snapshot = resolved.Policy.Compile();
+            var snapshot = new PolicySnapshot(resolved, state.RemoteRefreshedAt, state.RemoteFailedAt is not null);
             // Changed is raised only when the rules a caller can observe differ, so re-resolving
             // an unchanged document stays silent.
-            var raise = !ReferenceEquals(snapshot, _current) && !SameRules(snapshot, _current);
+            var raise = !ReferenceEquals(snapshot, _current) && !SameRules(snapshot.Policy, _current.Policy);
 
             _current = snapshot;
             // A refused resolution gets MinValue, so its cached result never counts as fresh.
-            _resolvedAt = resolved.IsAccepted ? _time.GetUtcNow() : DateTimeOffset.MinValue;
+            _resolvedAt = resolved.Error is null ? _time.GetUtcNow() : DateTimeOffset.MinValue;
             // Taken after resolving, so a file change made during resolution shows up as a stamp
             // mismatch on the next check.
             _stamp = SafeStamp();
@@ -126,7 +133,7 @@ public sealed partial class TunnelPolicyProvider : ITunnelPolicyProvider, IDispo
             // The recorded serial is passed in so the resolver can refuse a policy older than one
             // already accepted.
             return PolicyResolver.Resolve(
-                trust, local, remote, state.LastAcceptedSerial, now, inbox: null);
+                trust, local, remote, state.LastAcceptedSerial, now);
         }
         catch (Exception ex) when (ex is InvalidDataException or IOException or UnauthorizedAccessException)
         {
@@ -158,7 +165,7 @@ public sealed partial class TunnelPolicyProvider : ITunnelPolicyProvider, IDispo
         {
             return false;
         }
-        foreach (var operation in TunnelOperations.All)
+        foreach (var operation in TunnelPolicy.Operations)
         {
             if (first.AudienceOf(operation) != second.AudienceOf(operation))
             {
