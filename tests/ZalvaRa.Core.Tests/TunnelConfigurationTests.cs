@@ -14,7 +14,7 @@ public sealed class TunnelConfigurationTests
 
     private static string Conf(string interfaceLines = "Address = 10.0.0.2/32, fd00::2/128") => $"""
         [Interface]
-        # DisplayName = Bureau de Montréal
+        # DisplayName = Bureau #2 de Montréal
         PrivateKey = {PrivateKey}
         {interfaceLines}
         DNS = 10.0.0.1, corp.example
@@ -36,7 +36,7 @@ public sealed class TunnelConfigurationTests
 
         Assert.True(parsed.Succeeded);
         using var configuration = parsed.Configuration;
-        Assert.Equal("Bureau de Montréal", configuration.DisplayName);
+        Assert.Equal("Bureau #2 de Montréal", configuration.DisplayName);
         Assert.Equal(["10.0.0.2/32", "fd00::2/128"], configuration.Interface.Addresses);
         Assert.Equal(["10.0.0.1"], configuration.Interface.DnsServers);
         Assert.Equal(["corp.example"], configuration.Interface.DnsSearchDomains);

@@ -58,8 +58,10 @@ public static class ConfWriter
         {
             return;
         }
-        // A value that would end the line or start a comment would read back as something else.
-        if (value.AsSpan().IndexOfAny("\r\n#\u0085\u2028\u2029") >= 0 || value.Trim().Length != value.Length)
+        // A value that would end the line, or start a comment outside one, would read back as
+        // something else.
+        if (value.AsSpan().IndexOfAny("\r\n\u0085\u2028\u2029") >= 0 || value.Trim().Length != value.Length
+            || (!key.StartsWith('#') && value.Contains('#', StringComparison.Ordinal)))
         {
             throw new ArgumentException($"The value of {key.TrimStart('#', ' ')} cannot be written to a .conf.", nameof(value));
         }
