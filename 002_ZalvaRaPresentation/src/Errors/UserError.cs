@@ -6,6 +6,9 @@ public enum ErrorActionKind
     /// <summary>Leaves the error state with no further effect.</summary>
     Dismiss,
 
+    /// <summary>The same as <see cref="Dismiss"/>, under the name the error panel shows it by.</summary>
+    Close = Dismiss,
+
     /// <summary>Repeats the failed operation.</summary>
     Retry,
 

@@ -1,11 +1,15 @@
 namespace ZalvaRa.Presentation.Services;
 
 /// <summary>
-/// IsDestructive marks a confirmation whose action should be shown as destructive.
+/// DangerousOperation marks a confirmation whose action should be shown as destructive.
 /// </summary>
 public sealed record ConfirmationRequest(
     string Title,
     string Message,
     string ConfirmText,
     string CancelText,
-    bool IsDestructive);
+    bool DangerousOperation = false)
+{
+    /// <summary>The dialog's name for <see cref="DangerousOperation"/>.</summary>
+    public bool IsDestructive => DangerousOperation;
+}

@@ -44,7 +44,7 @@ public sealed class IpcServiceClient : IServiceClient, IAsyncDisposable
     }
 
     /// <inheritdoc />
-    public async Task<TunnelDetails?> GetTunnelAsync(string name, CancellationToken cancellationToken)
+    public async Task<TunnelDetails> GetTunnelAsync(string name, CancellationToken cancellationToken)
     {
         var client = await GetClientAsync(cancellationToken).ConfigureAwait(false);
         return await client.GetTunnelAsync(name, cancellationToken).ConfigureAwait(false);

@@ -22,7 +22,7 @@ public sealed partial class ErrorViewModel : ObservableObject
     [ObservableProperty] private string _copyFeedback = string.Empty;
 
     public ErrorViewModel(UserError error, IClipboardService clipboard,
-        Func<System.Threading.CancellationToken, Task> retry, Action dismiss, IErrorActionHandler? actions = null)
+        Func<System.Threading.CancellationToken, Task>? retry, Action dismiss, IErrorActionHandler? actions = null)
     {
         ArgumentNullException.ThrowIfNull(error);
         ArgumentNullException.ThrowIfNull(clipboard);

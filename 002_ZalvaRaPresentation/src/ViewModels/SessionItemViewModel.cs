@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ZalvaRa.Ipc.Contracts;
 using ZalvaRa.Ipc.Messages;
 using ZalvaRa.Presentation.Formatting;
 using ZalvaRa.Presentation.Resources;

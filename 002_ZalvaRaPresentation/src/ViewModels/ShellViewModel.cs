@@ -181,10 +181,10 @@ public sealed partial class ShellViewModel : ObservableObject, INavigator, IErro
         var editor = new TunnelEditorViewModel(_service, _keys, _clipboard, _dialogs, this, _time);
         editor.Saved += OnTunnelStored;
         // Navigation happens before loading, so the editor is on screen while LoadAsync runs. With
-        // a null name the editor stays empty for a new tunnel.
+        // a null or empty name (INavigator's "new") the editor stays empty for a new tunnel.
         Navigate(editor);
 
-        if (tunnelName is not null)
+        if (!string.IsNullOrEmpty(tunnelName))
         {
             await editor.LoadAsync(tunnelName, cancellationToken);
         }

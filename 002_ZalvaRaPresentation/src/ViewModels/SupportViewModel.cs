@@ -188,7 +188,7 @@ public sealed partial class SupportViewModel : ObservableObject
             panel = new ErrorViewModel(
                 ErrorMapper.FromException(ex, _time.GetUtcNow()),
                 _clipboard,
-                retryAction: SendAsync,
+                retry: SendAsync,
                 dismiss: () => { if (ReferenceEquals(Error, panel)) Error = null; });
             Error = panel;
         }
@@ -207,7 +207,7 @@ public sealed partial class SupportViewModel : ObservableObject
     {
         // Reference is non-null here because the command is enabled only while HasReference is
         // true.
-        await _clipboard.SetTextAsync(Reference!, isSensitive: false, cancellationToken);
+        await _clipboard.SetTextAsync(Reference!, sensitive: false, cancellationToken);
         // The result line is rebuilt from a synthetic "diag_sent" receipt, so after copying it
         // reads as a success whatever the original code was.
         ResultText = OutcomeMessages.Of(

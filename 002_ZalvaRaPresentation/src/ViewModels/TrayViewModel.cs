@@ -82,7 +82,7 @@ public sealed partial class TrayViewModel : ObservableObject, IDisposable
     /// <summary>One honest line: the resolved state, the active tunnel — "service
     /// unavailable" is ordinary text, never a tray failure.</summary>
     public string StatusLine => _main.ActiveTunnel is not null
-        && _main.VisualState is ConnectionVisualState.Connected or ConnectionVisualState.Refusal
+        && _main.VisualState is ConnectionVisualState.Connected
         ? global::ZalvaRa.Presentation.Formatting.LocalizedFormat.Format(
             global::ZalvaRa.Presentation.Resources.Strings.Tray_StatusWithTunnel,
             _main.StatusText,
