@@ -1,7 +1,12 @@
 using System.ComponentModel;
 using System.Text;
+using System.Threading.Channels;
+using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Win32.SafeHandles;
+using ZalvaRa.Ipc.Client;
+using ZalvaRa.Platform.Ipc;
 using ZalvaRa.Platform.Tunnel;
+using ZalvaRa.Platform.Windows.Ipc;
 using ZalvaRa.Platform.Windows.Services;
 using ZalvaRa.Platform.Windows.Sessions;
 using ZalvaRa.Platform.Windows.Storage;
@@ -228,5 +233,53 @@ public sealed class RecordingSessionLauncher : IUserSessionLauncher
     {
         Launches.Add((sessionId, userHash, executable, arguments));
         return Failure;
+    }
+}
+
+/// <summary>
+/// The service pipe in memory: each client that connects gets an <see cref="IpcSession"/>, as
+/// NamedPipeIpcServer gives one to each pipe client. Needs InMemoryDuplexStream linked too.
+/// </summary>
+public sealed class MemoryIpcServer : IIpcServer, IIpcStreamFactory
+{
+    private readonly Channel<(Stream Stream, IpcPeer Peer)> _accepted = Channel.CreateUnbounded<(Stream, IpcPeer)>();
+
+    /// <summary>Who the clients connecting through <see cref="ConnectAsync"/> are: an interactive user by default.</summary>
+    public IpcPeer Peer { get; set; } = new("S-1-5-21-1-2-3-1001", 4100, false, true);
+
+    public Task<Stream> ConnectAsync(CancellationToken cancellationToken) => Task.FromResult(Connect(Peer));
+
+    /// <summary>Connects a client as <paramref name="peer"/>; the returned stream is its end.</summary>
+    public Stream Connect(IpcPeer peer)
+    {
+        var (client, server) = InMemoryDuplexStream.CreatePair();
+        _accepted.Writer.TryWrite((server, peer));
+        return client;
+    }
+
+    public async Task RunAsync(IIpcRequestHandler handler, CancellationToken cancellationToken)
+    {
+        var sessions = new List<Task>();
+        try
+        {
+            await foreach (var (stream, peer) in _accepted.Reader.ReadAllAsync(cancellationToken))
+            {
+                sessions.Add(ServeAsync(stream, peer, handler, cancellationToken));
+            }
+        }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        {
+        }
+
+        await Task.WhenAll(sessions);
+    }
+
+    private static async Task ServeAsync(Stream stream, IpcPeer peer, IIpcRequestHandler handler, CancellationToken cancellationToken)
+    {
+        await using (stream)
+        {
+            using var session = new IpcSession(stream, peer, NullLogger.Instance, IpcSessionTimeouts.Default, cancellationToken);
+            await session.RunAsync(handler, cancellationToken);
+        }
     }
 }
