@@ -20,5 +20,5 @@ public sealed class EditionInstallKeySource(System.Reflection.Assembly assembly)
 
     /// <inheritdoc/>
     public Task<InstallKeyFetch> FetchAsync(string canonicalKey, CancellationToken cancellationToken) =>
-        InstallKeyHttp.FetchAsync(assembly, canonicalKey, key: null, cancellationToken);
+        InstallKeyHttp.FetchAsync(assembly, canonicalKey, log: null, cancellationToken);
 }

@@ -86,7 +86,7 @@ public sealed partial class ProfileService : IDisposable
         if (!InstallKey.TryParse(typed, out InstallKey key))
         {
             return Result(
-                InstallKey.Inspect(typed) == InstallKeyInputStatus.WrongProduct
+                InstallKey.Inspect(typed) == InstallKeyInputStatus.WrongKeyOrProduct
                     ? "key_wrong_product"
                     : "key_invalid");
         }

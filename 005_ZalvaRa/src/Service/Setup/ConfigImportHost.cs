@@ -15,7 +15,7 @@ namespace ZalvaRa.Service.Setup;
 public static partial class ConfigImportHost
 {
     /// <summary>Runs the import. Returns the process exit code.</summary>
-    public static async Task<int> RunAsync(IReadOnlyList<string> args, CancellationToken cancellationToken)
+    public static async Task<int> RunAsync(IReadOnlyList<string> args, CancellationToken cancellationToken = default)
     {
         using var loggerFactory = InstallerConsole.CreateLoggerFactory();
         var logger = loggerFactory.CreateLogger("ZalvaRa.Service.Setup.ConfigImport");
@@ -57,11 +57,11 @@ public static partial class ConfigImportHost
         var files = new ConfigImportFiles(SourceFileReader.Read, IsNetworkDrive, (_, read) => SourceProtection.Check(read));
         var tunnelAction = new ConfigImport(
             store: tunnelStore,
-            generator: generator,
-            installer: packageInstaller,
+            keys: generator,
+            packages: packageInstaller,
             policyStore: policyStore,
             files: files,
-            finalizeTunnelAsync: async ct =>
+            prepareStore: async ct =>
             {
                 // The data folder is secured before the legacy policy is removed and the snapshot
                 // saved, so the snapshot reflects the protected state.
@@ -74,13 +74,35 @@ public static partial class ConfigImportHost
                 await snapshot.SaveAsync("config", ct).ConfigureAwait(false);
             },
             logger: loggerFactory.CreateLogger<ConfigImport>(),
-            stageSource: importSource.WriteAsync,
-            keepHandedOffKeyAsync: (key, ct) => DeviceReports.KeepHandedOffKeyAsync(new ZalvaRa.Service.Profile.DpapiProfileKeyStore(fileSystem, encoder, paths.Profile), new ZalvaRa.Service.Device.DeviceStateFile(fileSystem, paths.Profile), key, ct),
-            isStagedSourceCopy: path => ImportSourceRecord.IsStagedCopy(path, ImportSourceRecord.ProfilesDirectory(), ImportSourceRecord.SystemProfileDirectory()),
-            reportImportFailure: (key, ct) => DeviceReports.TrySendFailureAsync(DeviceApiFactory.Create(typeof(ConfigImport).Assembly, TimeProvider.System, null), key, InstallKeyTransport.Edition(typeof(ConfigImport).Assembly), new RegistryMachineIdentity(), ct),
-            packageTunnel: packageTunnels);
+            recordSource: importSource.WriteAsync,
+            keepInstallKey: (key, ct) => DeviceReports.KeepHandedOffKeyAsync(new ZalvaRa.Service.Profile.DpapiProfileKeyStore(fileSystem, encoder, paths.Profile), new ZalvaRa.Service.Device.DeviceStateFile(fileSystem, paths.Profile), key, ct),
+            isStagedCopy: path => ImportSourceRecord.IsStagedCopy(path, ImportSourceRecord.ProfilesDirectory(), ImportSourceRecord.SystemProfileDirectory()),
+            reportFailure: (key, ct) => DeviceReports.TrySendFailureAsync(DeviceApiFactory.Create(typeof(ConfigImport).Assembly, TimeProvider.System, null), key, InstallKeyTransport.Edition(typeof(ConfigImport).Assembly), new RegistryMachineIdentity(), ct),
+            packageTunnels: packageTunnels);
         // Exit codes 2 and 3 come from this host; every other code comes from the import itself.
         return await tunnelAction.RunAsync(options, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// True when the path is on a UNC server or a mapped network drive; a drive whose kind cannot be
+    /// read counts as one.
+    /// </summary>
+    public static bool IsNetworkDrive(string path)
+    {
+        if (path.StartsWith(@"\\", StringComparison.Ordinal) || path.StartsWith("//", StringComparison.Ordinal))
+        {
+            return true;
+        }
+
+        try
+        {
+            var root = Path.GetPathRoot(path);
+            return !string.IsNullOrEmpty(root) && new DriveInfo(root).DriveType == DriveType.Network;
+        }
+        catch (Exception exception) when (exception is ArgumentException or IOException or UnauthorizedAccessException)
+        {
+            return true;
+        }
     }
 
     [LoggerMessage(Level = LogLevel.Error, Message = "Import failed: usage (exit code {ExitCode}). Usage: {Switch} \"<file>\" [{NameOption} <name>] [--connect] [--delete-source]")]

@@ -46,7 +46,7 @@ public sealed partial class ImportSourceRecord
             cancellationToken);
     }
 
-    public async Task<(string SourcePath, byte[] Digest)?> ReadAsync(CancellationToken cancellationToken)
+    public async Task<(string Path, byte[] Sha256)?> ReadAsync(CancellationToken cancellationToken)
     {
         byte[]? bytes = await _fileSystem.ReadAsync(RecordPath, cancellationToken).ConfigureAwait(false);
         if (bytes is null)

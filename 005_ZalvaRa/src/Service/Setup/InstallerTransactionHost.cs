@@ -123,7 +123,7 @@ public static partial class InstallerTransactionHost
     }
 
     /// <summary>Runs the transaction and returns the process exit code (0).</summary>
-    public static async Task<int> RunAsync(IReadOnlyList<string> args, CancellationToken cancellationToken)
+    public static async Task<int> RunAsync(IReadOnlyList<string> args, CancellationToken cancellationToken = default)
     {
         using var loggerFactory = InstallerConsole.CreateLoggerFactory();
         var logger = loggerFactory.CreateLogger("ZalvaRa.Service.Setup.InstallerTransaction");

@@ -129,6 +129,145 @@ public sealed partial class PackageInstaller(
         return new PackageInstallResult(report, null, null, [], null);
     }
 
+    /// <summary>
+    /// Whether a deployment configuration is in place: a package or a policy was accepted before.
+    /// </summary>
+    public bool IsConfigured() => _policyStore.ReadState().LastAcceptedSerial is not null;
+
+    /// <summary>
+    /// Verifies and installs a package: its tunnels are stored and its policy becomes the local
+    /// policy, or nothing changes. A package older than the one accepted is refused, and with
+    /// <paramref name="requireNewer"/> one of the same serial too; an unsigned package needs a
+    /// protected source (<paramref name="checkSource"/>); a <paramref name="guard"/> refuses what
+    /// would weaken the policy it holds.
+    /// </summary>
+    /// <param name="prepareStore">Runs once every check passed, before anything is written.</param>
+    /// <param name="checkSource">Why the source of an unsigned package is not protected, or null.</param>
+    public async Task<PackageInstallResult> InstallAsync(
+        string package, bool allowUnsigned, Func<CancellationToken, Task> prepareStore,
+        CancellationToken cancellationToken, Func<string?>? checkSource = null, bool requireNewer = false,
+        PackageInstallGuard? guard = null)
+    {
+        ArgumentNullException.ThrowIfNull(prepareStore);
+        var read = Read(package, allowUnsigned);
+        if (!read.Succeeded)
+        {
+            LogRefused(_logger, read.Error!, read.Detail);
+            return PackageInstallResult.Fail(read.Error!, read.Detail ?? read.Error!, read.Issues);
+        }
+
+        using var content = read.Content!;
+        var refusal = await RefusalAsync(content, checkSource, requireNewer, guard, cancellationToken).ConfigureAwait(false);
+        if (refusal is not null)
+        {
+            LogRefused(_logger, refusal.Error!, refusal.Detail);
+            return refusal with { Serial = content.Serial };
+        }
+
+        if (!content.IsSigned)
+        {
+            LogUnsignedAccepted(_logger, content.TokenId ?? "-");
+        }
+
+        byte[]? previous = null;
+        TunnelImportTransaction? transaction = null;
+        try
+        {
+            await prepareStore(cancellationToken).ConfigureAwait(false);
+            previous = _policyStore.ReadLocal();
+            transaction = await new TunnelImportWriter(_store)
+                .StoreAsync(content.Tunnels.Select(tunnel => tunnel.Configuration).ToList(), cancellationToken)
+                .ConfigureAwait(false);
+            // A signed package keeps its verified token as the local policy; an unsigned one its
+            // effective policy.
+            await _policyStore.WriteLocalAsync(
+                content.PolicyToken is { } token
+                    ? Encoding.ASCII.GetBytes(token)
+                    : TunnelPolicyParser.Serialize(content.EffectivePolicy()),
+                content.PolicyToken is not null, cancellationToken).ConfigureAwait(false);
+            await _policyStore.UpdateStateAsync(current =>
+                current.LastAcceptedSerial is { } seen && seen >= content.Serial
+                    ? current
+                    : current with { LastAcceptedSerial = content.Serial }, cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception error) when (
+            error is IOException or UnauthorizedAccessException or CryptographicException or Win32Exception
+                or InvalidDataException || error is InvalidOperationException or ArgumentException)
+        {
+            if (transaction is not null)
+            {
+                await transaction.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
+                transaction.Dispose();
+                await RestorePolicyAsync(previous).ConfigureAwait(false);
+            }
+
+            LogStoreFailed(_logger, error.GetType().Name, error.HResult);
+            return PackageInstallResult.Fail(PackageInstallResult.StoreFailed,
+                "The package could not be written to the protected data folder.", []) with { Serial = content.Serial };
+        }
+
+        using (transaction)
+        {
+            var stored = transaction.Stored;
+            await RecordPackageTunnelsAsync(stored).ConfigureAwait(false);
+            string? connectId = null;
+            for (var index = 0; index < stored.Count; index++)
+            {
+                var tunnel = content.Tunnels[index];
+                LogTunnel(_logger, stored[index].Configuration.EffectiveDisplayName, stored[index].Configuration.Name,
+                    PublicKeyOf(tunnel.Configuration.Interface.PrivateKey) ?? "-", tunnel.Locked);
+                if (tunnel.Connect)
+                {
+                    connectId ??= stored[index].Configuration.Name;
+                }
+            }
+
+            LogInstalled(_logger, content.TokenId ?? "-", content.Serial, content.SignerKeyId ?? "-", stored.Count);
+            return new PackageInstallResult(Report(content, stored, installed: true), null, null, [], connectId)
+            {
+                Serial = content.Serial,
+            };
+        }
+    }
+
+    /// <summary>Why a package that reads is still not installed; null when nothing refuses it.</summary>
+    private async Task<PackageInstallResult?> RefusalAsync(
+        DeploymentContent content, Func<string?>? checkSource, bool requireNewer, PackageInstallGuard? guard,
+        CancellationToken cancellationToken)
+    {
+        if (!content.IsSigned && checkSource?.Invoke() is { } untrusted)
+        {
+            return PackageInstallResult.Fail(PackageInstallResult.SourceUntrusted, untrusted, []);
+        }
+
+        PolicyStateRecord state;
+        try
+        {
+            state = _policyStore.ReadState();
+        }
+        catch (InvalidDataException error)
+        {
+            return PackageInstallResult.Fail(PackageInstallResult.StoreFailed, error.Message, []);
+        }
+
+        if (state.LastAcceptedSerial is { } accepted && content.Serial < accepted)
+        {
+            return PackageInstallResult.Fail("deployment_rolled_back",
+                "The serial of the package is older than the configuration in place.", []);
+        }
+
+        if (requireNewer && state.LastAcceptedSerial is { } applied && content.Serial == applied)
+        {
+            LogUpToDate(_logger, content.Serial, applied);
+            return PackageInstallResult.Fail(PackageInstallResult.UpToDate, "The package is already in force.", []);
+        }
+
+        return guard is not null
+            && await CheckGuardAsync(content, state, guard, cancellationToken).ConfigureAwait(false) is { } weakening
+            ? PackageInstallResult.Fail(PackageInstallResult.Restricted, weakening, [])
+            : null;
+    }
+
     [LoggerMessage(Level = LogLevel.Information,
         Message = "Deployment package {TokenId} installed (serial {Serial}, signed by {SignerKeyId}, {TunnelCount} tunnels).")]
     private static partial void LogInstalled(ILogger logger, string tokenId, long serial, string signerKeyId,
@@ -214,7 +353,7 @@ public sealed partial class PackageInstaller(
             }
         }
 
-        foreach (var operation in TunnelOperations.All)
+        foreach (var operation in TunnelPolicy.Operations)
         {
             if (WidthOf(offered.AudienceOf(operation)) > WidthOf(current.AudienceOf(operation)))
             {
@@ -400,7 +539,7 @@ public sealed partial class PackageInstaller(
             TokenId = content.TokenId,
             IsSigned = content.IsSigned,
             SignerKeyId = content.SignerKeyId,
-            Rules = TunnelOperations.All.ToDictionary(operation => operation, policy.AudienceOf, StringComparer.Ordinal),
+            Rules = TunnelPolicy.Operations.ToDictionary(operation => operation, policy.AudienceOf, StringComparer.Ordinal),
             LockedTunnels = policy.LockedTunnels,
             Installed = installed,
             Tunnels = content.Tunnels.Select((tunnel, index) => new PackageTunnel

@@ -9,7 +9,7 @@ namespace ZalvaRa.Service.Setup;
 public static partial class PolicyImportHost
 {
     /// <summary>Imports the rollout policy given on the command line and returns the process exit code.</summary>
-    public static async Task<int> RunAsync(IReadOnlyList<string> args, CancellationToken cancellationToken)
+    public static async Task<int> RunAsync(IReadOnlyList<string> args, CancellationToken cancellationToken = default)
     {
         // The factory is created before argument parsing so the usage and LocalSystem failures are
         // logged too.

@@ -26,7 +26,7 @@ public static partial class UninstallCleanupHost
     /// Returns the process exit code: 2 when the arguments do not parse, otherwise whatever the
     /// cleanup core returns.
     /// </summary>
-    public static async Task<int> RunAsync(IReadOnlyList<string> args, CancellationToken cancellationToken)
+    public static async Task<int> RunAsync(IReadOnlyList<string> args, CancellationToken cancellationToken = default)
     {
         // A bad argument stops the run before any service, registry key or file is touched.
         if (!UninstallCleanup.TryParse(args, out bool purgeTunnels, out bool purgeLogs, out bool productRemoval))
@@ -56,13 +56,13 @@ public static partial class UninstallCleanupHost
         var cleanup = new UninstallCleanup(
             api, manager, ListServiceNames, vendor, paths, executablePath,
             loggerFactory.CreateLogger<UninstallCleanup>(),
-            keepTunnels: () => InstalledKeepTunnels(
+            keepTunnelsPolicy: () => InstalledKeepTunnels(
                 () => ReadInstalledPolicy(paths, loggerFactory), record, logger),
-            unlink: ct => DeviceReports.TryUnlinkAsync(
+            unlinkDevice: ct => DeviceReports.TryUnlinkAsync(
                 DeviceApiFactory.Create(typeof(UninstallCleanup).Assembly, TimeProvider.System, null),
                 new DpapiDeviceTokenStore(new WindowsProtectedFileSystem(), new DpapiTunnelFileEncoder(), paths.Profile),
                 ct),
-            revokeStartup: () => new Platform.Windows.Sessions.RunKeyStartupRegistration(
+            removeStartup: () => new Platform.Windows.Sessions.RunKeyStartupRegistration(
                 vendor.ProductName, Path.Combine(AppContext.BaseDirectory, "ZalvaRa.App.exe"))
                 .SetEnabled(false));
         // The cancellation token reaches the core and, through the unlink callback, the device

@@ -384,13 +384,13 @@ public sealed partial class UpdateCoordinator : IDisposable
 
                 // The manifest is authentic but offers nothing newer for this installation. That
                 // counts as a successful check without an offer, not as a refusal.
-                case UpdateManifestRejection.PublishedVersionNoLongerOffered:
+                case UpdateManifestRejection.NotNewer:
                     await CheckSucceededAsync(null, now, cancellationToken).ConfigureAwait(false);
                     break;
 
                 default:
                     _offer = null;
-                    var code = verification.Rejection is UpdateManifestRejection.Expired or UpdateManifestRejection.FutureIssuedAt
+                    var code = verification.Rejection is UpdateManifestRejection.Expired or UpdateManifestRejection.NotYetValid
                         ? "update_manifest_expired"
                         : verification.Rejection is UpdateManifestRejection.RolledBack
                             ? "update_manifest_rolled_back"
@@ -582,8 +582,8 @@ public sealed partial class UpdateCoordinator : IDisposable
                 // foreign package.
                 var code = verification.Rejection switch
                 {
-                    PackageRejection.WrongSizeOrHash or PackageRejection.TooLarge => "update_package_invalid",
-                    PackageRejection.InvalidSignature => "update_signature_invalid",
+                    PackageRejection.SizeMismatch or PackageRejection.DigestMismatch => "update_package_invalid",
+                    PackageRejection.SignatureRefused => "update_signature_invalid",
                     _ => "update_package_foreign",
                 };
                 await InstallFailedAsync(code, verification.Detail ?? verification.Rejection.ToString(), cancellationToken).ConfigureAwait(false);
@@ -844,11 +844,11 @@ public sealed partial class UpdateCoordinator : IDisposable
         // With an offer, the next attempt is a running backoff, otherwise now if the install is
         // due, otherwise the plan deadline. Without an offer it is the next check, or null before
         // any round has been planned.
-        status.NextAttemptAt = plan is not null
+        status = status with { NextAttemptAt = plan is not null
             ? _state.NextInstallAt is { } retryAt && retryAt > now
                 ? retryAt
                 : plan.InstallNow ? now : plan.Deadline
-            : _nextCheckAt == DateTimeOffset.MinValue ? null : _nextCheckAt;
+            : _nextCheckAt == DateTimeOffset.MinValue ? null : _nextCheckAt };
 
         return status;
     }
