@@ -2,8 +2,6 @@ using System.Text.Json;
 
 namespace ZalvaRa.Packaging.Api;
 
-public enum ApiCallStatus { Succeeded, Failed, InvalidAnswer }
-
 public sealed class ApiAnswer<T>
 {
     public required ApiCallStatus Status { get; init; }
@@ -18,7 +16,7 @@ public sealed class ApiAnswer<T>
     /// <summary>
     /// Only a failed or invalid answer matches a code; a success never does, even when Code is set.
     /// </summary>
-    public bool Is(string code) { return Status is ApiCallStatus.Failed or ApiCallStatus.InvalidAnswer && string.Equals(Code, code, StringComparison.Ordinal); }
+    public bool Is(string code) { return Status != ApiCallStatus.Succeeded && string.Equals(Code, code, StringComparison.Ordinal); }
 
     /// <summary>Misma respuesta sin valor; un éxito sin valor pasa a respuesta inválida.</summary>
     public ApiAnswer<TOther> Without<TOther>()

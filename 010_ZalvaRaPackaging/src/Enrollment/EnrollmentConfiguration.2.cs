@@ -73,18 +73,6 @@ public enum LocalLockMode
     Pin
 }
 
-/// <summary>
-/// Wiped and Damaged are distinct from Refused; an unlock attempt can end in more than a wrong
-/// answer.
-/// </summary>
-public enum LocalUnlockResult
-{
-    Unlocked,
-    Refused,
-    Wiped,
-    Damaged
-}
-
 public static class EnrollmentConfigurationErrors
 {
     /// <summary>

@@ -233,7 +233,7 @@ public sealed partial class ApiClientsViewModel : PackagerPageViewModel
             Text(UiTexts.Codes.RevokeConfirm, client.Name ?? string.Empty),
             Text(UiTexts.Codes.Revoke),
             Text(UiTexts.Common.Cancel),
-            destructive: true);
+            DangerousOperation: true);
         // A declined confirmation makes no API call.
         if (!await Environment.Confirmations.ConfirmAsync(request, cancellationToken))
         {

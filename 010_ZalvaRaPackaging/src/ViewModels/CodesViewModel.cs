@@ -9,7 +9,6 @@ using ZalvaRa.Packaging.Enrollment;
 using ZalvaRa.Packaging.Services;
 using ZalvaRa.Packaging.Resources;
 using ZalvaRa.Presentation.Services;
-using ZalvaRa.Presentation.Text;
 
 namespace ZalvaRa.Packaging.ViewModels;
 

@@ -123,7 +123,7 @@ public sealed partial class EnrollmentViewModel : PackagerPageViewModel
     }
 
     private bool CanContinue()
-        => !IsBusy && !IsBlocked && EnrollmentCode.Inspect(Code.Value) == InstallKeyInputStatus.Complete;
+        => !IsBusy && !IsBlocked && EnrollmentCode.Inspect(Code.Value) == InstallKeyInputStatus.Valid;
 
     [RelayCommand(CanExecute = nameof(CanResend))]
     private Task ResendAsync(CancellationToken cancellationToken) => ClaimAsync(cancellationToken);
@@ -376,7 +376,7 @@ public sealed partial class EnrollmentViewModel : PackagerPageViewModel
             InstallKeyInputStatus.Incomplete => Text("Enroll_CodeIncomplete"),
             InstallKeyInputStatus.InvalidCharacter => Text("Enroll_CodeInvalidCharacter"),
             InstallKeyInputStatus.TooLong => Text("Enroll_CodeTooLong"),
-            InstallKeyInputStatus.WrongProduct => Text("Enroll_CodeWrongProduct"),
+            InstallKeyInputStatus.WrongKeyOrProduct => Text("Enroll_CodeWrongProduct"),
             _ => Text("Enroll_CodeValid"),
         };
         ContinueCommand.NotifyCanExecuteChanged();

@@ -1,5 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using ZalvaRa.Packaging.Enrollment;
+using ZalvaRa.Packaging.Services;
 using ZalvaRa.Packaging.Resources;
 
 namespace ZalvaRa.Packaging.ViewModels;

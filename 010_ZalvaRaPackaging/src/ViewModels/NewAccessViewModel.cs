@@ -325,7 +325,7 @@ public sealed partial class NewAccessViewModel : PackagerPageViewModel
                 // Only a transport failure or a timeout leaves doubt about whether the peer was
                 // created, so only those keep the pending attempt. Any other failure is a definite
                 // answer, and the next press starts over with a new key.
-                if (answer.Status is not (ApiCallStatus.Transport or ApiCallStatus.Timeout)) _pending = null;
+                if (answer.Status != ApiCallStatus.Network) _pending = null;
                 // A directory refusal is shown as a refusal. Only an unreachable directory offers
                 // a retry, because the other refusals would give the same answer again.
                 if (_directoryRefusals.Any(answer.Is))

@@ -107,7 +107,7 @@ public sealed partial class WelcomeEditorViewModel : ObservableObject
 
     /// <summary>True when there is nothing to put in a welcome: all fields and all options blank.</summary>
     public bool IsEmpty =>
-        (string[])[FirstName, Organization, Language, SupportEmail, SupportPhone, SupportUrl, ProfileName, Message]
+        new[] { FirstName, Organization, Language, SupportEmail, SupportPhone, SupportUrl, ProfileName, Message }
                 .All(value => value.Length == 0)
         && AutoStart is null
         && DesktopShortcut is null
