@@ -13,7 +13,7 @@ public sealed class PackagerJobsTests
     private static string Text(string key, params object[] arguments) => PackagerText.Format(key, null, arguments);
 
     [Fact]
-    public async Task Enrolment_with_a_code_the_server_issued_refuses_a_wrong_pin_then_signs_in()
+    public async Task EnrolmentWithACodeTheServerIssuedRefusesAWrongPinThenSignsIn()
     {
         using var world = new PackagerWorld();
         var shell = world.NewShell();
@@ -44,7 +44,7 @@ public sealed class PackagerJobsTests
     }
 
     [Fact]
-    public async Task Unlock_counts_a_wrong_pin_then_opens_and_signs_in()
+    public async Task UnlockCountsAWrongPinThenOpensAndSignsIn()
     {
         using var world = new PackagerWorld();
         await world.EnrolAsync(mode: LocalLockMode.Pin);
@@ -66,7 +66,7 @@ public sealed class PackagerJobsTests
     }
 
     [Fact]
-    public async Task Sign_in_asked_for_a_totp_signs_in_with_the_authenticator_code()
+    public async Task SignInAskedForATotpSignsInWithTheAuthenticatorCode()
     {
         using var world = new PackagerWorld();
         world.Api.AddAccount(Account, "VpnOperator", null, true, Tenant);
@@ -82,7 +82,7 @@ public sealed class PackagerJobsTests
     }
 
     [Fact]
-    public async Task Access_is_created_listed_suspended_and_revoked()
+    public async Task AccessIsCreatedListedSuspendedAndRevoked()
     {
         using var world = new PackagerWorld();
         var shell = await world.EnrolAsync();
@@ -104,7 +104,7 @@ public sealed class PackagerJobsTests
     }
 
     [Fact]
-    public async Task A_new_install_key_is_shown_once()
+    public async Task ANewInstallKeyIsShownOnce()
     {
         using var world = new PackagerWorld();
         var shell = await world.EnrolAsync();
@@ -126,7 +126,7 @@ public sealed class PackagerJobsTests
     }
 
     [Fact]
-    public async Task A_configurator_code_is_issued_then_revoked_and_no_longer_enrols()
+    public async Task AConfiguratorCodeIsIssuedThenRevokedAndNoLongerEnrols()
     {
         using var world = new PackagerWorld();
         var shell = await world.EnrolAsync();
@@ -153,7 +153,7 @@ public sealed class PackagerJobsTests
     }
 
     [Fact]
-    public async Task An_api_key_is_rotated_and_its_old_secret_kept_for_the_grace_period()
+    public async Task AnApiKeyIsRotatedWithAnOverlapAndItsNewSecretShown()
     {
         using var world = new PackagerWorld();
         world.Api.AddAccount("root@acme.test", "VpnAdmin", "admin password");
@@ -173,7 +173,7 @@ public sealed class PackagerJobsTests
     }
 
     [Fact]
-    public async Task A_profile_is_created_then_deleted()
+    public async Task AProfileIsCreatedThenDeleted()
     {
         using var world = new PackagerWorld();
         var shell = await world.EnrolAsync();
@@ -193,7 +193,7 @@ public sealed class PackagerJobsTests
     }
 
     [Fact]
-    public async Task The_tunnel_name_is_set_and_an_invalid_one_refused()
+    public async Task TheTunnelNameIsSetAndAnInvalidOneRefused()
     {
         using var world = new PackagerWorld();
         var shell = await world.EnrolAsync();
@@ -212,7 +212,7 @@ public sealed class PackagerJobsTests
     }
 
     [Fact]
-    public async Task Forgetting_the_device_removes_its_enrolment_and_goes_back_to_enrolment()
+    public async Task ForgettingTheDeviceRemovesItsEnrolmentAndGoesBackToEnrolment()
     {
         using var world = new PackagerWorld();
         var shell = await world.EnrolAsync();
@@ -227,7 +227,7 @@ public sealed class PackagerJobsTests
     }
 
     [Fact]
-    public async Task A_rate_limited_claim_blocks_the_enrolment_for_the_time_the_server_asks()
+    public async Task ARateLimitedClaimBlocksTheEnrolmentForTheTimeTheServerAsks()
     {
         using var world = new PackagerWorld();
         var shell = world.NewShell();
@@ -248,7 +248,7 @@ public sealed class PackagerJobsTests
     }
 
     [Fact]
-    public async Task A_refusal_by_the_server_is_shown_and_closes_the_feature()
+    public async Task ARefusalByTheServerIsShownAndClosesTheFeature()
     {
         using var world = new PackagerWorld();
         var shell = await world.EnrolAsync();
@@ -261,7 +261,7 @@ public sealed class PackagerJobsTests
     }
 
     [Fact]
-    public async Task A_session_the_server_ended_reads_as_signed_out()
+    public async Task ASessionTheServerEndedReadsAsSignedOut()
     {
         using var world = new PackagerWorld();
         var shell = await world.EnrolAsync();
@@ -273,7 +273,7 @@ public sealed class PackagerJobsTests
     }
 
     [Fact]
-    public async Task A_network_failure_is_shown_and_retried()
+    public async Task ANetworkFailureIsShownAndRetried()
     {
         using var world = new PackagerWorld();
         var shell = await world.EnrolAsync();
