@@ -365,8 +365,9 @@ public sealed partial class ConfigImport
         {
             // A path that GetFullPath would rewrite (".." or "." segments, doubled backslashes,
             // trailing dots or spaces) is refused, so the path that is checked is exactly the path
-            // that is opened.
-            return string.Equals(Path.GetFullPath(path), path, StringComparison.Ordinal);
+            // that is opened. Only Windows reads such a path by these rules: elsewhere the
+            // shape checks above stand alone.
+            return !OperatingSystem.IsWindows() || string.Equals(Path.GetFullPath(path), path, StringComparison.Ordinal);
         }
         catch (Exception exception) when (exception is ArgumentException
             or NotSupportedException or PathTooLongException)

@@ -1,0 +1,77 @@
+using Microsoft.Extensions.Logging.Abstractions;
+using ZalvaRa.Core.Deployment;
+using ZalvaRa.Service.Policy;
+using ZalvaRa.Service.Setup;
+using ZalvaRa.Tests;
+
+namespace ZalvaRa.Service.Tests;
+
+/// <summary>[E] Deployment packages installed through PackageInstaller.InstallAsync.</summary>
+public sealed class PackageInstallTests : IDisposable
+{
+    private readonly ServiceData _data = new();
+
+    public void Dispose() => _data.Dispose();
+
+    private Task<PackageInstallResult> InstallAsync(string package, bool allowUnsigned = false,
+        Func<string?>? checkSource = null, bool requireNewer = false) =>
+        _data.Installer().InstallAsync(package, allowUnsigned, _ => Task.CompletedTask, CancellationToken.None,
+            checkSource, requireNewer);
+
+    [Fact]
+    public async Task PackageSealedForTheDeviceIsInstalled()
+    {
+        await _data.TrustSignerAsync();
+
+        var result = await InstallAsync(_data.Package());
+
+        Assert.True(result.Succeeded, result.Detail);
+        Assert.Equal(["Office"], await _data.TunnelNamesAsync());
+        Assert.Equal(result.Report!.Tunnels[0].Id, result.ConnectId);
+        Assert.Equal(7, _data.Policy.ReadState().LastAcceptedSerial);
+        var policy = await new TunnelPolicyProvider(_data.Policy, TimeProvider.System,
+            NullLogger<TunnelPolicyProvider>.Instance).RefreshAsync(CancellationToken.None);
+        Assert.Null(policy.Resolved.Error);
+        Assert.Equal(["Office"], policy.Policy.LockedTunnels);
+    }
+
+    [Fact]
+    public async Task ExpiredUnsignedOrForeignPackagesAreRefusedAndWriteNothing()
+    {
+        await _data.TrustSignerAsync();
+        using var other = System.Security.Cryptography.ECDiffieHellman.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
+        Assert.True(DeploymentPublicKey.TryParse(Convert.ToBase64String(other.ExportSubjectPublicKeyInfo()), out var stranger));
+
+        Assert.Equal(DeploymentErrors.Expired, (await InstallAsync(_data.Package(expiresAt: DateTimeOffset.UtcNow.AddMinutes(-1)))).Error);
+        Assert.Equal(DeploymentErrors.SignatureInvalid, (await InstallAsync(_data.Package(signed: false), allowUnsigned: true)).Error);
+        Assert.Equal(DeploymentErrors.KeyUnknown, (await InstallAsync(_data.Package(recipient: stranger))).Error);
+        Assert.Empty(await _data.TunnelNamesAsync());
+        Assert.Null(_data.Policy.ReadLocal());
+    }
+
+    [Fact]
+    public async Task OlderSerialIsRefusedAndTheSameOneOnlyWhenNewerIsRequired()
+    {
+        await _data.TrustSignerAsync();
+        Assert.True((await InstallAsync(_data.Package(serial: 7))).Succeeded);
+
+        Assert.Equal("deployment_rolled_back", (await InstallAsync(_data.Package(serial: 6, name: "Lab"))).Error);
+        var same = await InstallAsync(_data.Package(serial: 7), requireNewer: true);
+        Assert.Equal(PackageInstallResult.UpToDate, same.Error);
+        Assert.Equal(7, same.Serial);
+        Assert.True((await InstallAsync(_data.Package(serial: 7))).Succeeded);
+        Assert.Equal(["Office"], await _data.TunnelNamesAsync());
+    }
+
+    [Fact]
+    public async Task UnsignedPackageNeedsAProtectedSource()
+    {
+        // No policy trust: nothing requires a signature.
+        var untrusted = await InstallAsync(_data.Package(signed: false), allowUnsigned: true, () => "open to users");
+        var trusted = await InstallAsync(_data.Package(signed: false), allowUnsigned: true, () => null);
+
+        Assert.Equal(PackageInstallResult.SourceUntrusted, untrusted.Error);
+        Assert.True(trusted.Succeeded, trusted.Detail);
+        Assert.Equal(["Office"], await _data.TunnelNamesAsync());
+    }
+}
