@@ -4,10 +4,10 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
+using H.NotifyIcon.Core;
 using ZalvaRa.App.Services;
 using ZalvaRa.App.Views;
-using ZalvaRa.Installer.Actions;
 using ZalvaRa.Platform.Branding;
 using ZalvaRa.Platform.Windows.Crypto;
 using ZalvaRa.Platform.Windows.Updates;
@@ -19,7 +19,6 @@ using Dialogs = ZalvaRa.Presentation.Services.IDialogService;
 using FilePicker = ZalvaRa.Presentation.Services.IFilePicker;
 using KeyPairGeneration = ZalvaRa.Platform.Crypto.IKeyPairGenerator;
 using Microsoft.Extensions.DependencyInjection;
-using ZalvaRa.Ipc.Contracts;
 using ZalvaRa.Ipc.Client;
 using Microsoft.Extensions.Hosting;
 using ZalvaRa.Platform.Ipc;
@@ -173,11 +172,11 @@ public sealed partial class App : Application, IDisposable
         _trayIcon = new TrayIconPresenter(_tray, shell.Tray, this);
 
         shell.Tray.NotificationRequested += (_, notification) =>
-            _tray?.ShowBalloonTip(notification.Title, notification.Message,
-                                   notification.IsWarning ? BalloonIcon.Warning : BalloonIcon.Info);
+            _tray?.ShowNotification(notification.Title, notification.Message,
+                                    notification.IsWarning ? NotificationIcon.Warning : NotificationIcon.Info);
 
         shell.Tray.ConnectionNotificationRequested += (_, notification) =>
-            _tray?.ShowBalloonTip(notification.Title, notification.Message, BalloonOf(notification));
+            _tray?.ShowNotification(notification.Title, notification.Message, BalloonOf(notification));
 
         // After a system restart the app comes back with "--background", so it starts in the tray
         // without a window.
@@ -322,9 +321,9 @@ public sealed partial class App : Application, IDisposable
             Of(assembly, "ZalvaRa.SupportPhoneTollFree"));
     }
 
-    private static BalloonIcon BalloonOf(Presentation.Notifications.ConnectionNotification notification) =>
-        notification.IsError ? BalloonIcon.Error :
-        notification.IsWarning ? BalloonIcon.Warning : BalloonIcon.Info;
+    private static NotificationIcon BalloonOf(Presentation.Notifications.ConnectionNotification notification) =>
+        notification.IsError ? NotificationIcon.Error :
+        notification.IsWarning ? NotificationIcon.Warning : NotificationIcon.Info;
 
     /// <summary>
     /// Keeps the tray's idea of whether this window is in front of the user current.
