@@ -1,6 +1,9 @@
 using System.Net;
+using System.Security.Cryptography;
+using Microsoft.Extensions.DependencyInjection;
 using ZalvaRa.Core.Crypto.Jose;
 using ZalvaRa.Core.Policy;
+using ZalvaRa.Core.Updates;
 using ZalvaRa.Ipc.Client;
 using ZalvaRa.Platform.Tunnel;
 using ZalvaRa.Platform.Windows.Services;
@@ -8,6 +11,7 @@ using ZalvaRa.Service.History;
 using ZalvaRa.Service.Hosting;
 using ZalvaRa.Service.Policy;
 using ZalvaRa.Service.Tunnels;
+using ZalvaRa.Service.Updates;
 using ZalvaRa.Tests;
 using static ZalvaRa.Service.Tests.IpcRequestTests;
 
@@ -171,5 +175,33 @@ public sealed class HostedServiceTests
         await harness.StartAsync<UninstallRuleService>();
 
         Assert.Equal(new InstallOption(true, true), harness.UninstallRule.Rule);
+    }
+    [Fact]
+    public async Task TheUpdateScheduleChecksTheManifestAtStart()
+    {
+        using var signer = UpdateManifestSigner.Generate();
+        Assert.True(UpdateSigningKey.TryParse(signer.PublicKeyPair, out var key));
+        await using var harness = ServiceHarness.Create(services => services.AddSingleton(s => new UpdateEnvironment(
+            "windows", UpdateArchitectures.Current(), SemanticVersion.Parse("1.0.0"), [key], null,
+            s.Paths().Logs, Path.GetTempPath(), () => false)));
+        byte[] package = [1, 2, 3, 4];
+        var packageUrl = harness.Api.PublishUpdateFile("ZalvaRa-1.1.0.msi", package);
+        var manifestUrl = UpdateUrls.ManifestUrl(harness.Api.UpdateBaseAddress, "windows", UpdateArchitectures.Current(), "stable");
+        harness.Api.PublishUpdateFile(harness.Api.UpdateBaseAddress.MakeRelativeUri(manifestUrl).ToString(), UpdateManifestWriter.Sign(
+            new UpdateManifestContent("1.1.0", "windows", UpdateArchitectures.Current(), "stable", packageUrl,
+                Convert.ToHexStringLower(SHA256.HashData(package)), package.Length, null, false,
+                DateTimeOffset.UtcNow.AddMinutes(-1), DateTimeOffset.UtcNow.AddDays(6), null), signer));
+        var coordinator = harness.Get<UpdateCoordinator>();
+        var offered = new TaskCompletionSource<ZalvaRa.Ipc.Messages.UpdateStatus>(TaskCreationOptions.RunContinuationsAsynchronously);
+        coordinator.Changed += (_, status) =>
+        {
+            if (status.AvailableVersion is not null) offered.TrySetResult(status);
+        };
+
+        await harness.StartAsync<UpdateService>();
+
+        var status = await offered.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(("1.1.0", "1.0.0"), (status.AvailableVersion, status.InstalledVersion));
+        Assert.NotNull(coordinator.Status.LastSuccessAt);
     }
 }
