@@ -1,5 +1,10 @@
+using System.Text;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using ZalvaRa.Core.Deployment;
+using ZalvaRa.Core.Policy;
+using ZalvaRa.Ipc.Client;
+using ZalvaRa.Ipc.Messages;
 using ZalvaRa.Service.Policy;
 using ZalvaRa.Service.Setup;
 using ZalvaRa.Tests;
@@ -33,6 +38,27 @@ public sealed class PackageInstallTests : IDisposable
             NullLogger<TunnelPolicyProvider>.Instance).RefreshAsync(CancellationToken.None);
         Assert.Null(policy.Resolved.Error);
         Assert.Equal(["Office"], policy.Policy.LockedTunnels);
+    }
+
+    [Fact]
+    public async Task PackageIsVerifiedThenImportedByAnAdministratorThroughTheService()
+    {
+        await using var harness = ServiceHarness.Create(services => services.AddSingleton<Func<IReadOnlyList<DeploymentPrivateKey>>>(
+            () => EmbeddedKeys.ParseDeploymentKeys(Encoding.ASCII.GetBytes(_data.DeviceKeyPem))));
+        await harness.Get<IPolicyStore>().WriteTrustAsync(
+            new PolicyTrustDocument { Keys = [_data.SignerPublicKey], RequireSignature = true }, CancellationToken.None);
+        var request = new PackageRequest { Package = _data.Package() };
+        var administrator = await harness.ConnectAsync(ServiceHarness.Administrator);
+
+        var denied = await Assert.ThrowsAsync<IpcClientException>(
+            async () => await (await harness.ConnectAsync()).ImportPackageAsync(request, CancellationToken.None));
+        var verified = await administrator.VerifyPackageAsync(request, CancellationToken.None);
+        var imported = await administrator.ImportPackageAsync(request, CancellationToken.None);
+
+        Assert.Equal("forbidden", denied.Code);
+        Assert.Equal((false, "Office"), (verified.Installed, verified.Tunnels[0].DisplayName));
+        Assert.True(imported.Installed);
+        Assert.Equal(["Office"], (await administrator.ListTunnelsAsync(CancellationToken.None)).Tunnels.Select(tunnel => tunnel.DisplayName));
     }
 
     [Fact]
