@@ -117,6 +117,29 @@ public sealed class DeviceLinkTests : IDisposable
         Assert.Equal("up_to_date", (await client.UpdateProfileAsync(None)).Outcome);
     }
 
+    [Fact]
+    public async Task LinkTheServerForgotAsksForTheKeyAgain()
+    {
+        var (harness, client) = await ServiceAsync();
+        await using var _ = harness;
+        var key = InstallKey.Generate();
+        harness.Api.IssueInstallKey(key, Edition, _organisation.Package());
+        Assert.Equal("imported", (await ImportAsync(client, key)).Outcome);
+        var token = await harness.Get<IDeviceTokenStore>().LoadAsync(None);
+        await harness.Get<IDeviceApi>().UnlinkAsync(token!, None);
+
+        var lost = await client.UpdateProfileAsync(None);
+        var state = await client.GetStateAsync(None);
+        harness.Api.IssueInstallKey(key, Edition, _organisation.Package(serial: 8));
+        var recovered = await ImportAsync(client, key);
+
+        Assert.Equal(("device_unknown", true), (lost.Outcome, lost.OfferKey));
+        Assert.True(state.Device!.NeedsNewKey);
+        Assert.False(state.HasDeviceToken);
+        Assert.Equal("imported", recovered.Outcome);
+        Assert.True((await client.GetStateAsync(None)).HasDeviceToken);
+    }
+
     private static ApplyProfileUpdateRequest Agreement(long serial) =>
         new() { Serial = serial, NoticeId = 0, AcknowledgesInterruption = true };
 
