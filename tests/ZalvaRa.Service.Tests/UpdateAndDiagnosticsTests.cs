@@ -6,6 +6,7 @@ using ZalvaRa.Core.Updates;
 using ZalvaRa.Ipc.Messages;
 using ZalvaRa.Platform.Windows.Updates;
 using ZalvaRa.Service.Diagnostics;
+using ZalvaRa.Service.Tunnels;
 using ZalvaRa.Service.Updates;
 using ZalvaRa.Stubs;
 using ZalvaRa.Tests;
@@ -90,6 +91,28 @@ public sealed class UpdateAndDiagnosticsTests : IDisposable
             Assert.Equal(("failed", "update_manifest_invalid"), (altered.State, altered.ErrorCode));
             Assert.Null(altered.AvailableVersion);
         }
+    }
+
+    [Fact]
+    public async Task AfterAnUpgradeTheTunnelAndTheAppComeBackWhileTheRecordIsFresh()
+    {
+        await using var harness = ServiceHarness.Create();
+        var client = await harness.ConnectAsync();
+        var tunnel = await IpcRequestTests.ImportAsync(client);
+        File.WriteAllText(Path.Combine(harness.Root, "ZalvaRa.App.exe"), string.Empty);
+        var session = new KeyValuePair<int, string>(2, new string('a', 32));
+        var resumer = harness.Get<UpgradeResumer>();
+
+        harness.UpgradeResume.Record = new UpgradeResumeRecord(tunnel.Id, [session], DateTime.UtcNow.AddHours(-2).Ticks.ToString());
+        await resumer.RunAsync(None);
+        Assert.Null(harness.Get<TunnelManager>().Snapshot.ActiveTunnel);
+        Assert.Empty(harness.SessionLauncher.Launches);
+
+        harness.UpgradeResume.Record = new UpgradeResumeRecord(tunnel.Id, [session], DateTime.UtcNow.Ticks.ToString());
+        await resumer.RunAsync(None);
+        Assert.Equal(tunnel.Id, harness.Get<TunnelManager>().Snapshot.ActiveTunnel);
+        Assert.Equal((2, UpgradeResumer.ApplicationArguments), (harness.SessionLauncher.Launches.Single().SessionId,
+            harness.SessionLauncher.Launches.Single().Arguments));
     }
 
     [Fact]
