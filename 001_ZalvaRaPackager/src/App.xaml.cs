@@ -20,6 +20,7 @@ using ZalvaRa.Wpf.Services;
 using ZalvaRa.Wpf.Theming;
 using ZalvaRa.Core.InstallKeys;
 using WpfClipboardService = ZalvaRa.Wpf.Services.WpfClipboardService;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 
 namespace ZalvaRa.Packager;
 

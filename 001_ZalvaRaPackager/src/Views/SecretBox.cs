@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using ZalvaRa.Packaging.ViewModels;
+using ZalvaRa.Packaging.Services;
 
 namespace ZalvaRa.Packager.Views;
 
@@ -9,7 +9,7 @@ internal static class SecretBox
 {
     public static readonly DependencyProperty EntryProperty =
         DependencyProperty.RegisterAttached(
-            nameof(Entry), typeof(SecretEntry), typeof(SecretBox),
+            "Entry", typeof(SecretEntry), typeof(SecretBox),
             new PropertyMetadata(null, OnEntryChanged));
 
     private static readonly DependencyProperty _linkProperty =
