@@ -1,21 +1,20 @@
 using System.Globalization;
 using System.Security.Cryptography;
 using ZalvaRa.Core.Deployment;
+using ZalvaRa.Presentation.Errors;
 using ZalvaRa.Presentation.Preferences;
 using ZalvaRa.Presentation.Resources;
 using ZalvaRa.Presentation.ViewModels;
+using static ZalvaRa.Presentation.Tests.AppWorld;
 
 namespace ZalvaRa.Presentation.Tests;
 
-/// <summary>What the App's pages check on their own, before anything reaches the service.</summary>
+/// <summary>What the App's pages check, and how they recover when the service refuses or is gone.</summary>
 public sealed class AppChecksTests
 {
-    private static AppWorld Offline() => new(_ => throw new InvalidOperationException("The service is not reached here."));
-
     [Fact]
-    public async Task ImportPreviewTellsErrorsByLineAndRefusesASignedPackage()
+    public Task ImportPreviewTellsErrorsByLineAndRefusesASignedPackage() => AppWorld.RunAsync(async world =>
     {
-        await using var world = Offline();
         world.Shell.OpenImport();
         var import = Assert.IsType<ImportTunnelViewModel>(world.Shell.CurrentPage);
         import.Name = "Office";
@@ -32,12 +31,11 @@ public sealed class AppChecksTests
 
         Assert.Contains(Strings.Import_DeploymentPackage, Assert.Single(import.Errors));
         Assert.False(import.ImportCommand.CanExecute(null));
-    }
+    });
 
     [Fact]
-    public async Task InstallKeyTellsABadCharacterAndWaitsForAWholeKey()
+    public Task InstallKeyTellsABadCharacterAndWaitsForAWholeKey() => AppWorld.RunAsync(async world =>
     {
-        await using var world = Offline();
         world.Shell.OpenInstallKey();
         var install = Assert.IsType<InstallKeyViewModel>(world.Shell.CurrentPage);
 
@@ -52,12 +50,12 @@ public sealed class AppChecksTests
         // Leaving the page drops the typed key.
         world.Shell.ShowHome();
         Assert.Empty(install.Entry.Value);
-    }
+    });
 
     [Fact]
-    public async Task UnreadablePreferencesFallBackToTheDefaults()
+    public Task UnreadablePreferencesFallBackToTheDefaults() => AppWorld.RunAsync(async world =>
     {
-        await using var world = Offline();
+        Directory.CreateDirectory(Path.GetDirectoryName(world.Preferences.Path)!);
         await File.WriteAllTextAsync(world.Preferences.Path, "{ not json");
 
         Assert.Equal(UserPreferences.Default, await world.Preferences.LoadAsync());
@@ -67,7 +65,7 @@ public sealed class AppChecksTests
 
         Assert.Equal(LanguagePreferences.System, stored.Language);
         Assert.Equal(ThemePreferences.Dark, stored.Theme);
-    }
+    });
 
     [Fact]
     public void EveryTextExistsInEnglishAndFrench()
@@ -82,4 +80,77 @@ public sealed class AppChecksTests
         Assert.Equal("Settings", english["Settings_Title"]);
         Assert.Equal("Paramètres", french["Settings_Title"]);
     }
+
+    [Fact]
+    public Task TheEditorRefusesAnEmptyNameItselfAndShowsTheServiceFindingOnTheAddress() => AppWorld.RunAsync(async world =>
+    {
+        await world.Shell.StartAsync(None);
+        await world.Shell.OpenEditorAsync(null, None);
+        var editor = Assert.IsType<TunnelEditorViewModel>(world.Shell.CurrentPage);
+        await editor.GenerateKeyCommand.ExecuteAsync(null);
+        editor.ServerPublicKey = Core.Crypto.Curve25519KeyGenerator.Generate().PublicKey.ToBase64String();
+        editor.Addresses = "10.8.0.300/32";
+        editor.Mtu = "big";
+
+        await editor.SaveCommand.ExecuteAsync(null);
+
+        Assert.Single(editor.GetErrors(EditorFields.Name));
+        Assert.Equal(Strings.Editor_NumberInvalid, Assert.Single(editor.GetErrors(EditorFields.Mtu)));
+        Assert.Empty(await world.Client.ListTunnelsAsync(None));
+
+        editor.Name = "Office";
+        editor.Mtu = string.Empty;
+        Assert.False(editor.HasErrors);
+        await editor.SaveCommand.ExecuteAsync(null);
+
+        Assert.Same(editor, world.Shell.CurrentPage);
+        Assert.Single(editor.GetErrors(EditorFields.Addresses));
+        Assert.Empty(await world.Client.ListTunnelsAsync(None));
+    });
+
+    [Fact]
+    public Task AnImportOfATakenNameOffersToReplaceIt() => AppWorld.RunAsync(async world =>
+    {
+        var office = await world.AddTunnelAsync();
+        await world.Shell.StartAsync(None);
+        world.Shell.OpenImport();
+        var import = Assert.IsType<ImportTunnelViewModel>(world.Shell.CurrentPage);
+        world.Clipboard = Conf("10.8.0.9/32");
+        await import.PasteCommand.ExecuteAsync(null);
+        import.Name = "office";
+
+        await import.ImportCommand.ExecuteAsync(null);
+
+        Assert.Equal("already_exists", import.Error?.Code);
+        Assert.True(import.ReplaceCommand.CanExecute(null));
+        await import.ReplaceCommand.ExecuteAsync(null);
+        Assert.Same(world.Shell.Tunnels, world.Shell.CurrentPage);
+        Assert.Equal(["10.8.0.9/32"], (await world.Client.GetTunnelAsync(office.Id, None)).Addresses);
+    });
+
+    [Fact]
+    public Task AnUnreachableServiceIsToldThenRetriedUntilItIsBack() => AppWorld.RunAsync(async world =>
+    {
+        await world.AddTunnelAsync();
+        world.ServiceDown = true;
+
+        await world.Shell.StartAsync(None);
+
+        var main = world.Shell.Main;
+        Assert.Equal(ConnectionVisualState.ServiceUnavailable, main.VisualState);
+        Assert.Equal(Strings.Error_ServiceUnavailable_Title, main.Error?.Title);
+        Assert.False(main.ToggleConnectionCommand.CanExecute(null));
+        world.Shell.ShowTunnels();
+        await UntilAsync(() => world.Shell.Tunnels.Error is not null);
+        Assert.Equal(ErrorActionKind.Retry, world.Shell.Tunnels.Error!.ActionKind);
+
+        world.ServiceDown = false;
+        world.Time.Advance(MainViewModel.ReconnectDelay);
+
+        await UntilAsync(() => main.IsServiceAvailable);
+        Assert.Null(main.Error);
+        await world.Shell.Tunnels.Error!.RunActionCommand.ExecuteAsync(null);
+        Assert.Null(world.Shell.Tunnels.Error);
+        Assert.Equal("Office", Assert.Single(world.Shell.Tunnels.Items).Name);
+    });
 }

@@ -1,33 +1,43 @@
+using System.Collections.Concurrent;
 using Microsoft.Extensions.Time.Testing;
 using ZalvaRa.Core.Crypto;
 using ZalvaRa.Ipc.Client;
-using ZalvaRa.Platform.Crypto;
+using ZalvaRa.Ipc.Messages;
 using ZalvaRa.Presentation.Preferences;
 using ZalvaRa.Presentation.Services;
 using ZalvaRa.Presentation.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
+using ZalvaRa.Core.Diagnostics;
+using ZalvaRa.Service.Diagnostics;
+using ZalvaRa.Service.Hosting;
+using ZalvaRa.Stubs;
+using ZalvaRa.Tests;
 
 namespace ZalvaRa.Presentation.Tests;
 
 /// <summary>
 /// The App as 011's App.cs composes it: a <see cref="ShellViewModel"/> on the real
-/// <see cref="IpcServiceClient"/>, whose pipe is an in-memory stream to the service. The WPF and
-/// Windows seams (dispatcher, clipboard, dialogs, file picker, theme, the native key generator)
-/// are doubled here; preferences are the real store, in a folder of the test's own.
+/// <see cref="IpcServiceClient"/>, whose pipe is an in-memory stream to the service of the
+/// <see cref="ServiceHarness"/>. The WPF and Windows seams (dispatcher, clipboard, dialogs, file
+/// picker, theme, the native key generator) are doubled here; preferences are the real store, in
+/// the harness's folder. The test and the posted work run on one thread, as on the App's UI thread.
 /// </summary>
 internal sealed class AppWorld : IIpcStreamFactory, IUiDispatcher, IClipboardService, IDialogService, IFilePicker,
-    IKeyPairGenerator, IThemeService, IAsyncDisposable
+    IThemeService, IAsyncDisposable
 {
-    private readonly string _folder = Directory.CreateTempSubdirectory("zalvara-app-").FullName;
-    private readonly Func<CancellationToken, Task<Stream>> _connect;
+    public static readonly CancellationToken None = CancellationToken.None;
 
-    public AppWorld(Func<CancellationToken, Task<Stream>> connect)
+    private readonly SynchronizationContext _ui = SynchronizationContext.Current!;
+
+    private AppWorld(ServiceHarness service)
     {
-        _connect = connect;
-        Preferences = new UserPreferencesStore(Path.Combine(_folder, "preferences.json"));
+        Service = service;
+        Preferences = new UserPreferencesStore(Path.Combine(service.Root, "User", "preferences.json"));
         Client = new IpcServiceClient(this);
-        Shell = new ShellViewModel(Client, this, this, this, this, this, this, Time, Preferences, "ZalvaRa");
+        Shell = new ShellViewModel(Client, this, this, this, this, new CoreKeyPairGenerator(), this, Time, Preferences, "ZalvaRa");
     }
 
+    public ServiceHarness Service { get; }
     public FakeTimeProvider Time { get; } = new(DateTimeOffset.UtcNow);
     public UserPreferencesStore Preferences { get; }
     public IpcServiceClient Client { get; }
@@ -41,12 +51,58 @@ internal sealed class AppWorld : IIpcStreamFactory, IUiDispatcher, IClipboardSer
     public List<ConfirmationRequest> Confirmations { get; } = [];
     public PickedFile? File { get; set; }
 
+    /// <summary>
+    /// Runs <paramref name="test"/> on a UI thread of its own, with the service's IPC server
+    /// running and the App built but not started.
+    /// </summary>
+    public static Task RunAsync(Func<AppWorld, Task> test) => UiThread.RunAsync(async () =>
+    {
+        var service = ServiceHarness.Create(services => services.AddSingleton<IDiagnosticsSender>(
+            s => new StandInDiagnosticsSender(s.GetRequiredService<ManagementApiStandIn>())));
+        await service.StartAsync<IpcHostedService>();
+        await using var world = new AppWorld(service);
+        await test(world);
+    });
+
+    /// <summary>A valid .conf with fresh keys.</summary>
+    public static string Conf(string address = "10.8.0.2/32")
+    {
+        using var device = Curve25519KeyGenerator.Generate();
+        using var server = Curve25519KeyGenerator.Generate();
+        return $"""
+            [Interface]
+            PrivateKey = {device.PrivateKey.ToBase64String()}
+            Address = {address}
+            DNS = 10.8.0.1
+
+            [Peer]
+            PublicKey = {server.PublicKey.ToBase64String()}
+            Endpoint = vpn.example.org:51820
+            AllowedIPs = 0.0.0.0/0
+            """;
+    }
+
+    /// <summary>A tunnel stored through another client of the service, as the CLI would.</summary>
+    public async Task<TunnelDetails> AddTunnelAsync(string displayName = "Office")
+        => await (await Service.ConnectAsync()).ImportTunnelAsync(
+            new ImportTunnelRequest { DisplayName = displayName, ConfText = Conf() }, None);
+
+    /// <summary>Lets the UI thread run until <paramref name="condition"/> holds; fails after ten seconds.</summary>
+    public static async Task UntilAsync(Func<bool> condition)
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        while (!condition())
+        {
+            await Task.Delay(10, timeout.Token);
+        }
+    }
+
     public Task<Stream> ConnectAsync(CancellationToken cancellationToken)
         => ServiceDown
             ? throw IpcClientException.FromClientCode(IpcClientErrorCodes.ServiceUnavailable)
-            : _connect(cancellationToken);
+            : Service.Server.ConnectAsync(cancellationToken);
 
-    public void Post(Action action) => action();
+    public void Post(Action action) => _ui.Post(_ => action(), null);
 
     public Task SetTextAsync(string text, bool sensitive, CancellationToken cancellationToken)
     {
@@ -67,10 +123,6 @@ internal sealed class AppWorld : IIpcStreamFactory, IUiDispatcher, IClipboardSer
 
     public Task<PickedFile?> PickConfigurationFileAsync(CancellationToken cancellationToken) => Task.FromResult(File);
 
-    public TunnelKeyPair Generate() => Curve25519KeyGenerator.Generate();
-
-    public TunnelKey DerivePublicKey(TunnelKey privateKey) => Curve25519KeyGenerator.DerivePublicKey(privateKey);
-
     public event EventHandler? ThemeChanged { add { } remove { } }
     public bool IsDarkTheme => false;
     public bool IsTaskbarDark => false;
@@ -79,6 +131,70 @@ internal sealed class AppWorld : IIpcStreamFactory, IUiDispatcher, IClipboardSer
     {
         Shell.Dispose();
         await Client.DisposeAsync();
-        Directory.Delete(_folder, recursive: true);
+        await Service.DisposeAsync();
+    }
+}
+
+/// <summary>The build's diagnostics sender with its transport pointed at the stand-in.</summary>
+internal sealed class StandInDiagnosticsSender(ManagementApiStandIn api) : IDiagnosticsSender
+{
+    public async Task<DiagnosticUploadResult> SendAsync(
+        DiagnosticDestination destination, string metadataJson, byte[] archive, CancellationToken cancellationToken)
+    {
+        using var client = new HttpClient(api, false);
+        using var content = DiagnosticUpload.CreateContent(metadataJson, archive);
+        using var response = await client.PostAsync(destination.Endpoint, content, cancellationToken);
+        return DiagnosticUploadResult.FromResponse((int)response.StatusCode,
+            await response.Content.ReadAsStringAsync(cancellationToken), response.Headers.RetryAfter?.Delta);
+    }
+}
+
+/// <summary>A UI thread: one thread running the posted work in order, as WPF's dispatcher does.</summary>
+internal sealed class UiThread : SynchronizationContext
+{
+    private readonly BlockingCollection<(SendOrPostCallback Callback, object? State)> _queue = new();
+
+    public override void Post(SendOrPostCallback d, object? state)
+    {
+        // Work posted once the test is over is dropped with the thread.
+        try
+        {
+            _queue.Add((d, state));
+        }
+        catch (InvalidOperationException)
+        {
+        }
+    }
+
+    public static Task RunAsync(Func<Task> body)
+    {
+        var context = new UiThread();
+        var done = new TaskCompletionSource();
+        var thread = new Thread(() =>
+        {
+            SetSynchronizationContext(context);
+            context.Post(async _ =>
+            {
+                try
+                {
+                    await body();
+                    done.SetResult();
+                }
+                catch (Exception exception)
+                {
+                    done.SetException(exception);
+                }
+                finally
+                {
+                    context._queue.CompleteAdding();
+                }
+            }, null);
+            foreach (var (callback, state) in context._queue.GetConsumingEnumerable())
+            {
+                callback(state);
+            }
+        });
+        thread.Start();
+        return done.Task;
     }
 }
