@@ -58,10 +58,31 @@ public sealed class AppJobsTests
     });
 
     [Fact]
+    public Task ATunnelIsDeletedFromTheListOnlyOnceConfirmed() => AppWorld.RunAsync(async world =>
+    {
+        await world.AddTunnelAsync();
+        await world.Shell.StartAsync(None);
+        world.Shell.ShowTunnels();
+        var row = Assert.Single(world.Shell.Tunnels.Items);
+        world.Answer = false;
+
+        await row.DeleteCommand.ExecuteAsync(null);
+        Assert.Single(await world.Client.ListTunnelsAsync(None));
+
+        world.Answer = true;
+        await row.DeleteCommand.ExecuteAsync(null);
+        Assert.All(world.Confirmations, request => Assert.True(request.IsDestructive));
+        Assert.Empty(await world.Client.ListTunnelsAsync(None));
+        Assert.True(world.Shell.Tunnels.IsEmpty);
+        Assert.False(world.Shell.Main.HasTunnels);
+    });
+
+    [Fact]
     public Task TheEditorCreatesATunnelWithANewKeyThenSavesItsChanges() => AppWorld.RunAsync(async world =>
     {
         await world.Shell.StartAsync(None);
-        await world.Shell.OpenEditorAsync(null, None);
+        world.Shell.ShowTunnels();
+        await world.Shell.Tunnels.AddCommand.ExecuteAsync(null);
         var editor = Assert.IsType<TunnelEditorViewModel>(world.Shell.CurrentPage);
         Assert.Equal(Strings.Editor_PrivateKeyNone, editor.PrivateKeyStatus);
 
@@ -78,7 +99,8 @@ public sealed class AppJobsTests
         Assert.Equal(editor.PublicKey, stored.PublicKey);
         Assert.Equal(["0.0.0.0/0", "::/0"], stored.Peers.Single().AllowedIps);
 
-        await world.Shell.OpenEditorAsync(created.Id, None);
+        await UntilAsync(() => world.Shell.Tunnels.Items.Count == 1);
+        await world.Shell.Tunnels.Items.Single().EditCommand.ExecuteAsync(null);
         editor = Assert.IsType<TunnelEditorViewModel>(world.Shell.CurrentPage);
         Assert.Equal(("Office", "10.8.0.2/32", Strings.Editor_SecretStored), (editor.Name, editor.Addresses, editor.PrivateKeyStatus));
         editor.Name = "Head office";
