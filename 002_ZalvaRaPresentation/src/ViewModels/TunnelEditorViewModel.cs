@@ -276,7 +276,7 @@ public sealed partial class TunnelEditorViewModel : ObservableObject, INotifyDat
         var text = await _clipboard.GetTextAsync(cancellationToken);
         if (!TunnelKey.TryParse(text, out var key))
         {
-            SetErrors(EditorFields.PrivateKey, [LocalizedMessages.Format("Tunnel_KeyInvalid", EditorFields.PrivateKey)]);
+            SetErrors(EditorFields.PrivateKey, [LocalizedMessages.Format("Tunnel_KeyInvalid")]);
             return;
         }
 
