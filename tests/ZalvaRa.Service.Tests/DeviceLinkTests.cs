@@ -1,15 +1,18 @@
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Channels;
 using Microsoft.Extensions.DependencyInjection;
 using ZalvaRa.Core.Deployment;
 using ZalvaRa.Core.Device;
 using ZalvaRa.Core.InstallKeys;
 using ZalvaRa.Core.Policy;
 using ZalvaRa.Installer.Actions;
+using ZalvaRa.Ipc;
 using ZalvaRa.Ipc.Client;
 using ZalvaRa.Ipc.Messages;
 using ZalvaRa.Platform.Windows.Storage;
 using ZalvaRa.Service.Device;
+using ZalvaRa.Service.Hosting;
 using ZalvaRa.Service.Policy;
 using ZalvaRa.Service.Profile;
 using ZalvaRa.Service.Setup;
@@ -115,6 +118,28 @@ public sealed class DeviceLinkTests : IDisposable
         Assert.Equal(["Lab"], applied.Tunnels);
         Assert.Contains("Lab", (await client.ListTunnelsAsync(None)).Tunnels.Select(tunnel => tunnel.DisplayName));
         Assert.Equal("up_to_date", (await client.UpdateProfileAsync(None)).Outcome);
+    }
+
+    [Fact]
+    public async Task TheSyncServiceSyncsAtStartAndAgainWhenAsked()
+    {
+        var (harness, client) = await ServiceAsync();
+        await using var _ = harness;
+        var key = InstallKey.Generate();
+        var locator = harness.Api.IssueInstallKey(key, Edition, _organisation.Package());
+        Assert.Equal("imported", (await ImportAsync(client, key)).Outcome);
+        var pushed = Channel.CreateUnbounded<ServiceState>();
+        client.StateChanged += (_, state) => pushed.Writer.TryWrite(state);
+        await client.SubscribeAsync(None);
+
+        await harness.StartAsync<DeviceSyncService>();
+        var synced = await IpcRequestTests.NextAsync(pushed.Reader, state => state.Device?.CheckedAt is not null);
+        harness.Api.PublishProfile(locator, 8, _organisation.Package(serial: 8, name: "Lab"));
+        await client.SyncDeviceAsync(None);
+        var offered = await IpcRequestTests.NextAsync(pushed.Reader, state => state.Device!.UpdatePending);
+
+        Assert.Equal((DeviceStates.Active, false), (synced.Device!.State, synced.Device.UpdatePending));
+        Assert.Equal(8, offered.Device!.UpdateSerial);
     }
 
     [Fact]

@@ -1,6 +1,5 @@
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
 using ZalvaRa.Core.Deployment;
 using ZalvaRa.Core.Policy;
 using ZalvaRa.Ipc.Client;
@@ -24,23 +23,6 @@ public sealed class PackageInstallTests : IDisposable
             checkSource, requireNewer);
 
     [Fact]
-    public async Task PackageSealedForTheDeviceIsInstalled()
-    {
-        await _data.TrustSignerAsync();
-
-        var result = await InstallAsync(_data.Package());
-
-        Assert.True(result.Succeeded, result.Detail);
-        Assert.Equal(["Office"], await _data.TunnelNamesAsync());
-        Assert.Equal(result.Report!.Tunnels[0].Id, result.ConnectId);
-        Assert.Equal(7, _data.Policy.ReadState().LastAcceptedSerial);
-        var policy = await new TunnelPolicyProvider(_data.Policy, TimeProvider.System,
-            NullLogger<TunnelPolicyProvider>.Instance).RefreshAsync(CancellationToken.None);
-        Assert.Null(policy.Resolved.Error);
-        Assert.Equal(["Office"], policy.Policy.LockedTunnels);
-    }
-
-    [Fact]
     public async Task PackageIsVerifiedThenImportedByAnAdministratorThroughTheService()
     {
         await using var harness = ServiceHarness.Create(services => services.AddSingleton<Func<IReadOnlyList<DeploymentPrivateKey>>>(
@@ -58,7 +40,10 @@ public sealed class PackageInstallTests : IDisposable
         Assert.Equal("forbidden", denied.Code);
         Assert.Equal((false, "Office"), (verified.Installed, verified.Tunnels[0].DisplayName));
         Assert.True(imported.Installed);
-        Assert.Equal(["Office"], (await administrator.ListTunnelsAsync(CancellationToken.None)).Tunnels.Select(tunnel => tunnel.DisplayName));
+        // Its policy locks the tunnel, and the tunnel it marks is connected.
+        var tunnel = Assert.Single((await administrator.ListTunnelsAsync(CancellationToken.None)).Tunnels);
+        Assert.Equal(("Office", true, true), (tunnel.DisplayName, tunnel.IsLocked, tunnel.IsActive));
+        Assert.Equal(7, harness.Get<IPolicyStore>().ReadState().LastAcceptedSerial);
     }
 
     [Fact]

@@ -6,7 +6,6 @@ using ZalvaRa.Core.Crypto.Jose;
 using ZalvaRa.Core.Deployment;
 using ZalvaRa.Core.Policy;
 using ZalvaRa.Platform.Branding;
-using ZalvaRa.Platform.Windows.Crypto;
 using ZalvaRa.Platform.Windows.Storage;
 using ZalvaRa.Service.Policy;
 using ZalvaRa.Service.Setup;
@@ -55,7 +54,7 @@ internal sealed class ServiceData : IDisposable
 
     /// <summary>The installer as Program.cs builds it; the deployment keys are the device's.</summary>
     public PackageInstaller Installer() => new(
-        Tunnels, Policy, new TunnelKeyPairGenerator(),
+        Tunnels, Policy, new CoreKeyPairGenerator(),
         () => EmbeddedKeys.ParseDeploymentKeys(Encoding.ASCII.GetBytes(DeviceKeyPem)),
         TimeProvider.System, NullLogger<PackageInstaller>.Instance, new PackageTunnelRecord(Files, Paths.PolicyState));
 

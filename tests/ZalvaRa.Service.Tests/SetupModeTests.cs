@@ -1,7 +1,6 @@
 using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
 using ZalvaRa.Core.Policy;
-using ZalvaRa.Platform.Windows.Crypto;
 using ZalvaRa.Platform.Windows.Services;
 using ZalvaRa.Platform.Windows.Storage;
 using ZalvaRa.Service.Policy;
@@ -40,7 +39,7 @@ public sealed class SetupModeTests : IDisposable
     private Task<int> ImportConfigAsync(string content, params string[] options)
     {
         Assert.True(ConfigImport.TryParse(["/import-config", @"C:\Setup\office.conf", .. options], out var parsed));
-        return new ConfigImport(_data.Tunnels, new TunnelKeyPairGenerator(), _data.Installer(), _data.Policy, Files(content),
+        return new ConfigImport(_data.Tunnels, new CoreKeyPairGenerator(), _data.Installer(), _data.Policy, Files(content),
             ct => _snapshot.SaveAsync(InstallerSnapshot.ConfigStep, ct), NullLogger<ConfigImport>.Instance,
             packageTunnels: new PackageTunnelRecord(_data.Files, _data.Paths.PolicyState)).RunAsync(parsed!, CancellationToken.None);
     }
