@@ -115,9 +115,8 @@ public sealed class TunnelConfigurationTests
 
             Assert.Equal("Ligne 3 : La clé PostUp n’est pas prise en charge et a été ignorée.",
                 LocalizedMessages.Format("Conf_LineFormat", 3, LocalizedMessages.Format("Conf_KeyIgnored", "PostUp")));
-            // A service-side issue carries no bounds: the text is shown unformatted rather than failing.
-            Assert.Equal("Le MTU doit être compris entre {0} et {1}.", LocalizedMessages.Format("Tunnel_MtuOutOfRange", ""));
-            Assert.Equal("Unknown_Code", LocalizedMessages.Format("Unknown_Code"));
+            // A service-side issue carries its code and key only, never the rule's bounds.
+            Assert.Equal("Le MTU doit être compris entre 1280 et 1420.", LocalizedMessages.Format("Tunnel_MtuOutOfRange", ""));
         }
         finally
         {

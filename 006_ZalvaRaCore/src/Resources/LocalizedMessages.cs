@@ -13,25 +13,12 @@ public static class LocalizedMessages
 
     /// <summary>
     /// The text of <paramref name="key"/> in the current UI culture, formatted with
-    /// <paramref name="arguments"/>; a key without text is returned as it stands, and a text
-    /// given fewer arguments than it has places for is returned unformatted.
+    /// <paramref name="arguments"/>; a key without text is returned as it stands.
     /// </summary>
     public static string Format(string key, params object?[] arguments)
     {
         ArgumentNullException.ThrowIfNull(key);
         var text = _resources.GetString(key, CultureInfo.CurrentUICulture);
-        if (text is null)
-        {
-            return key;
-        }
-        try
-        {
-            return string.Format(CultureInfo.CurrentCulture, text, arguments);
-        }
-        catch (FormatException)
-        {
-            // A service-side issue comes with its parser key only, never the rule's bounds.
-            return text;
-        }
+        return text is null ? key : string.Format(CultureInfo.CurrentCulture, text, arguments);
     }
 }
