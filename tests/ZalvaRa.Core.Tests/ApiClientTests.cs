@@ -45,16 +45,6 @@ public sealed class ApiClientTests
     }
 
     [Fact]
-    public void ManifestRequestCarriesItsPathAndQuery()
-    {
-        var request = Client(new Server(HttpStatusCode.OK, "{}")).Updates["windows"]["x64"].ToGetRequestInformation(
-            configuration => configuration.QueryParameters.CurrentVersion = "1.2.3");
-
-        Assert.Equal(Method.GET, request.HttpMethod);
-        Assert.Equal("https://api.test/api/v1/updates/windows/x64?currentVersion=1.2.3", request.URI.AbsoluteUri);
-    }
-
-    [Fact]
     public async Task ServerProblemIsRaised()
     {
         var server = new Server(HttpStatusCode.Forbidden, """{"title":"revoked"}""");

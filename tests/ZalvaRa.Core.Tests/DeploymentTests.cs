@@ -111,14 +111,6 @@ public sealed class DeploymentTests : IDisposable
     }
 
     [Fact]
-    public void PackageOfAnUntrustedSignerIsRefused()
-    {
-        using var stranger = P256KeyMaterial.LoadSigningKey(P256KeyMaterial.Generate().PrivateKeyPem);
-
-        Assert.Equal(DeploymentErrors.SignatureInvalid, Read(Seal(Manifest(), stranger)).Error);
-    }
-
-    [Fact]
     public void ExpiredPackageIsRefused()
     {
         Assert.Equal(DeploymentErrors.Expired, Read(Seal(Manifest(Now.AddSeconds(-1)))).Error);

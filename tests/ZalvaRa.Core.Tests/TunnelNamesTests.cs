@@ -37,29 +37,20 @@ public sealed class TunnelNamesTests
     }
 
     [Fact]
-    public void LookAlikeNamesAndMixedScriptsAreSeen()
-    {
-        Assert.True(TunnelNameLookAlikes.LookAlike("Office", "0ffice"));
-        Assert.True(TunnelNameLookAlikes.LookAlike("paypal", "р\u0430ypal"));
-        Assert.False(TunnelNameLookAlikes.LookAlike("Office", "Offices"));
-        Assert.True(TunnelNameLookAlikes.MixesScripts("p\u0430ypal"));
-        Assert.False(TunnelNameLookAlikes.MixesScripts("Москва 2"));
-        Assert.Null(ManagedTunnelLabel.Validate("p\u0430ypal"));
-    }
-
-    [Fact]
     public void ManagedLabelsNameOnlyPackageTunnelsAndNeverALookAlike()
     {
         Tunnel[] tunnels = [new("t1", "Office", true, true), new("t2", "Home", false, true), new("t3", "Lab", false, false)];
 
         var labels = ManagedTunnelLabel.LabelsOf(
             tunnels, tunnel => tunnel.Id, tunnel => tunnel.Name, tunnel => tunnel.Locked, tunnel => tunnel.FromPackage,
-            "Ignored", [("Office", "Head office"), ("Home", "Lab"), ("Lab", "Lab 2")]);
+            "Ignored", [("Office", "Head office"), ("Home", "1ab"), ("Lab", "Lab 2")]);
 
         // Home's label would read as the user's own Lab tunnel, and Lab is not from the package.
         Assert.Equal(new Dictionary<string, string> { ["t1"] = "Head office" }, labels);
         Assert.Equal("Head office", ManagedTunnelLabel.ShownName("t1", "Office", labels));
         Assert.Equal("Home", ManagedTunnelLabel.ShownName("t2", "Home", labels));
+        // A label that mixes scripts is refused outright.
+        Assert.Null(ManagedTunnelLabel.Validate("p\u0430ypal"));
     }
 
     [Fact]

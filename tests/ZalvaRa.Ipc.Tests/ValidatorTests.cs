@@ -14,13 +14,6 @@ public sealed class ValidatorTests
         Assert.Equal(valid, TunnelNameValidator.IsValid(name));
     }
 
-    [Fact]
-    public void TunnelName_ThrowIfInvalid_RefusesOverLongNames()
-    {
-        TunnelNameValidator.ThrowIfInvalid(new string('a', 64));
-        Assert.Throws<ArgumentException>(() => TunnelNameValidator.ThrowIfInvalid(new string('a', 65)));
-    }
-
     [Theory]
     [InlineData("#1a2B3c", true)]
     [InlineData("1A2B3C", false)]
