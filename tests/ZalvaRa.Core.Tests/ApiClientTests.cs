@@ -1,6 +1,5 @@
 using System.Net;
 using System.Text;
-using Microsoft.Kiota.Abstractions;
 using Microsoft.Kiota.Abstractions.Authentication;
 using Microsoft.Kiota.Http.HttpClientLibrary;
 using ZalvaRa.Core.Api;
