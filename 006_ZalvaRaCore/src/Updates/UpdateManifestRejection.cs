@@ -49,10 +49,4 @@ public enum UpdateManifestRejection
 
     // A package not newer than what this machine runs.
     NotNewer,
-
-    /// <summary>The name the updater reads <see cref="NotYetValid"/> under.</summary>
-    FutureIssuedAt = NotYetValid,
-
-    /// <summary>The name the updater reads <see cref="NotNewer"/> under.</summary>
-    PublishedVersionNoLongerOffered = NotNewer,
 }
