@@ -321,6 +321,23 @@ public sealed class MemoryUninstallRuleRecord : IUninstallRuleRecord
     }
 }
 
+/// <summary>
+/// The build's diagnostics sender with its transport pointed at the stand-in, in place of the
+/// endpoint an edition sets in its assembly.
+/// </summary>
+public sealed class StandInDiagnosticsSender(ManagementApiStandIn api) : IDiagnosticsSender
+{
+    public async Task<DiagnosticUploadResult> SendAsync(
+        DiagnosticDestination destination, string metadataJson, byte[] archive, CancellationToken cancellationToken)
+    {
+        using var client = new HttpClient(api, false);
+        using var content = DiagnosticUpload.CreateContent(metadataJson, archive);
+        using var response = await client.PostAsync(destination.Endpoint, content, cancellationToken);
+        return DiagnosticUploadResult.FromResponse((int)response.StatusCode,
+            await response.Content.ReadAsStringAsync(cancellationToken), response.Headers.RetryAfter?.Delta);
+    }
+}
+
 internal static class ServiceHarnessExtensions
 {
     public static WindowsDataPaths Paths(this IServiceProvider services) => services.GetRequiredService<WindowsDataPaths>();

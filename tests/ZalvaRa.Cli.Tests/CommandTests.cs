@@ -2,12 +2,10 @@ using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using ZalvaRa.Cli.Ipc;
 using ZalvaRa.Core.Crypto;
-using ZalvaRa.Core.Diagnostics;
 using ZalvaRa.Ipc.Client;
 using ZalvaRa.Platform.Windows.Ipc;
 using ZalvaRa.Service.Diagnostics;
 using ZalvaRa.Service.Hosting;
-using ZalvaRa.Stubs;
 using ZalvaRa.Tests;
 
 namespace ZalvaRa.Cli.Tests;
@@ -168,7 +166,7 @@ public sealed class CommandTests
     [Fact]
     public async Task SupportSendUploadsWithConsentAndTheMessageFromStandardInput()
     {
-        await using var harness = await StartAsync(services => services.AddSingleton<IDiagnosticsSender, StandInSender>());
+        await using var harness = await StartAsync(services => services.AddSingleton<IDiagnosticsSender, StandInDiagnosticsSender>());
 
         var sent = await RunAsync(harness.Server, "The tunnel drops every hour.\n", "support", "send", "--consent", "--message", "-");
 
@@ -228,22 +226,5 @@ public sealed class CommandTests
         var list = await RunAsync(pipes, "", "tunnel", "list");
 
         Assert.Equal((3, "The VPN service can't be reached: it is stopped or starting."), (list.Exit, list.Error.Trim()));
-    }
-
-    /// <summary>
-    /// The diagnostics sender, posting to the management-API stand-in in process instead of the
-    /// endpoint an edition sets in its assembly.
-    /// </summary>
-    private sealed class StandInSender(ManagementApiStandIn api) : IDiagnosticsSender
-    {
-        public async Task<DiagnosticUploadResult> SendAsync(
-            DiagnosticDestination destination, string metadataJson, byte[] archive, CancellationToken cancellationToken)
-        {
-            using var client = new HttpClient(api, false);
-            using var content = DiagnosticUpload.CreateContent(metadataJson, archive);
-            using var response = await client.PostAsync(destination.Endpoint, content, cancellationToken);
-            return DiagnosticUploadResult.FromResponse((int)response.StatusCode,
-                await response.Content.ReadAsStringAsync(cancellationToken), response.Headers.RetryAfter?.Delta);
-        }
     }
 }

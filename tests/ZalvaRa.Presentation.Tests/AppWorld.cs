@@ -7,7 +7,6 @@ using ZalvaRa.Presentation.Preferences;
 using ZalvaRa.Presentation.Services;
 using ZalvaRa.Presentation.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
-using ZalvaRa.Core.Diagnostics;
 using ZalvaRa.Service.Diagnostics;
 using ZalvaRa.Service.Hosting;
 using ZalvaRa.Stubs;
@@ -132,20 +131,6 @@ internal sealed class AppWorld : IIpcStreamFactory, IUiDispatcher, IClipboardSer
         Shell.Dispose();
         await Client.DisposeAsync();
         await Service.DisposeAsync();
-    }
-}
-
-/// <summary>The build's diagnostics sender with its transport pointed at the stand-in.</summary>
-internal sealed class StandInDiagnosticsSender(ManagementApiStandIn api) : IDiagnosticsSender
-{
-    public async Task<DiagnosticUploadResult> SendAsync(
-        DiagnosticDestination destination, string metadataJson, byte[] archive, CancellationToken cancellationToken)
-    {
-        using var client = new HttpClient(api, false);
-        using var content = DiagnosticUpload.CreateContent(metadataJson, archive);
-        using var response = await client.PostAsync(destination.Endpoint, content, cancellationToken);
-        return DiagnosticUploadResult.FromResponse((int)response.StatusCode,
-            await response.Content.ReadAsStringAsync(cancellationToken), response.Headers.RetryAfter?.Delta);
     }
 }
 

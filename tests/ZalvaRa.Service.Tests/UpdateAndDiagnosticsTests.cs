@@ -139,18 +139,4 @@ public sealed class UpdateAndDiagnosticsTests : IDisposable
         Assert.Equal(upload.Reference, sent.Reference);
         Assert.Equal("The tunnel drops every hour.", upload.Metadata["userMessage"]?.GetValue<string>());
     }
-
-    /// <summary>The build's sender with its transport pointed at the stand-in.</summary>
-    private sealed class StandInDiagnosticsSender(ManagementApiStandIn api) : IDiagnosticsSender
-    {
-        public async Task<DiagnosticUploadResult> SendAsync(
-            DiagnosticDestination destination, string metadataJson, byte[] archive, CancellationToken cancellationToken)
-        {
-            using var client = new HttpClient(api, false);
-            using var content = DiagnosticUpload.CreateContent(metadataJson, archive);
-            using var response = await client.PostAsync(destination.Endpoint, content, cancellationToken);
-            return DiagnosticUploadResult.FromResponse((int)response.StatusCode,
-                await response.Content.ReadAsStringAsync(cancellationToken), response.Headers.RetryAfter?.Delta);
-        }
-    }
 }
