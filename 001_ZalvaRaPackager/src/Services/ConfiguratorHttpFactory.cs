@@ -41,7 +41,7 @@ internal sealed partial class ConfiguratorHttpFactory : IConfiguratorHttpFactory
     }
 
     /// <summary>Null when the build names no usable address: then every enrolment is refused.</summary>
-    public Uri DefaultRoutesBase { get; } = null!;
+    public Uri? DefaultRoutesBase { get; }
 
     public HttpClient Create(X509Certificate2 certificate)
     {

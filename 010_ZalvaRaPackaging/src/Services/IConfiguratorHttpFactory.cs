@@ -13,9 +13,9 @@ namespace ZalvaRa.Packaging.Services;
 public interface IConfiguratorHttpFactory
 {
     /// <summary>
-    /// Read-only; the factory owns this base address.
+    /// Read-only; the factory owns this base address. Null when the build names none.
     /// </summary>
-    Uri DefaultRoutesBase { get; }
+    Uri? DefaultRoutesBase { get; }
 
     /// <summary>
     /// Each call builds a client for the certificate passed in.
