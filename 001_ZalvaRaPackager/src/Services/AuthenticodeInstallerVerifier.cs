@@ -91,7 +91,7 @@ internal sealed partial class AuthenticodeInstallerVerifier : IInstallerVerifier
         {
             AuthenticodeFailure.None => new InstallerVerification("trusted", result.Signer),
             AuthenticodeFailure.NotSigned => new InstallerVerification("not_signed", null),
-            AuthenticodeFailure.UnexpectedPublisher => new InstallerVerification("wrong_publisher", result.Signer),
+            AuthenticodeFailure.WrongPublisher => new InstallerVerification("wrong_publisher", result.Signer),
             _ => new InstallerVerification("invalid", result.Signer),
         };
     }

@@ -115,7 +115,7 @@ public sealed partial class EnrollmentViewModel : PackagerPageViewModel
     [RelayCommand(CanExecute = nameof(CanContinue))]
     private async Task ContinueAsync(CancellationToken cancellationToken)
     {
-        // Inspect already reported Complete in CanContinue, so this parse failing just does
+        // Inspect already reported Valid in CanContinue, so this parse failing just does
         // nothing.
         if (!EnrollmentCode.TryParse(Code.Value, out var code)) return;
         _code = code;
