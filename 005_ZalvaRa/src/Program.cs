@@ -368,7 +368,7 @@ internal class Program
                 _ => "x64",
             },
         };
-        // The destination is chosen anew on each call of the delegate, with auto-upload off and
+        // The destination is chosen anew on each call of the delegate, with no device token and
         // the embedded endpoint. The metadata template reports every architecture other than X86
         // and Arm64 as x64.
         builder.Services.AddSingleton(services => new DiagnosticsService(
