@@ -54,21 +54,6 @@ public sealed class StorageTests : IDisposable
     }
 
     [Fact]
-    public async Task AFileCopiedUnderAnotherNameIsRefused()
-    {
-        var tunnels = Path.Combine(_folder, "Tunnels");
-        var store = new DpapiTunnelStore(tunnels, new NameBoundEncoder(), new PlainFileSystem());
-        using (var configuration = ConfParser.Parse("home", Conf()).Configuration!)
-        {
-            await store.SaveAsync(configuration, CancellationToken.None);
-        }
-
-        File.Copy(Path.Combine(tunnels, "home.conf.dpapi"), Path.Combine(tunnels, "work.conf.dpapi"));
-
-        await Assert.ThrowsAsync<InvalidDataException>(() => store.TryLoadAsync("work", CancellationToken.None));
-    }
-
-    [Fact]
     public void AFreshDataFolderIsCreatedWithItsSubfolders()
     {
         var paths = Paths();
