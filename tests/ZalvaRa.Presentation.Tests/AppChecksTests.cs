@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Security.Cryptography;
 using ZalvaRa.Core.Deployment;
+using ZalvaRa.Core.Resources;
 using ZalvaRa.Presentation.Errors;
 using ZalvaRa.Presentation.Preferences;
 using ZalvaRa.Presentation.Resources;
@@ -87,7 +88,12 @@ public sealed class AppChecksTests
         await world.Shell.StartAsync(None);
         await world.Shell.OpenEditorAsync(null, None);
         var editor = Assert.IsType<TunnelEditorViewModel>(world.Shell.CurrentPage);
+        // A pasted key that is none is told among the form's findings, until a key is made.
+        world.Clipboard = "not a key";
+        await editor.PasteKeyCommand.ExecuteAsync(null);
+        Assert.Equal(LocalizedMessages.Format("Tunnel_KeyInvalid"), Assert.Single(editor.GeneralErrors));
         await editor.GenerateKeyCommand.ExecuteAsync(null);
+        Assert.Empty(editor.GeneralErrors);
         editor.ServerPublicKey = Core.Crypto.Curve25519KeyGenerator.Generate().PublicKey.ToBase64String();
         editor.Addresses = "10.8.0.300/32";
         editor.Mtu = "big";

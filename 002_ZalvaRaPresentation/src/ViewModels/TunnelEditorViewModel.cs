@@ -152,8 +152,9 @@ public sealed partial class TunnelEditorViewModel : ObservableObject, INotifyDat
 
     public bool HasPresharedKey => !_removePresharedKey && (_hasStoredPresharedKey || _newPresharedKey is not null);
 
-    /// <summary>Findings that belong to no one field.</summary>
-    public IEnumerable<string> GeneralErrors => (IEnumerable<string>)GetErrors(EditorFields.General);
+    /// <summary>Findings that belong to no one field, and those on the keys, which have no text box.</summary>
+    public IEnumerable<string> GeneralErrors
+        => new[] { EditorFields.General, EditorFields.PrivateKey, EditorFields.PresharedKey }.SelectMany(name => (IEnumerable<string>)GetErrors(name));
 
     public bool HasErrors => _fieldErrors.Count > 0;
 
