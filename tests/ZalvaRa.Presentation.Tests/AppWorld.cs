@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Security.Cryptography;
 using Microsoft.Extensions.Time.Testing;
 using ZalvaRa.Core.Crypto;
 using ZalvaRa.Ipc.Client;
@@ -8,7 +9,10 @@ using ZalvaRa.Presentation.Services;
 using ZalvaRa.Presentation.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 using ZalvaRa.Service.Diagnostics;
+using ZalvaRa.Installer.Actions;
+using ZalvaRa.Service.Device;
 using ZalvaRa.Service.Hosting;
+using ZalvaRa.Service.Tunnels;
 using ZalvaRa.Stubs;
 using ZalvaRa.Tests;
 
@@ -52,12 +56,16 @@ internal sealed class AppWorld : IIpcStreamFactory, IUiDispatcher, IClipboardSer
 
     /// <summary>
     /// Runs <paramref name="test"/> on a UI thread of its own, with the service's IPC server
-    /// running and the App built but not started.
+    /// running and the App built but not started; <paramref name="configure"/> may replace the
+    /// service's registrations.
     /// </summary>
-    public static Task RunAsync(Func<AppWorld, Task> test) => UiThread.RunAsync(async () =>
+    public static Task RunAsync(Func<AppWorld, Task> test, Action<IServiceCollection>? configure = null) => UiThread.RunAsync(async () =>
     {
-        var service = ServiceHarness.Create(services => services.AddSingleton<IDiagnosticsSender>(
-            s => new StandInDiagnosticsSender(s.GetRequiredService<ManagementApiStandIn>())));
+        var service = ServiceHarness.Create(services =>
+        {
+            services.AddSingleton<IDiagnosticsSender>(s => new StandInDiagnosticsSender(s.GetRequiredService<ManagementApiStandIn>()));
+            configure?.Invoke(services);
+        });
         await service.StartAsync<IpcHostedService>();
         await using var world = new AppWorld(service);
         await test(world);
@@ -117,8 +125,9 @@ internal sealed class AppWorld : IIpcStreamFactory, IUiDispatcher, IClipboardSer
         return Task.FromResult(Answer);
     }
 
+    /// <summary>Recorded as the dialog service shows it: a confirmation without a cancel button.</summary>
     public Task<bool> AcknowledgeAsync(string title, string message, string okText, CancellationToken cancellationToken)
-        => Task.FromResult(Answer);
+        => ConfirmAsync(new ConfirmationRequest(title, message, okText, string.Empty), cancellationToken);
 
     public Task<PickedFile?> PickConfigurationFileAsync(CancellationToken cancellationToken) => Task.FromResult(File);
 
@@ -131,6 +140,37 @@ internal sealed class AppWorld : IIpcStreamFactory, IUiDispatcher, IClipboardSer
         Shell.Dispose();
         await Client.DisposeAsync();
         await Service.DisposeAsync();
+    }
+}
+
+/// <summary>
+/// The build's install-key source with its transport pointed at the stand-in and .NET's AES-GCM in
+/// place of bcrypt's.
+/// </summary>
+internal sealed class StandInKeySource(ManagementApiStandIn api) : IInstallKeySource
+{
+    public static readonly string Edition = InstallKeyTransport.Edition(typeof(TunnelManager).Assembly);
+
+    public string? Host => api.BaseAddress.Host;
+
+    public Task<InstallKeyFetch> FetchAsync(string canonicalKey, CancellationToken cancellationToken) =>
+        InstallKeyFetcher.FetchAsync(
+            new ConfigDownloader(api, null, api.BaseAddress, _ => [], ConfigDownloader.DefaultTimeout),
+            api.BaseAddress, Edition, canonicalKey, Decrypt, cancellationToken);
+
+    private static byte[]? Decrypt(byte[] key, byte[] iv, byte[] ciphertext, byte[] tag, byte[] associatedData)
+    {
+        var plaintext = new byte[ciphertext.Length];
+        try
+        {
+            using var gcm = new AesGcm(key, tag.Length);
+            gcm.Decrypt(iv, ciphertext, tag, plaintext, associatedData);
+            return plaintext;
+        }
+        catch (AuthenticationTagMismatchException)
+        {
+            return null;
+        }
     }
 }
 

@@ -125,6 +125,11 @@ public sealed partial class TunnelListViewModel : ObservableObject, IDisposable
             {
                 await Main.RefreshTunnelsAsync(cancellationToken);
             }
+            else if (result.Outcome == "update_pending")
+            {
+                // The update waits for the user's approval, which the prompt asks for.
+                Main.RequestProfileUpdatePrompt(new ProfileUpdateOffer(result.Serial.GetValueOrDefault(), result.NoticeId, result.InterruptsTunnel));
+            }
         }
         catch (IpcClientException exception)
         {
