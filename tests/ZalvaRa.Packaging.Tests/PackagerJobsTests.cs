@@ -104,6 +104,160 @@ public sealed class PackagerJobsTests
     }
 
     [Fact]
+    public async Task AGlobalAdministratorChoosesItsTenantAndConfirmsAChange()
+    {
+        using var world = new PackagerWorld();
+        world.Api.AddTenant("globex", "Globex");
+        world.Api.AddAccount("root@acme.test", "VpnAdmin", "admin password");
+        var shell = await world.EnrolAsync("root@acme.test", "VpnAdmin", password: "admin password");
+        var tenants = shell.Connection.Tenants;
+        Assert.True(shell.Session.IsSignedIn);
+        Assert.Same(shell.Connection, shell.CurrentPage);
+        Assert.Equal(Text("Tenant_Choose"), tenants.Message);
+
+        tenants.Selected = tenants.Options.Single(option => option.Tenant.Id == Tenant);
+        await tenants.ChooseCommand.ExecuteAsync(null);
+        Assert.Equal(Tenant, shell.Session.Tenants.HeaderValue);
+        Assert.Same(shell.Access, shell.CurrentPage);
+        await SettleAsync(shell.Access.LoadCommand);
+        await CreateAccessAsync(shell);
+        Assert.Empty(world.Confirmations);
+
+        // Another tenant is confirmed first; the accesses then shown are that tenant's.
+        shell.NavigateCommand.Execute(shell.Connection);
+        tenants.Selected = tenants.Options.Single(option => option.Tenant.Id == "globex");
+        await tenants.ChooseCommand.ExecuteAsync(null);
+        Assert.Equal(Text("Tenant_ChangeConfirm"), Assert.Single(world.Confirmations).Message);
+        Assert.Equal("globex", shell.Session.Tenants.HeaderValue);
+        Assert.Same(shell.Access, shell.CurrentPage);
+        await SettleAsync(shell.Access.LoadCommand);
+        Assert.True(shell.Access.IsEmpty);
+    }
+
+    [Fact]
+    public async Task ARevokedApiKeyIsRefusedAtTheNextSignInAndTheAccountClosed()
+    {
+        using var world = new PackagerWorld();
+        world.Api.AddAccount("root@acme.test", "VpnAdmin", "admin password");
+        var shell = await world.EnrolAsync("root@acme.test", "VpnAdmin", password: "admin password");
+        await ShowAsync(shell, shell.Codes, shell.Codes.LoadCommand);
+        var ownKey = Assert.Single(shell.Codes.ApiClients.Items);
+        await ((IAsyncRelayCommand)ownKey.Actions.Single(action => action.IsDestructive).Command).ExecuteAsync(null);
+
+        await shell.Connection.SignOutCommand.ExecuteAsync(null);
+        Assert.False(shell.Session.IsSignedIn);
+        Assert.Same(shell.Connection, shell.CurrentPage);
+        var signIn = shell.Connection.SignIn;
+        Assert.Same(signIn, shell.Connection.CurrentStep);
+
+        signIn.Password.Set("admin password");
+        await signIn.SignInCommand.ExecuteAsync(null);
+        Assert.Null(world.Current);
+        Assert.Same(shell.Connection.Enrollment, shell.Connection.CurrentStep);
+        Assert.Equal(Text("ApiError_cle_api_invalide", "ZalvaRa"), shell.Connection.Enrollment.Error);
+    }
+
+    [Fact]
+    public async Task TheAccessListSearchesFiltersByProfileAndKeepsItsCardView()
+    {
+        using var world = new PackagerWorld();
+        world.Api.AddProfile(Tenant, "Remote", 1000, 1999);
+        var shell = await world.EnrolAsync();
+        await CreateAccessAsync(shell);
+        await CreateAccessAsync(shell, "bob@acme.test", "BOB-01", "Remote");
+
+        // The window's search box looks the accesses up on the server.
+        shell.SearchText = " bob ";
+        shell.SearchCommand.Execute(null);
+        await SettleAsync(shell.Access.LoadCommand);
+        Assert.Same(shell.Access, shell.CurrentPage);
+        Assert.Equal("bob@acme.test", Assert.Single(shell.Access.VisibleItems).Upn);
+
+        // A chip keeps its records; the counts are of all of them.
+        shell.Access.SearchText = string.Empty;
+        await shell.Access.LoadCommand.ExecuteAsync(null);
+        shell.Access.FilterChips.Single(chip => chip.Key == "profile:Remote").ChooseCommand.Execute(null);
+        Assert.Equal("BOB-01", Assert.Single(shell.Access.VisibleItems).Device);
+        Assert.Equal(2, shell.Access.FilterChips[0].Count);
+        shell.Access.ShowAllCommand.Execute(null);
+        Assert.Equal(2, shell.Access.VisibleItems.Count);
+
+        // The cards stay chosen at the next start.
+        shell.Access.IsCardView = true;
+        Assert.True(world.NewShell().Access.IsCardView);
+    }
+
+    [Fact]
+    public async Task TheOtherAccessActionsRelinkPublishWelcomeResumeRevokeAllAndPurge()
+    {
+        using var world = new PackagerWorld();
+        var shell = await world.EnrolAsync();
+        Guid ana = Guid.NewGuid();
+        await CreateAccessAsync(shell, account: ana);
+        await CreateAccessAsync(shell, device: "ANA-02", account: ana);
+        await CreateAccessAsync(shell, device: "ANA-PHONE", account: ana, windows: false);
+        string link = Revealed(shell.NewAccess.Secret);
+        var actions = shell.Actions;
+        AccessItemViewModel Item(string device) => shell.Access.All.Single(item => item.Record.Device == device);
+
+        // A device that is not Windows gets a new link, and is never published.
+        shell.Access.OpenActionsCommand.Execute(Item("ANA-PHONE"));
+        Assert.False(actions.PublishCommand.CanExecute(null));
+        await actions.RelinkCommand.ExecuteAsync(null);
+        Assert.NotEqual(link, Revealed(actions.Secret));
+
+        shell.Access.OpenActionsCommand.Execute(Item("ANA-01"));
+        await actions.PublishCommand.ExecuteAsync(null);
+        Assert.Equal(1, Item("ANA-01").Record.Serial);
+        actions.Welcome.FirstName = "Ana";
+        await actions.SaveWelcomeCommand.ExecuteAsync(null);
+        Assert.Equal("Ana", Item("ANA-01").Record.Welcome!.FirstName);
+        await actions.ClearWelcomeCommand.ExecuteAsync(null);
+        Assert.Null(Item("ANA-01").Record.Welcome);
+        await actions.SuspendCommand.ExecuteAsync(null);
+        Assert.True(Item("ANA-01").IsSuspended);
+        await actions.ResumeCommand.ExecuteAsync(null);
+        Assert.Equal("active", Item("ANA-01").Record.Status);
+
+        // Every device of the user, after a preview that names them; a revoked one can then be purged.
+        await actions.RevokeAllCommand.ExecuteAsync(null);
+        Assert.StartsWith(Text("Action_RevokeAllPreview", "ana@acme.test", 3), world.Confirmations[^1].Message);
+        Assert.Equal(Text("Action_RevokedAll", 3), actions.Status);
+        Assert.All(shell.Access.All, item => Assert.True(item.IsRevoked));
+        await actions.PurgeCommand.ExecuteAsync(null);
+        Assert.DoesNotContain(shell.Access.All, item => item.Record.Device == "ANA-01");
+    }
+
+    [Fact]
+    public async Task ANewAccessIsFilledFromTheDirectoryPickerAndCreatedUnderTheChosenProfile()
+    {
+        using var world = new PackagerWorld();
+        var carl = Guid.NewGuid();
+        world.Api.AddDirectoryUser(carl, "carl@acme.test", "Carl Olsen", "carl.olsen");
+        world.Api.AddProfile(Tenant, "Remote", 1000, 1999);
+        var shell = await world.EnrolAsync();
+        world.Picking = async picker =>
+        {
+            picker.Query = "olsen";
+            await picker.SearchCommand.ExecuteAsync(null);
+            await picker.ChooseCommand.ExecuteAsync(null);
+            return picker.Chosen is not null;
+        };
+
+        var form = shell.NewAccess;
+        await ShowAsync(shell, form, form.LoadProfilesCommand);
+        await form.ChooseFromDirectoryCommand.ExecuteAsync(null);
+        Assert.Equal(("carl@acme.test", carl.ToString(), "CARL.OLSEN-01"), (form.Upn, form.ObjectGuid, form.Device));
+        Assert.Contains("Remote", form.Profiles);
+        form.Profile = "Remote";
+        await form.CreateCommand.ExecuteAsync(null);
+
+        Assert.True(InstallKey.TryParse(Revealed(form.Secret), out _));
+        var created = Assert.Single(shell.Access.All);
+        Assert.Equal(("carl@acme.test", "Remote"), (created.Upn, created.Profile));
+    }
+
+    [Fact]
     public async Task ANewInstallKeyIsShownOnce()
     {
         using var world = new PackagerWorld();
@@ -119,6 +273,8 @@ public sealed class PackagerJobsTests
         Assert.True(InstallKey.TryParse(field.DisplayText, out _));
         await field.CopyCommand.ExecuteAsync(null);
         Assert.Equal(field.DisplayText, world.Clipboard);
+        world.Time.Advance(SecretFieldViewModel.RevealDuration);
+        Assert.Equal(Text("Secret_Mask"), field.DisplayText);
         // The list keeps the record without its secret, and leaving the page drops the key.
         Assert.Null(shell.Access.All.Single().Record.InstallKey);
         shell.NavigateCommand.Execute(shell.Access);
@@ -173,6 +329,28 @@ public sealed class PackagerJobsTests
     }
 
     [Fact]
+    public async Task AnAppEnrolmentIsIssuedAndRevokedAndATenantAdministratorNamed()
+    {
+        using var world = new PackagerWorld();
+        world.Api.AddAccount("root@acme.test", "VpnAdmin", "admin password");
+        var shell = await world.EnrolAsync("root@acme.test", "VpnAdmin", password: "admin password");
+        var codes = shell.Codes;
+        await ShowAsync(shell, codes, codes.LoadCommand);
+
+        (codes.AppApplication, codes.AppAccount) = ("ZalvaRa", "kiosk@acme.test");
+        await codes.IssueAppCodeCommand.ExecuteAsync(null);
+        Assert.True(EnrollmentCode.TryParse(Revealed(codes.Secret), out _));
+        var issued = Assert.Single(codes.AppCodes);
+        await ((IAsyncRelayCommand)issued.Actions.Single().Command).ExecuteAsync(null);
+        Assert.Equal(Text("Codes_State_revoque"), Assert.Single(codes.AppCodes).State);
+
+        var admins = codes.TenantAdmins;
+        (admins.Account, admins.TenantList) = ("lead@acme.test", Tenant);
+        await admins.SaveCommand.ExecuteAsync(null);
+        Assert.Equal(Tenant, admins.Items.Single(item => item.Primary == "lead@acme.test").Secondary);
+    }
+
+    [Fact]
     public async Task AProfileIsCreatedThenDeleted()
     {
         using var world = new PackagerWorld();
@@ -186,6 +364,11 @@ public sealed class PackagerJobsTests
         await profiles.SaveCommand.ExecuteAsync(null);
         var remote = profiles.Items.Single(item => item.Name == "Remote");
         Assert.Equal(new[] { "intranet" }, remote.Profile.Destinations!);
+        remote.Actions[0].Command.Execute(null);
+        profiles.Editor!.Last = "1499";
+        await profiles.SaveCommand.ExecuteAsync(null);
+        remote = profiles.Items.Single(item => item.Name == "Remote");
+        Assert.Equal("1499", remote.Profile.Last);
 
         await profiles.DeleteCommand.ExecuteAsync(remote);
         await profiles.LoadCommand.ExecuteAsync(null);
@@ -209,6 +392,30 @@ public sealed class PackagerJobsTests
         page.Name = "Acme\u0007VPN";
         Assert.Equal(Text("TunnelName_Invalid"), page.Problem);
         Assert.False(page.SaveCommand.CanExecute(null));
+    }
+
+    [Fact]
+    public async Task TheLockModeChangedInTheSettingsIsAskedForAtTheNextStart()
+    {
+        using var world = new PackagerWorld();
+        var shell = await world.EnrolAsync();
+        var settings = shell.Settings;
+        await ShowAsync(shell, settings, settings.LoadStatusCommand);
+        Assert.Equal(Text("Lock_ModePassword"), settings.CurrentMode);
+
+        Lock(settings.Lock, LocalLockMode.Pin);
+        settings.ChangeModeCommand.Execute(null);
+        Assert.Equal(Text("Settings_ModeChanged"), settings.Status);
+        Assert.Equal(Text("Lock_ModePin"), settings.CurrentMode);
+
+        var next = world.NewShell();
+        next.Start();
+        var unlock = next.Connection.Unlock;
+        Assert.True(unlock.NeedsPin && !unlock.NeedsPassword);
+        unlock.Pin.Set(LockPin);
+        unlock.UnlockCommand.Execute(null);
+        await SettleAsync(next.Connection.SignIn.SignInCommand);
+        Assert.True(next.Session.IsSignedIn);
     }
 
     [Fact]
@@ -287,12 +494,21 @@ public sealed class PackagerJobsTests
         Assert.True(shell.Access.IsLoaded);
     }
 
-    /// <summary>Fills the new-access form for a directory account on a Windows device and creates it.</summary>
-    private static async Task CreateAccessAsync(PackagerShellViewModel shell)
+    /// <summary>Fills the new-access form for a directory account and creates it, a Windows device unless told.</summary>
+    private static async Task CreateAccessAsync(PackagerShellViewModel shell, string upn = "ana@acme.test", string device = "ANA-01",
+        string profile = "Standard", Guid? account = null, bool windows = true)
     {
         var form = shell.NewAccess;
         await ShowAsync(shell, form, form.LoadProfilesCommand);
-        (form.Upn, form.ObjectGuid, form.Device, form.Profile) = ("ana@acme.test", Guid.NewGuid().ToString(), "ANA-01", "Standard");
+        (form.Upn, form.ObjectGuid, form.Device, form.Profile, form.IsWindows)
+            = (upn, (account ?? Guid.NewGuid()).ToString(), device, profile, windows);
         await form.CreateCommand.ExecuteAsync(null);
+    }
+
+    /// <summary>Reveals the one-time secret shown and reads it.</summary>
+    private static string Revealed(OneTimeSecretViewModel secret)
+    {
+        secret.Field!.ToggleRevealCommand.Execute(null);
+        return secret.Field.DisplayText;
     }
 }

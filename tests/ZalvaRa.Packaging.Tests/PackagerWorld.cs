@@ -48,6 +48,9 @@ internal sealed class PackagerWorld : IPackagerDialogs, IDialogService, IClipboa
     public int? Failures { get; private set; }
     public X509Certificate2? Certificate => _certificate;
 
+    /// <summary>What the operator does in the directory picker; true when a user is chosen.</summary>
+    public Func<DirectoryPickerViewModel, Task<bool>>? Picking { get; set; }
+
     public PackagerShellViewModel NewShell() => new(new PackagerEnvironment
     {
         Dialogs = this, Confirmations = this, Clipboard = this, Dispatcher = this, Settings = this, Time = Time,
@@ -189,7 +192,7 @@ internal sealed class PackagerWorld : IPackagerDialogs, IDialogService, IClipboa
         => Task.FromResult<PasswordEntry?>(null);
 
     public Task<bool> PickDirectoryUserAsync(DirectoryPickerViewModel picker, CancellationToken cancellationToken)
-        => Task.FromResult(false);
+        => Picking?.Invoke(picker) ?? Task.FromResult(false);
 
     public void OpenHelp(Uri address)
     {
