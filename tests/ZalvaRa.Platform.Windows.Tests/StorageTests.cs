@@ -1,9 +1,9 @@
 using System.Text;
-using ZalvaRa.Core.Crypto;
 using ZalvaRa.Core.Tunnels;
 using ZalvaRa.Platform.Branding;
 using ZalvaRa.Platform.Windows.Storage;
 using ZalvaRa.Tests;
+using static ZalvaRa.Tests.TestConf;
 
 namespace ZalvaRa.Platform.Windows.Tests;
 
@@ -12,17 +12,6 @@ public sealed class StorageTests : IDisposable
     private readonly string _folder = Directory.CreateTempSubdirectory("zalvara-win-").FullName;
 
     public void Dispose() => Directory.Delete(_folder, recursive: true);
-
-    internal static string Conf() => $"""
-        [Interface]
-        PrivateKey = {Curve25519KeyGenerator.Generate().PrivateKey.ToBase64String()}
-        Address = 10.0.0.2/32
-
-        [Peer]
-        PublicKey = {Curve25519KeyGenerator.Generate().PublicKey.ToBase64String()}
-        AllowedIPs = 0.0.0.0/0
-        Endpoint = vpn.example.com:51820
-        """;
 
     [Fact]
     public async Task TunnelsAreSavedListedReadBackAndDeleted()

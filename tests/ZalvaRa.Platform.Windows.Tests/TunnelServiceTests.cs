@@ -6,6 +6,7 @@ using ZalvaRa.Platform.Windows.Services;
 using ZalvaRa.Platform.Windows.Storage;
 using ZalvaRa.Platform.Windows.Tunnel;
 using ZalvaRa.Tests;
+using static ZalvaRa.Tests.TestConf;
 
 namespace ZalvaRa.Platform.Windows.Tests;
 
@@ -77,5 +78,5 @@ public sealed class TunnelServiceTests : IDisposable
         Assert.False(File.Exists(ActiveFile));
     }
 
-    private static TunnelDefinition Definition() => new("office", Encoding.UTF8.GetBytes(StorageTests.Conf()));
+    private static TunnelDefinition Definition() => new("office", Encoding.UTF8.GetBytes(Conf()));
 }

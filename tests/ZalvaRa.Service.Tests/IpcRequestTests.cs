@@ -1,10 +1,10 @@
 using System.Threading.Channels;
-using ZalvaRa.Core.Crypto;
 using ZalvaRa.Core.Policy;
 using ZalvaRa.Ipc.Client;
 using ZalvaRa.Ipc.Messages;
 using ZalvaRa.Platform.Ipc;
 using ZalvaRa.Tests;
+using static ZalvaRa.Tests.TestConf;
 
 namespace ZalvaRa.Service.Tests;
 
@@ -12,24 +12,6 @@ namespace ZalvaRa.Service.Tests;
 public sealed class IpcRequestTests
 {
     private static readonly CancellationToken None = CancellationToken.None;
-
-    /// <summary>A valid .conf with fresh keys.</summary>
-    internal static string Conf()
-    {
-        using var device = Curve25519KeyGenerator.Generate();
-        using var server = Curve25519KeyGenerator.Generate();
-        return $"""
-            [Interface]
-            PrivateKey = {device.PrivateKey.ToBase64String()}
-            Address = 10.8.0.2/32
-            DNS = 10.8.0.1
-
-            [Peer]
-            PublicKey = {server.PublicKey.ToBase64String()}
-            Endpoint = vpn.example.org:51820
-            AllowedIPs = 0.0.0.0/0
-            """;
-    }
 
     internal static async Task<TunnelDetails> ImportAsync(IpcClient client, string displayName = "Office") =>
         await client.ImportTunnelAsync(new ImportTunnelRequest { DisplayName = displayName, ConfText = Conf() }, None);

@@ -7,6 +7,7 @@ using ZalvaRa.Service.Policy;
 using ZalvaRa.Service.Setup;
 using ZalvaRa.Service.Tunnels;
 using ZalvaRa.Tests;
+using static ZalvaRa.Tests.TestConf;
 
 namespace ZalvaRa.Service.Tests;
 
@@ -82,7 +83,7 @@ public sealed class SetupModeTests : IDisposable
     [Fact]
     public async Task ConfIsImportedAndItsConnectionRecorded()
     {
-        Assert.Equal(ConfigImport.Success, await ImportConfigAsync(IpcRequestTests.Conf(), "--name", "office", "--connect"));
+        Assert.Equal(ConfigImport.Success, await ImportConfigAsync(Conf(), "--name", "office", "--connect"));
 
         var entry = Assert.Single(await new TunnelCatalog(_data.Tunnels).ListAsync(CancellationToken.None));
         Assert.Equal("office", entry.DisplayName);
@@ -105,11 +106,11 @@ public sealed class SetupModeTests : IDisposable
     [Fact]
     public async Task RollbackRestoresTheSnapshotAndCommitDiscardsIt()
     {
-        Assert.Equal(ConfigImport.Success, await ImportConfigAsync(IpcRequestTests.Conf(), "--name", "office"));
+        Assert.Equal(ConfigImport.Success, await ImportConfigAsync(Conf(), "--name", "office"));
         Assert.Equal(0, await _snapshot.RestoreAsync(InstallerSnapshot.ConfigStep, CancellationToken.None));
         Assert.Empty(await _data.TunnelNamesAsync());
 
-        Assert.Equal(ConfigImport.Success, await ImportConfigAsync(IpcRequestTests.Conf(), "--name", "office"));
+        Assert.Equal(ConfigImport.Success, await ImportConfigAsync(Conf(), "--name", "office"));
         _snapshot.Discard();
         Assert.Empty(Directory.GetFiles(_data.Paths.Backup));
         Assert.Equal(0, await _snapshot.RestoreAsync(InstallerSnapshot.ConfigStep, CancellationToken.None));
@@ -119,7 +120,7 @@ public sealed class SetupModeTests : IDisposable
     [Fact]
     public async Task UninstallCleanupRemovesTunnelsUnlessItsRuleKeepsThem()
     {
-        Assert.Equal(ConfigImport.Success, await ImportConfigAsync(IpcRequestTests.Conf(), "--name", "office"));
+        Assert.Equal(ConfigImport.Success, await ImportConfigAsync(Conf(), "--name", "office"));
         var scm = new MemoryServiceControlManager();
         scm.Create(TunnelServiceSpec.Create(ServiceData.Vendor, "office", Executable, Path.Combine(_data.Paths.Active, "office.conf.dpapi")));
         scm.Create(TunnelServiceSpec.Create(ServiceData.Vendor, "other", "/opt/other/vpn.exe", "/opt/other/other.conf"));
