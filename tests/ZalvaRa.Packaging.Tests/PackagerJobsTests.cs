@@ -232,12 +232,17 @@ public sealed class PackagerJobsTests
     public async Task ANewAccessIsFilledFromTheDirectoryPickerAndCreatedUnderTheChosenProfile()
     {
         using var world = new PackagerWorld();
-        var carl = Guid.NewGuid();
-        world.Api.AddDirectoryUser(carl, "carl@acme.test", "Carl Olsen", "carl.olsen");
+        var (carl, sales) = (Guid.NewGuid(), Guid.NewGuid());
+        world.Api.AddDirectoryUnit(sales, "Sales");
+        world.Api.AddDirectoryUser(carl, "carl@acme.test", "Carl Olsen", "carl.olsen", sales);
         world.Api.AddProfile(Tenant, "Remote", 1000, 1999);
         var shell = await world.EnrolAsync();
         world.Picking = async picker =>
         {
+            // The tree lists a unit's users; a search finds them by name.
+            await picker.LoadRootsCommand.ExecuteAsync(null);
+            await picker.ShowUnitCommand.ExecuteAsync(Assert.Single(picker.Roots));
+            Assert.Equal("carl@acme.test", Assert.Single(picker.Items).Upn);
             picker.Query = "olsen";
             await picker.SearchCommand.ExecuteAsync(null);
             await picker.ChooseCommand.ExecuteAsync(null);
