@@ -314,23 +314,28 @@ public sealed class PackagerJobsTests
     }
 
     [Fact]
-    public async Task AnApiKeyIsRotatedWithAnOverlapAndItsNewSecretShown()
+    public async Task AnApiKeyIsCreatedThenRotatedWithAnOverlapAndEachSecretShown()
     {
         using var world = new PackagerWorld();
         world.Api.AddAccount("root@acme.test", "VpnAdmin", "admin password");
         var shell = await world.EnrolAsync("root@acme.test", "VpnAdmin", password: "admin password");
         Assert.True(shell.Session.IsSignedIn);
         await ShowAsync(shell, shell.Codes, shell.Codes.LoadCommand);
+        var keys = shell.Codes.ApiClients;
+        keys.Name = "publisher";
+        await keys.CreateCommand.ExecuteAsync(null);
+        string created = Revealed(shell.Codes.Secret);
+        Assert.StartsWith("vpnk_", created);
 
-        var key = Assert.Single(shell.Codes.ApiClients.Items);
+        var key = keys.Items.Single(item => item.Primary == "publisher");
         Assert.Equal(Text("Codes_KeyActive"), key.State);
         await ((IAsyncRelayCommand)key.Actions.First(action => !action.IsDestructive).Command).ExecuteAsync(null);
 
-        var rotated = Assert.Single(shell.Codes.ApiClients.Items);
+        var rotated = keys.Items.Single(item => item.Primary == "publisher");
         Assert.StartsWith(Text("Codes_KeyOverlap", string.Empty), rotated.State);
-        var field = shell.Codes.Secret.Field!;
-        field.ToggleRevealCommand.Execute(null);
-        Assert.StartsWith("vpnk_", field.DisplayText);
+        string renewed = Revealed(shell.Codes.Secret);
+        Assert.StartsWith("vpnk_", renewed);
+        Assert.NotEqual(created, renewed);
     }
 
     [Fact]
