@@ -402,6 +402,10 @@ public sealed class PackagerJobsTests
         page.Name = "Acme\u0007VPN";
         Assert.Equal(Text("TunnelName_Invalid"), page.Problem);
         Assert.False(page.SaveCommand.CanExecute(null));
+
+        await page.ResetCommand.ExecuteAsync(null);
+        Assert.True(page.IsDefault);
+        Assert.Equal("Acme", page.Current!.TunnelDisplayName);
     }
 
     [Fact]
