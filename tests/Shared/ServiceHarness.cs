@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -335,6 +336,37 @@ public sealed class StandInDiagnosticsSender(ManagementApiStandIn api) : IDiagno
         using var response = await client.PostAsync(destination.Endpoint, content, cancellationToken);
         return DiagnosticUploadResult.FromResponse((int)response.StatusCode,
             await response.Content.ReadAsStringAsync(cancellationToken), response.Headers.RetryAfter?.Delta);
+    }
+}
+
+/// <summary>
+/// The build's install-key source with its transport pointed at the stand-in and .NET's AES-GCM in
+/// place of bcrypt's.
+/// </summary>
+public sealed class StandInKeySource(ManagementApiStandIn api) : IInstallKeySource
+{
+    public static readonly string Edition = InstallKeyTransport.Edition(typeof(TunnelManager).Assembly);
+
+    public string? Host => api.BaseAddress.Host;
+
+    public Task<InstallKeyFetch> FetchAsync(string canonicalKey, CancellationToken cancellationToken) =>
+        InstallKeyFetcher.FetchAsync(
+            new ConfigDownloader(api, null, api.BaseAddress, _ => [], ConfigDownloader.DefaultTimeout),
+            api.BaseAddress, Edition, canonicalKey, Decrypt, cancellationToken);
+
+    private static byte[]? Decrypt(byte[] key, byte[] iv, byte[] ciphertext, byte[] tag, byte[] associatedData)
+    {
+        var plaintext = new byte[ciphertext.Length];
+        try
+        {
+            using var gcm = new AesGcm(key, tag.Length);
+            gcm.Decrypt(iv, ciphertext, tag, plaintext, associatedData);
+            return plaintext;
+        }
+        catch (AuthenticationTagMismatchException)
+        {
+            return null;
+        }
     }
 }
 

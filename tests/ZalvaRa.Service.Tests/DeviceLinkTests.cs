@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Channels;
 using Microsoft.Extensions.DependencyInjection;
@@ -6,7 +5,6 @@ using ZalvaRa.Core.Deployment;
 using ZalvaRa.Core.Device;
 using ZalvaRa.Core.InstallKeys;
 using ZalvaRa.Core.Policy;
-using ZalvaRa.Installer.Actions;
 using ZalvaRa.Ipc;
 using ZalvaRa.Ipc.Client;
 using ZalvaRa.Ipc.Messages;
@@ -16,7 +14,6 @@ using ZalvaRa.Service.Hosting;
 using ZalvaRa.Service.Policy;
 using ZalvaRa.Service.Profile;
 using ZalvaRa.Service.Setup;
-using ZalvaRa.Service.Tunnels;
 using ZalvaRa.Stubs;
 using ZalvaRa.Tests;
 
@@ -31,7 +28,7 @@ public sealed class DeviceLinkTests : IDisposable
 {
     private static readonly CancellationToken None = CancellationToken.None;
 
-    private static readonly string Edition = InstallKeyTransport.Edition(typeof(TunnelManager).Assembly);
+    private static readonly string Edition = StandInKeySource.Edition;
 
     private readonly ServiceData _organisation = new();
 
@@ -167,33 +164,4 @@ public sealed class DeviceLinkTests : IDisposable
 
     private static ApplyProfileUpdateRequest Agreement(long serial) =>
         new() { Serial = serial, NoticeId = 0, AcknowledgesInterruption = true };
-
-    /// <summary>
-    /// The build's install-key source with its transport pointed at the stand-in and .NET's
-    /// AES-GCM in place of bcrypt's.
-    /// </summary>
-    private sealed class StandInKeySource(ManagementApiStandIn api) : IInstallKeySource
-    {
-        public string? Host => api.BaseAddress.Host;
-
-        public Task<InstallKeyFetch> FetchAsync(string canonicalKey, CancellationToken cancellationToken) =>
-            InstallKeyFetcher.FetchAsync(
-                new ConfigDownloader(api, null, api.BaseAddress, _ => [], ConfigDownloader.DefaultTimeout),
-                api.BaseAddress, Edition, canonicalKey, Decrypt, cancellationToken);
-
-        private static byte[]? Decrypt(byte[] key, byte[] iv, byte[] ciphertext, byte[] tag, byte[] associatedData)
-        {
-            var plaintext = new byte[ciphertext.Length];
-            try
-            {
-                using var gcm = new AesGcm(key, tag.Length);
-                gcm.Decrypt(iv, ciphertext, tag, plaintext, associatedData);
-                return plaintext;
-            }
-            catch (AuthenticationTagMismatchException)
-            {
-                return null;
-            }
-        }
-    }
 }
