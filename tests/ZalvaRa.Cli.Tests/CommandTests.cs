@@ -189,6 +189,17 @@ public sealed class CommandTests
     }
 
     [Fact]
+    public async Task SupportSendDeclinedAtThePromptIsCancelled()
+    {
+        var error = new StringWriter();
+        var context = new CliContext(new CliText(), new CliConsole(new StringReader("n\n"), new StringWriter(), error, false),
+            () => new IpcServiceGateway(new MemoryIpcServer()));
+
+        Assert.Equal(130, await Program.InvokeAsync(context, ["support", "send"]));
+        Assert.Contains("Send the diagnostics? [y/N] Nothing was sent.", error.ToString());
+    }
+
+    [Fact]
     public async Task SupportContactSaysThatNoneIsSetUp()
     {
         var contact = await RunAsync(new MemoryIpcServer(), "", "support", "contact");
