@@ -482,7 +482,7 @@ public sealed class PackagerJobsTests
     }
 
     [Fact]
-    public async Task ASessionTheServerEndedReadsAsSignedOut()
+    public async Task ASessionTheServerEndedReadsAsSignedOutAndIsSignedInAgainFromTheConnectionPage()
     {
         using var world = new PackagerWorld();
         var shell = await world.EnrolAsync();
@@ -491,6 +491,12 @@ public sealed class PackagerJobsTests
         await shell.Access.LoadCommand.ExecuteAsync(null);
         Assert.Equal(Text("ApiError_SignedOut"), shell.Access.Error);
         Assert.False(shell.Session.IsSignedIn);
+
+        // The connection page is where the operator signs in again.
+        shell.NavigateCommand.Execute(shell.Connection);
+        await SettleAsync(shell.Connection.SignIn.SignInCommand);
+        Assert.True(shell.Session.IsSignedIn);
+        Assert.Same(shell.Access, shell.CurrentPage);
     }
 
     [Fact]

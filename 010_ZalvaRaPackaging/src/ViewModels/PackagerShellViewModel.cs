@@ -116,6 +116,12 @@ public sealed partial class PackagerShellViewModel : ObservableObject
 
         CurrentPage?.OnLeave();
         CurrentPage = page;
+        // A session the server ended leaves the connection without a step: it picks one again.
+        if (ReferenceEquals(page, Connection) && Connection.CurrentStep is null && !Session.IsSignedIn)
+        {
+            Connection.Start();
+        }
+
         page.OnEnter();
     }
 
