@@ -361,7 +361,7 @@ public sealed class PackagerJobsTests
     }
 
     [Fact]
-    public async Task AProfileIsCreatedThenDeleted()
+    public async Task AProfileIsCreatedEditedThenDeleted()
     {
         using var world = new PackagerWorld();
         var shell = await world.EnrolAsync();
@@ -386,7 +386,7 @@ public sealed class PackagerJobsTests
     }
 
     [Fact]
-    public async Task TheTunnelNameIsSetAndAnInvalidOneRefused()
+    public async Task TheTunnelNameIsSetAnInvalidOneRefusedAndTheDefaultRestored()
     {
         using var world = new PackagerWorld();
         var shell = await world.EnrolAsync();
