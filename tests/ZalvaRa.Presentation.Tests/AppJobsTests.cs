@@ -229,9 +229,14 @@ public sealed class AppJobsTests
         Assert.False(statistics.HasSessions);
         await world.Shell.Main.ToggleConnectionCommand.ExecuteAsync(null);
 
-        // Two seconds on, the service's monitor reads the adapter's counters again.
+        // The service's monitor reads the adapter: a handshake, then two seconds on, 4000 bytes in
+        // and 2000 out. Its pushes come in order, so the handshake shown means the connect's are in.
+        var handshake = world.Time.GetUtcNow();
+        world.Service.Statistics.Statistics = new AdapterStatistics(0, 0, handshake);
+        await world.Service.Get<TunnelManager>().RefreshAsync(None);
+        await UntilAsync(() => statistics.LastHandshakeText != Strings.Handshake_Never);
         world.Time.Advance(TimeSpan.FromSeconds(2));
-        world.Service.Statistics.Statistics = new AdapterStatistics(4000, 2000, world.Time.GetUtcNow());
+        world.Service.Statistics.Statistics = new AdapterStatistics(4000, 2000, handshake);
         await world.Service.Get<TunnelManager>().RefreshAsync(None);
 
         await UntilAsync(() => statistics.TotalReceivedText == DisplayFormatter.FormatBytes(4000));
@@ -306,7 +311,8 @@ public sealed class AppJobsTests
 
             // The service's check finds the version; the App hears of it with the state.
             var found = await world.Service.Get<UpdateCoordinator>().CheckNowAsync(None);
-            await UntilAsync(() => banner.IsVisible);
+            await UntilAsync(() => notices.Count == 1);
+            Assert.True(banner.IsVisible);
             Assert.Equal((Strings.Update_AvailableTitle, LocalizedFormat.Format(Strings.Update_DetailAt, "2.0.0",
                 DisplayFormatter.FormatTimestamp(found.InstallDeadline))), (banner.Title, banner.Detail));
             Assert.Equal(LocalizedFormat.Format(Strings.Update_NotificationAvailable, "2.0.0"), Assert.Single(notices).Message);

@@ -138,8 +138,10 @@ internal sealed class AppWorld : IIpcStreamFactory, IUiDispatcher, IClipboardSer
     public async ValueTask DisposeAsync()
     {
         Shell.Dispose();
-        await Client.DisposeAsync();
+        // The service goes first: its pushes stop and the App's pipe ends before the App's client
+        // is let go.
         await Service.DisposeAsync();
+        await Client.DisposeAsync();
     }
 }
 
