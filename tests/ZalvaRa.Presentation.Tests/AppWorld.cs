@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Security.Cryptography;
 using Microsoft.Extensions.Time.Testing;
 using ZalvaRa.Core.Crypto;
 using ZalvaRa.Ipc.Client;
@@ -9,10 +8,7 @@ using ZalvaRa.Presentation.Services;
 using ZalvaRa.Presentation.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 using ZalvaRa.Service.Diagnostics;
-using ZalvaRa.Installer.Actions;
-using ZalvaRa.Service.Device;
 using ZalvaRa.Service.Hosting;
-using ZalvaRa.Service.Tunnels;
 using ZalvaRa.Stubs;
 using ZalvaRa.Tests;
 
@@ -142,37 +138,6 @@ internal sealed class AppWorld : IIpcStreamFactory, IUiDispatcher, IClipboardSer
         // is let go.
         await Service.DisposeAsync();
         await Client.DisposeAsync();
-    }
-}
-
-/// <summary>
-/// The build's install-key source with its transport pointed at the stand-in and .NET's AES-GCM in
-/// place of bcrypt's.
-/// </summary>
-internal sealed class StandInKeySource(ManagementApiStandIn api) : IInstallKeySource
-{
-    public static readonly string Edition = InstallKeyTransport.Edition(typeof(TunnelManager).Assembly);
-
-    public string? Host => api.BaseAddress.Host;
-
-    public Task<InstallKeyFetch> FetchAsync(string canonicalKey, CancellationToken cancellationToken) =>
-        InstallKeyFetcher.FetchAsync(
-            new ConfigDownloader(api, null, api.BaseAddress, _ => [], ConfigDownloader.DefaultTimeout),
-            api.BaseAddress, Edition, canonicalKey, Decrypt, cancellationToken);
-
-    private static byte[]? Decrypt(byte[] key, byte[] iv, byte[] ciphertext, byte[] tag, byte[] associatedData)
-    {
-        var plaintext = new byte[ciphertext.Length];
-        try
-        {
-            using var gcm = new AesGcm(key, tag.Length);
-            gcm.Decrypt(iv, ciphertext, tag, plaintext, associatedData);
-            return plaintext;
-        }
-        catch (AuthenticationTagMismatchException)
-        {
-            return null;
-        }
     }
 }
 
