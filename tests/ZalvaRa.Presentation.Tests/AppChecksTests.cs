@@ -7,6 +7,7 @@ using ZalvaRa.Presentation.Preferences;
 using ZalvaRa.Presentation.Resources;
 using ZalvaRa.Presentation.ViewModels;
 using static ZalvaRa.Presentation.Tests.AppWorld;
+using static ZalvaRa.Tests.TestConf;
 
 namespace ZalvaRa.Presentation.Tests;
 

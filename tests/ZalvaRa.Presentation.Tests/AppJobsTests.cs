@@ -21,6 +21,7 @@ using ZalvaRa.Service.Tunnels;
 using ZalvaRa.Service.Updates;
 using ZalvaRa.Tests;
 using static ZalvaRa.Presentation.Tests.AppWorld;
+using static ZalvaRa.Tests.TestConf;
 
 namespace ZalvaRa.Presentation.Tests;
 

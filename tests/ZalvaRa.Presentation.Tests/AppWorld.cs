@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using Microsoft.Extensions.Time.Testing;
-using ZalvaRa.Core.Crypto;
 using ZalvaRa.Ipc.Client;
 using ZalvaRa.Ipc.Messages;
 using ZalvaRa.Presentation.Preferences;
@@ -11,6 +10,7 @@ using ZalvaRa.Service.Diagnostics;
 using ZalvaRa.Service.Hosting;
 using ZalvaRa.Stubs;
 using ZalvaRa.Tests;
+using static ZalvaRa.Tests.TestConf;
 
 namespace ZalvaRa.Presentation.Tests;
 
@@ -66,24 +66,6 @@ internal sealed class AppWorld : IIpcStreamFactory, IUiDispatcher, IClipboardSer
         await using var world = new AppWorld(service);
         await test(world);
     });
-
-    /// <summary>A valid .conf with fresh keys.</summary>
-    public static string Conf(string address = "10.8.0.2/32")
-    {
-        using var device = Curve25519KeyGenerator.Generate();
-        using var server = Curve25519KeyGenerator.Generate();
-        return $"""
-            [Interface]
-            PrivateKey = {device.PrivateKey.ToBase64String()}
-            Address = {address}
-            DNS = 10.8.0.1
-
-            [Peer]
-            PublicKey = {server.PublicKey.ToBase64String()}
-            Endpoint = vpn.example.org:51820
-            AllowedIPs = 0.0.0.0/0
-            """;
-    }
 
     /// <summary>A tunnel stored through another client of the service, as the CLI would.</summary>
     public async Task<TunnelDetails> AddTunnelAsync(string displayName = "Office")
