@@ -15,7 +15,8 @@ public sealed partial class ManagementApiStandIn
     private readonly Dictionary<string, (InstallKey Key, string Edition)> _keys = new(StringComparer.Ordinal);
     private readonly Dictionary<string, string> _challenges = new(StringComparer.Ordinal);
     private readonly Dictionary<string, string> _devices = new(StringComparer.Ordinal);
-    private readonly Dictionary<string, (long Serial, string Package)> _profiles = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, (long Serial, string Package, long NoticeId)> _profiles = new(StringComparer.Ordinal);
+    private long _notices;
 
     /// <summary>Every report that passed its proof: the locator, the result and the device hash.</summary>
     public List<(string Locator, string Result, string DeviceHash)> Reports { get; } = [];
@@ -25,13 +26,13 @@ public sealed partial class ManagementApiStandIn
 
     /// <summary>
     /// Publishes the configuration <paramref name="serial"/> for the devices linked with the key of
-    /// <paramref name="locator"/>; a sync with an older serial is offered it.
+    /// <paramref name="locator"/> under a new notice; a sync with an older serial is offered it.
     /// </summary>
     public void PublishProfile(string locator, long serial, string package)
     {
         lock (_state)
         {
-            _profiles[locator] = (serial, package);
+            _profiles[locator] = (serial, package, ++_notices);
         }
     }
 
@@ -113,6 +114,7 @@ public sealed partial class ManagementApiStandIn
             {
                 ["serial"] = profile.Serial,
                 ["package"] = profile.Serial > serial ? profile.Package : null,
+                ["noticeId"] = profile.NoticeId,
             });
         }
     }

@@ -136,7 +136,7 @@ public sealed class DeviceLinkTests : IDisposable
         var offered = await IpcRequestTests.NextAsync(pushed.Reader, state => state.Device!.UpdatePending);
 
         Assert.Equal((DeviceStates.Active, false), (synced.Device!.State, synced.Device.UpdatePending));
-        Assert.Equal(8, offered.Device!.UpdateSerial);
+        Assert.Equal((8, 1), (offered.Device!.UpdateSerial, offered.Device.UpdateNoticeId));
     }
 
     [Fact]

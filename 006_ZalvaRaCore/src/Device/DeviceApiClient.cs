@@ -115,7 +115,8 @@ public sealed class DeviceApiClient : IDeviceApi
     {
         var token = DeviceToken.TryParse(Text(answer, "token"), out var parsed) ? parsed : null;
         var sync = answer?["serial"] is JsonValue serial && serial.TryGetValue(out long value)
-            ? new DeviceSyncData(value, Text(answer, "package"))
+            ? new DeviceSyncData(value, Text(answer, "package"),
+                answer["noticeId"] is JsonValue notice && notice.TryGetValue(out long noticeId) ? noticeId : 0)
             : null;
         return new DeviceApiAnswer
         {

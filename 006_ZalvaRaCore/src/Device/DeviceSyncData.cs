@@ -6,7 +6,8 @@ namespace ZalvaRa.Core.Device;
 /// </summary>
 /// <param name="Serial">The serial of the server's current configuration for the device.</param>
 /// <param name="Package">The package text; <c>null</c> when the device is up to date.</param>
-public sealed record DeviceSyncData(long Serial, string? Package)
+/// <param name="NoticeId">The server's notice of that configuration, shared by every device of the company.</param>
+public sealed record DeviceSyncData(long Serial, string? Package, long NoticeId)
 {
     /// <summary>The package is left out: it holds keys.</summary>
     public override string ToString() => $"DeviceSyncData {{ Serial = {Serial}, Package = {(Package is null ? "none" : "****")} }}";

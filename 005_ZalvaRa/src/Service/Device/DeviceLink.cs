@@ -111,6 +111,7 @@ public sealed partial class DeviceLink : IDisposable
             CheckedAt = state.CheckedAt,
             UpdatePending = pending is not null,
             UpdateSerial = pending?.Serial ?? 0,
+            UpdateNoticeId = pending?.NoticeId ?? 0,
             UpdateInterruptsTunnel = pending is not null && Interrupts(snapshot),
             NeedsNewKey = state.LinkLost,
         };
@@ -247,7 +248,7 @@ public sealed partial class DeviceLink : IDisposable
 
         if (Interrupts(_manager.Snapshot) && !request.AcknowledgesInterruption)
         {
-            result = Result(ProfileOutcomes.UpdatePending) with { Serial = pending.Serial, InterruptsTunnel = true };
+            result = Result(ProfileOutcomes.UpdatePending) with { Serial = pending.Serial, NoticeId = pending.NoticeId, InterruptsTunnel = true };
             return null;
         }
 
@@ -327,11 +328,12 @@ public sealed partial class DeviceLink : IDisposable
         }
 
         _packageTunnels = await _packageTunnelNames.ReadAsync(cancellationToken).ConfigureAwait(false);
-        _pending = new DeviceUpdateOffer(sync.Serial, package);
+        _pending = new DeviceUpdateOffer(sync.Serial, package, sync.NoticeId);
         LogOffered(_logger, sync.Serial);
         return Result(ProfileOutcomes.UpdatePending) with
         {
             Serial = sync.Serial,
+            NoticeId = sync.NoticeId,
             InterruptsTunnel = Interrupts(_manager.Snapshot),
         };
     }
@@ -426,7 +428,7 @@ public sealed partial class DeviceLink : IDisposable
 }
 
 /// <summary>A configuration of the management API offered to the user: its serial and the package.</summary>
-public sealed record DeviceUpdateOffer(long Serial, string Package)
+public sealed record DeviceUpdateOffer(long Serial, string Package, long NoticeId)
 {
     /// <summary>The package is left out: it holds keys.</summary>
     public override string ToString() => $"DeviceUpdateOffer {{ Serial = {Serial} }}";
