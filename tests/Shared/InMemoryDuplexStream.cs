@@ -11,6 +11,7 @@ public sealed class InMemoryDuplexStream : Stream
 {
     private readonly Stream _input;
     private readonly Stream _output;
+    private volatile bool _disposed;
 
     private InMemoryDuplexStream(PipeReader input, PipeWriter output)
     {
@@ -33,8 +34,18 @@ public sealed class InMemoryDuplexStream : Stream
 
     public override int Read(byte[] buffer, int offset, int count) => _input.Read(buffer, offset, count);
 
-    public override ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default) =>
-        _input.ReadAsync(buffer, cancellationToken);
+    public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
+    {
+        try
+        {
+            return await _input.ReadAsync(buffer, cancellationToken).ConfigureAwait(false);
+        }
+        catch (InvalidOperationException) when (_disposed)
+        {
+            // The pipe's reader says so once it is completed; a real pipe end, as IpcClient expects, throws this.
+            throw new ObjectDisposedException(nameof(InMemoryDuplexStream));
+        }
+    }
 
     public override void Write(byte[] buffer, int offset, int count) => _output.Write(buffer, offset, count);
 
@@ -53,6 +64,7 @@ public sealed class InMemoryDuplexStream : Stream
     {
         if (disposing)
         {
+            _disposed = true;
             _output.Dispose();
             _input.Dispose();
         }
