@@ -133,6 +133,23 @@ public sealed class CommandTests
     }
 
     [Fact]
+    public async Task ANameWithPlusOrEqualsKeepsThemInItsIdAndConnects()
+    {
+        await using var harness = await StartAsync();
+        using var server = Curve25519KeyGenerator.Generate();
+
+        var created = await RunAsync(harness.Server, "", "tunnel", "new", "Dev+Test", "--address", "10.9.0.2/32",
+            "--peer-key", server.PublicKey.ToBase64String(), "--allowed-ips", "10.9.0.0/24");
+        Assert.Equal(0, created.Exit);
+        Assert.Equal(0, (await ImportAsync(harness, "Home", "--name", "Home=Office")).Exit);
+
+        var list = await RunAsync(harness.Server, "", "tunnel", "list");
+        Assert.Equal(["  Dev+Test (Dev+Test)", "  Home=Office (Home=Office)"], list.Output.Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries).Order().ToArray());
+        Assert.Equal(0, (await RunAsync(harness.Server, "", "connect", "Dev+Test")).Exit);
+        Assert.Single(harness.ServiceControl.Services);
+    }
+
+    [Fact]
     public async Task AnInvalidNewTunnelEndsOnTheServiceIssues()
     {
         await using var harness = await StartAsync();

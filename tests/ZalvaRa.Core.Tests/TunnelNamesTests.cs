@@ -8,7 +8,8 @@ public sealed class TunnelNamesTests
 
     [Theory]
     [InlineData("office-1", true)]
-    [InlineData("a.b_c$d", true)]
+    [InlineData("a.b_c+d=", true)]
+    [InlineData("a$b", false)]
     [InlineData("", false)]
     [InlineData("two words", false)]
     [InlineData("office\n", false)]
