@@ -28,16 +28,6 @@ public sealed partial class ManagementApiStandIn
         return locator;
     }
 
-    /// <summary>Revokes the key of <paramref name="locator"/>: its package and its proofs are refused.</summary>
-    public void RevokeInstallKey(string locator)
-    {
-        lock (_state)
-        {
-            _keys.Remove(locator);
-            _envelopes.Remove(locator);
-        }
-    }
-
     private void MapInstallKeyRoutes() => Map(HttpMethod.Get, InstallKeyDerivation.Folder + "*", (request, file) =>
     {
         lock (_state)

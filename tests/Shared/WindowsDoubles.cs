@@ -44,8 +44,11 @@ public sealed class PlainFileSystem : IProtectedFileSystem
 
     public async Task WriteAsync(string path, ReadOnlyMemory<byte> content, CancellationToken cancellationToken)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        await File.WriteAllBytesAsync(path, content.ToArray(), cancellationToken);
+        // Written beside the target and moved over it, as the real one does, so a reader never sees half a file.
+        var directory = Directory.CreateDirectory(Path.GetDirectoryName(path)!).FullName;
+        var temporary = Path.Combine(directory, $".{Path.GetFileName(path)}.{Guid.NewGuid():N}.tmp");
+        await File.WriteAllBytesAsync(temporary, content.ToArray(), cancellationToken);
+        File.Move(temporary, path, overwrite: true);
     }
 
     public bool Delete(string path)

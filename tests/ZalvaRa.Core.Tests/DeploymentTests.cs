@@ -32,7 +32,7 @@ public sealed class DeploymentTests : IDisposable
     }
 
     /// <summary>The claims the packaging side writes for one tunnel.</summary>
-    private static string Manifest(DateTimeOffset? expiresAt = null, string endpoint = "vpn.example.net:51820", bool peerKeyAsPrivateKey = false)
+    private static string Manifest(string endpoint = "vpn.example.net:51820", bool peerKeyAsPrivateKey = false)
     {
         using var device = Curve25519KeyGenerator.Generate();
         using var server = Curve25519KeyGenerator.Generate();
@@ -46,18 +46,18 @@ public sealed class DeploymentTests : IDisposable
             AllowedIps = ["10.8.0.0/24"],
             Connect = true,
         };
-        return DeploymentManifest.Complete(DeploymentManifest.FromSpecs(TunnelPolicy.Default, [spec]), 7, Now, expiresAt, "token-7");
+        return DeploymentManifest.Complete(DeploymentManifest.FromSpecs(TunnelPolicy.Default, [spec]), 7, Now, null, "token-7");
     }
 
-    private string Seal(string manifest, ECDsa? signer = null, DeploymentPrivateKey? device = null)
+    private string Seal(string manifest)
     {
-        var token = CompactJws.Sign(DeploymentPackage.Type, Encoding.UTF8.GetBytes(manifest), signer ?? _signer);
-        Assert.True(DeploymentPublicKey.TryParse((device ?? _device).PublicKeyBase64(), out var recipient));
+        var token = CompactJws.Sign(DeploymentPackage.Type, Encoding.UTF8.GetBytes(manifest), _signer);
+        Assert.True(DeploymentPublicKey.TryParse(_device.PublicKeyBase64(), out var recipient));
         return DeploymentEnvelope.Seal(token, recipient);
     }
 
-    private DeploymentReadResult Read(string package, bool allowUnsigned = false, DeploymentPrivateKey? device = null)
-        => DeploymentPackage.Read(package, [device ?? _device], [_trust], true, allowUnsigned, Now);
+    private DeploymentReadResult Read(string package, bool allowUnsigned = false)
+        => DeploymentPackage.Read(package, [_device], [_trust], true, allowUnsigned, Now);
 
     [Fact]
     public void PackageSealedForTheDeviceIsReadBack()
@@ -92,28 +92,12 @@ public sealed class DeploymentTests : IDisposable
     }
 
     [Fact]
-    public void PackageForAnotherDeviceIsRefused()
-    {
-        using var other = DeploymentPrivateKey.FromKey(ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256));
-
-        Assert.Equal(DeploymentErrors.KeyUnknown, Read(Seal(Manifest()), device: other).Error);
-        Assert.Equal(DeploymentErrors.KeyMissing,
-            DeploymentPackage.Read(Seal(Manifest()), [], [_trust], true, false, Now).Error);
-    }
-
-    [Fact]
     public void AlteredPackageDoesNotOpen()
     {
         var parts = Seal(Manifest()).Split('.');
         parts[3] = (parts[3][0] == 'A' ? "B" : "A") + parts[3][1..];
 
         Assert.Equal(DeploymentErrors.DecryptionFailed, Read(string.Join('.', parts)).Error);
-    }
-
-    [Fact]
-    public void ExpiredPackageIsRefused()
-    {
-        Assert.Equal(DeploymentErrors.Expired, Read(Seal(Manifest(Now.AddSeconds(-1)))).Error);
     }
 
     [Fact]

@@ -48,7 +48,7 @@ public sealed class PolicyDocumentTests
 
         Assert.Equal("restrictive", resolved.Source);
         Assert.Equal(PolicyErrors.Invalid, resolved.Error);
-        Assert.All(TunnelPolicy.Operations, operation => Assert.Equal(PolicyAudiences.Nobody, resolved.Policy.AudienceOf(operation)));
+        Assert.All(TunnelOperations.All, operation => Assert.Equal(PolicyAudiences.Nobody, resolved.Policy.AudienceOf(operation)));
     }
 
     [Fact]

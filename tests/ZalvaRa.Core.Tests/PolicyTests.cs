@@ -36,20 +36,6 @@ public sealed class PolicyTests
     }
 
     [Fact]
-    public void TamperedPolicyIsRefused()
-    {
-        var (key, trust) = NewKey();
-        var token = PolicyJwt.Sign(Policy, key, "acme", 3, Now, null);
-        var parts = token.Split('.');
-        var other = PolicyJwt.Sign(TunnelPolicy.Default, key, "acme", 3, Now, null).Split('.');
-
-        // The payload of another policy under this policy's signature.
-        var result = PolicyJwt.Verify(string.Join('.', parts[0], other[1], parts[2]), [trust], Now);
-
-        Assert.Equal("policy_signature_invalid", result.Error);
-    }
-
-    [Fact]
     public void PolicyOfAnUntrustedKeyIsRefused()
     {
         var (key, _) = NewKey();

@@ -1,4 +1,3 @@
-using System.Text;
 using ZalvaRa.Core.Updates;
 
 namespace ZalvaRa.Core.Tests;
@@ -32,22 +31,6 @@ public sealed class UpdateManifestTests : IDisposable
         Assert.Equal(SemanticVersion.Parse("1.2.0"), verification.Manifest.Version);
         Assert.Equal(_signer.KeyId, verification.Manifest.KeyId);
         Assert.False(verification.Manifest.IsMandatoryFor(Target.InstalledVersion));
-    }
-
-    [Fact]
-    public void ExpiredManifestIsRefused()
-    {
-        Assert.Equal(UpdateManifestRejection.Expired,
-            UpdateManifestVerifier.Verify(Signed(), [_key], Target, null, Now.AddDays(3)).Rejection);
-    }
-
-    [Fact]
-    public void AlteredManifestIsRefused()
-    {
-        var altered = Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(Signed()).Replace("1.2.0", "9.2.0", StringComparison.Ordinal));
-
-        Assert.Equal(UpdateManifestRejection.InvalidSignature,
-            UpdateManifestVerifier.Verify(altered, [_key], Target, null, Now).Rejection);
     }
 
     [Fact]

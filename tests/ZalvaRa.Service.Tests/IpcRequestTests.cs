@@ -187,7 +187,7 @@ public sealed class IpcRequestTests
         var tunnel = await ImportAsync(user);
         await File.WriteAllBytesAsync(harness.Paths.PlainPolicyFile, TunnelPolicyParser.Serialize(TunnelPolicy.Default with
         {
-            Rules = TunnelPolicy.Operations.ToDictionary(operation => operation,
+            Rules = TunnelOperations.All.ToDictionary(operation => operation,
                 operation => operation == "connect" ? PolicyAudiences.Administrators : PolicyAudiences.Everyone),
         }));
 

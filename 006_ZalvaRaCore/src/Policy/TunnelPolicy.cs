@@ -32,10 +32,6 @@ public sealed record TunnelPolicy
 
     public DateTimeOffset? ExpiresAt { get; init; }
 
-    /// <summary>The nine operations a policy sets an audience for.</summary>
-    public static IReadOnlyList<string> Operations { get; } =
-        ["add", "edit", "delete", "import", "connect", "disconnect", "viewDetails", "profileUpdate", "diagnostics"];
-
     /// <summary>No policy: everyone may do everything.</summary>
     public static TunnelPolicy Default { get; } = WithAudience(PolicyAudiences.Everyone);
 
@@ -55,5 +51,5 @@ public sealed record TunnelPolicy
             || (displayName is not null && TunnelDisplayName.AreSame(entry, displayName)));
 
     private static TunnelPolicy WithAudience(string audience)
-        => new() { Rules = Operations.ToDictionary(operation => operation, _ => audience, StringComparer.Ordinal) };
+        => new() { Rules = TunnelOperations.All.ToDictionary(operation => operation, _ => audience, StringComparer.Ordinal) };
 }

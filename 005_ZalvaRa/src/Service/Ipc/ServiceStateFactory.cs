@@ -53,7 +53,7 @@ public static class ServiceStateFactory
             CanViewDetails = Can("viewDetails"),
             // The operations the policy closes to everyone: the client names the organisation as
             // the reason, where an audience of administrators only asks for elevation.
-            OperationsManagedByPolicy = TunnelPolicy.Operations
+            OperationsManagedByPolicy = TunnelOperations.All
                 .Where(operation => rules.AudienceOf(operation) == PolicyAudiences.Nobody).ToList(),
             PolicySource = tunnelPolicy.Resolved.Source,
             PolicyErrorCode = tunnelPolicy.Resolved.Error,

@@ -165,7 +165,7 @@ public sealed partial class TunnelPolicyProvider : ITunnelPolicyProvider, IDispo
         {
             return false;
         }
-        foreach (var operation in TunnelPolicy.Operations)
+        foreach (var operation in TunnelOperations.All)
         {
             if (first.AudienceOf(operation) != second.AudienceOf(operation))
             {

@@ -353,7 +353,7 @@ public sealed partial class PackageInstaller(
             }
         }
 
-        foreach (var operation in TunnelPolicy.Operations)
+        foreach (var operation in TunnelOperations.All)
         {
             if (WidthOf(offered.AudienceOf(operation)) > WidthOf(current.AudienceOf(operation)))
             {
@@ -539,7 +539,7 @@ public sealed partial class PackageInstaller(
             TokenId = content.TokenId,
             IsSigned = content.IsSigned,
             SignerKeyId = content.SignerKeyId,
-            Rules = TunnelPolicy.Operations.ToDictionary(operation => operation, policy.AudienceOf, StringComparer.Ordinal),
+            Rules = TunnelOperations.All.ToDictionary(operation => operation, policy.AudienceOf, StringComparer.Ordinal),
             LockedTunnels = policy.LockedTunnels,
             Installed = installed,
             Tunnels = content.Tunnels.Select((tunnel, index) => new PackageTunnel

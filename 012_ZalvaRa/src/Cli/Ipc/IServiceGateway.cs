@@ -8,8 +8,6 @@ namespace ZalvaRa.Cli.Ipc;
 /// <summary>The service operations the commands call, without the IPC behind them.</summary>
 internal interface IServiceGateway : IAsyncDisposable
 {
-    Task<ServiceState> GetStateAsync(CancellationToken cancellationToken);
-
     Task<TunnelList> ListTunnelsAsync(CancellationToken cancellationToken);
 
     Task<TunnelDetails> ImportTunnelAsync(ImportTunnelRequest request, CancellationToken cancellationToken);
@@ -18,23 +16,9 @@ internal interface IServiceGateway : IAsyncDisposable
 
     Task<TunnelList> DeleteTunnelAsync(string name, CancellationToken cancellationToken);
 
-    Task<PackageReport> ImportPackageAsync(PackageRequest request, CancellationToken cancellationToken);
-
-    Task<PackageReport> VerifyPackageAsync(PackageRequest request, CancellationToken cancellationToken);
-
     Task<ServiceState> ConnectAsync(string name, CancellationToken cancellationToken);
 
     Task<ServiceState> DisconnectAsync(CancellationToken cancellationToken);
-
-    Task<UpdateStatus> GetUpdateStatusAsync(CancellationToken cancellationToken);
-
-    Task<UpdateStatus> CheckForUpdatesAsync(CancellationToken cancellationToken);
-
-    Task<UpdateStatus> InstallUpdateAsync(CancellationToken cancellationToken);
-
-    Task<ProfileResult> UpdateProfileAsync(CancellationToken cancellationToken);
-
-    Task<ProfileResult> ApplyProfileUpdateAsync(ApplyProfileUpdateRequest request, CancellationToken cancellationToken);
 
     Task<DiagnosticsReceipt> SendDiagnosticsAsync(DiagnosticsRequest request, CancellationToken cancellationToken);
 }
