@@ -40,8 +40,6 @@ public sealed class ConfiguratorApi
     private static readonly string[] _operatorRights = [.. _readerRights, "creer", "revoquer", "chercher_annuaire", "parcourir_annuaire"];
     private static readonly string[] _tenantAdminRights = [.. _operatorRights, "gerer_profils", "modifier_nom_tunnel", "profil_admin", "codes"];
     private static readonly string[] _adminRights = [.. _tenantAdminRights, "global"];
-    private static readonly JsonObject[] _destinations =
-        [new() { ["id"] = "intranet", ["label"] = "Intranet", ["host"] = "10.0.0.10", ["proto"] = "tcp", ["port"] = "443" }];
 
     private readonly ManagementApiStandIn _server;
     private readonly object _gate = new();
@@ -54,6 +52,7 @@ public sealed class ConfiguratorApi
     private readonly Dictionary<string, Account> _refresh = new(StringComparer.Ordinal);
     private readonly List<Peer> _peers = [];
     private readonly List<Profile> _profiles = [new() { Name = "Admin", First = 1, Last = 99, IsSystem = true }];
+    private readonly List<Destination> _destinations = [];
     private readonly List<Person> _directory = [];
     private readonly List<(Guid Id, string Name, Guid? Parent)> _units = [];
 
@@ -135,6 +134,14 @@ public sealed class ConfiguratorApi
         lock (_gate)
         {
             _profiles.Add(new Profile { Tenant = tenant, Name = name, First = first, Last = last });
+        }
+    }
+
+    public void AddDestination(string id, string label, string host, string protocol, int port)
+    {
+        lock (_gate)
+        {
+            _destinations.Add(new Destination(id, label, host, protocol, port));
         }
     }
 
@@ -601,7 +608,7 @@ public sealed class ConfiguratorApi
         Tenanted(HttpMethod.Get, "profiles", "lire", (_, _, tenant) => Ok(new JsonArray(
             [.. ProfilesOf(tenant).Select(profile => new JsonObject { ["nom"] = profile.Name, ["premiere"] = profile.First, ["derniere"] = profile.Last })])));
         Tenanted(HttpMethod.Get, "admin/profiles", "gerer_profils", (_, _, tenant) => Ok(new JsonArray([.. ProfilesOf(tenant).Select(ProfileJson)])));
-        Tenanted(HttpMethod.Get, "destinations", "gerer_profils", (_, _, _) => Ok(new JsonArray([.. _destinations.Select(destination => destination.DeepClone())])));
+        Tenanted(HttpMethod.Get, "destinations", "gerer_profils", (_, _, _) => Ok(new JsonArray([.. _destinations.Select(DestinationJson)])));
         Tenanted(HttpMethod.Post, "admin/profiles", "gerer_profils", (call, _, tenant) =>
         {
             string? name = call.Text("name");
@@ -638,7 +645,7 @@ public sealed class ConfiguratorApi
             return Refuse(HttpStatusCode.Conflict, "plage_chevauche");
         }
 
-        if (destinations.Any(id => !_destinations.Any(known => known["id"]!.GetValue<string>() == id)))
+        if (destinations.Any(id => !_destinations.Exists(known => known.Id == id)))
         {
             return Refuse(HttpStatusCode.BadRequest, "destination_refusee");
         }
@@ -665,6 +672,12 @@ public sealed class ConfiguratorApi
         ["tenant"] = profile.Tenant, ["name"] = profile.Name, ["first"] = profile.First, ["last"] = profile.Last,
         ["apiAllowed"] = profile.ApiAllowed, ["systeme"] = profile.IsSystem,
         ["destinations"] = new JsonArray([.. profile.Destinations.Select(id => JsonValue.Create(id))]),
+    };
+
+    private static JsonObject DestinationJson(Destination destination) => new()
+    {
+        ["id"] = destination.Id, ["label"] = destination.Label, ["host"] = destination.Host, ["proto"] = destination.Protocol,
+        ["port"] = destination.Port,
     };
 
     // ------------------------------------------------------------------ the directory
@@ -1086,6 +1099,8 @@ public sealed class ConfiguratorApi
         public bool IsSystem { get; init; }
         public string[] Destinations { get; set; } = [];
     }
+
+    private sealed record Destination(string Id, string Label, string Host, string Protocol, int Port);
 
     private sealed record Person(Guid ObjectGuid, string Upn, string DisplayName, string Login, Guid? Unit);
 }

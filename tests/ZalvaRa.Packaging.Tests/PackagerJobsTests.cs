@@ -364,6 +364,7 @@ public sealed class PackagerJobsTests
     public async Task AProfileIsCreatedEditedThenDeleted()
     {
         using var world = new PackagerWorld();
+        world.Api.AddDestination("intranet", "Intranet", "intranet.example.org", "tcp", 443);
         var shell = await world.EnrolAsync();
         var profiles = shell.Profiles;
         await ShowAsync(shell, profiles, profiles.LoadCommand);
