@@ -145,11 +145,11 @@ public sealed class ConfiguratorApi
         }
     }
 
-    public void AddDirectoryUser(Guid objectGuid, string upn, string displayName, string login, Guid? unit = null)
+    public void AddDirectoryUser(Guid objectGuid, string upn, string displayName, string login, Guid? unit = null, bool enabled = true)
     {
         lock (_gate)
         {
-            _directory.Add(new Person(objectGuid, upn, displayName, login, unit));
+            _directory.Add(new Person(objectGuid, upn, displayName, login, unit, enabled));
         }
     }
 
@@ -727,7 +727,7 @@ public sealed class ConfiguratorApi
     private JsonObject PersonJson(Person person) => new()
     {
         ["objectGuid"] = person.ObjectGuid, ["upn"] = person.Upn, ["displayName"] = person.DisplayName,
-        ["sAMAccountName"] = person.Login, ["enabled"] = true,
+        ["sAMAccountName"] = person.Login, ["enabled"] = person.Enabled,
         ["existingAccesses"] = _peers.Count(peer => peer.ObjectGuid == person.ObjectGuid.ToString() && peer.Status != "revoked"),
     };
 
@@ -1102,5 +1102,5 @@ public sealed class ConfiguratorApi
 
     private sealed record Destination(string Id, string Label, string Host, string Protocol, int Port);
 
-    private sealed record Person(Guid ObjectGuid, string Upn, string DisplayName, string Login, Guid? Unit);
+    private sealed record Person(Guid ObjectGuid, string Upn, string DisplayName, string Login, Guid? Unit, bool Enabled);
 }

@@ -263,6 +263,30 @@ public sealed class PackagerJobsTests
     }
 
     [Fact]
+    public async Task TheDirectoryPickerRefusesADisabledAccount()
+    {
+        using var world = new PackagerWorld();
+        world.Api.AddDirectoryUser(Guid.NewGuid(), "dora@acme.test", "Dora Lind", "dora.lind", enabled: false);
+        var shell = await world.EnrolAsync();
+        string? refusal = null;
+        world.Picking = async picker =>
+        {
+            picker.Query = "dora";
+            await picker.SearchCommand.ExecuteAsync(null);
+            Assert.False(picker.ChooseCommand.CanExecute(null));
+            await picker.ChooseCommand.ExecuteAsync(null);
+            refusal = picker.ErrorText;
+            return picker.Chosen is not null;
+        };
+
+        var form = shell.NewAccess;
+        await ShowAsync(shell, form, form.LoadProfilesCommand);
+        await form.ChooseFromDirectoryCommand.ExecuteAsync(null);
+        Assert.Equal(Text("Directory_ReasonDisabled"), refusal);
+        Assert.Equal(string.Empty, form.Upn);
+    }
+
+    [Fact]
     public async Task ANewInstallKeyIsShownOnce()
     {
         using var world = new PackagerWorld();
