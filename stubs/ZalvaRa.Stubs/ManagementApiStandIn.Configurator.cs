@@ -161,12 +161,15 @@ public sealed class ConfiguratorApi
         }
     }
 
-    /// <summary>Issues a configurator code for <paramref name="account"/>, as the codes route does; returns its text.</summary>
-    public string IssueCode(string account, string email, string tenant, string role, string createdBy = "stand-in")
+    /// <summary>
+    /// Issues a configurator code for <paramref name="account"/>, valid <paramref name="hours"/> hours, as the codes route
+    /// does; returns its text.
+    /// </summary>
+    public string IssueCode(string account, string email, string tenant, string role, string createdBy = "stand-in", int hours = 24)
     {
         lock (_gate)
         {
-            return Issue(_codes, account, email, tenant, role, "ZalvaRa", 24, createdBy).Text;
+            return Issue(_codes, account, email, tenant, role, "ZalvaRa", hours, createdBy).Text;
         }
     }
 
@@ -808,15 +811,19 @@ public sealed class ConfiguratorApi
     {
         ["id"] = code.Id, ["application"] = code.Application, ["compte"] = code.Account, ["courriel"] = Masked(code.Email),
         ["genre"] = "configurateur", ["tenant"] = code.Tenant, ["creeLe"] = code.CreatedAt, ["creePar"] = code.CreatedBy,
-        ["expireLe"] = code.ExpiresAt, ["etat"] = code.State, ["reclameLe"] = code.ClaimedAt, ["confirmeLe"] = code.ConfirmedAt,
+        ["expireLe"] = code.ExpiresAt, ["etat"] = StateOf(code), ["reclameLe"] = code.ClaimedAt, ["confirmeLe"] = code.ConfirmedAt,
         ["consommeLe"] = code.ConfirmedAt, ["revoqueLe"] = code.RevokedAt, ["nipEnvois"] = code.PinSends,
     };
 
     private static JsonObject AppCodeJson(Code code) => new()
     {
         ["id"] = code.Id, ["application"] = code.Application, ["compte"] = code.Account, ["creeLe"] = code.CreatedAt,
-        ["creePar"] = code.CreatedBy, ["expireLe"] = code.ExpiresAt, ["etat"] = code.State, ["revoqueLe"] = code.RevokedAt,
+        ["creePar"] = code.CreatedBy, ["expireLe"] = code.ExpiresAt, ["etat"] = StateOf(code), ["revoqueLe"] = code.RevokedAt,
     };
+
+    /// <summary>The state a code is listed in: one neither used nor revoked is expired past its expiry.</summary>
+    private static string StateOf(Code code)
+        => code.State is not ("utilise" or "revoque") && code.ExpiresAt < DateTimeOffset.UtcNow ? "expire" : code.State;
 
     // ------------------------------------------------------------------ API keys and tenant administrators
 

@@ -338,6 +338,19 @@ public sealed class PackagerJobsTests
     }
 
     [Fact]
+    public async Task AConfiguratorCodePastItsExpiryIsListedAsExpiredWithoutARevokeAction()
+    {
+        using var world = new PackagerWorld();
+        var shell = await world.EnrolAsync();
+        world.Api.IssueCode("late@acme.test", "late@acme.test", Tenant, "VpnOperator", hours: -1);
+        await ShowAsync(shell, shell.Codes, shell.Codes.LoadCommand);
+
+        var expired = shell.Codes.ConfiguratorCodes.Single(item => item.Primary == "late@acme.test");
+        Assert.Equal(Text("Codes_State_expire"), expired.State);
+        Assert.Empty(expired.Actions);
+    }
+
+    [Fact]
     public async Task AnApiKeyIsCreatedThenRotatedWithAnOverlapAndEachSecretShown()
     {
         using var world = new PackagerWorld();
