@@ -40,8 +40,6 @@ public sealed class ConfiguratorApi
     private static readonly string[] _operatorRights = [.. _readerRights, "creer", "revoquer", "chercher_annuaire", "parcourir_annuaire"];
     private static readonly string[] _tenantAdminRights = [.. _operatorRights, "gerer_profils", "modifier_nom_tunnel", "profil_admin", "codes"];
     private static readonly string[] _adminRights = [.. _tenantAdminRights, "global"];
-    private static readonly JsonObject[] _destinations =
-        [new() { ["id"] = "intranet", ["label"] = "Intranet", ["host"] = "10.0.0.10", ["proto"] = "tcp", ["port"] = "443" }];
 
     private readonly ManagementApiStandIn _server;
     private readonly object _gate = new();
@@ -54,6 +52,7 @@ public sealed class ConfiguratorApi
     private readonly Dictionary<string, Account> _refresh = new(StringComparer.Ordinal);
     private readonly List<Peer> _peers = [];
     private readonly List<Profile> _profiles = [new() { Name = "Admin", First = 1, Last = 99, IsSystem = true }];
+    private readonly List<Destination> _destinations = [];
     private readonly List<Person> _directory = [];
     private readonly List<(Guid Id, string Name, Guid? Parent)> _units = [];
 
@@ -138,11 +137,19 @@ public sealed class ConfiguratorApi
         }
     }
 
-    public void AddDirectoryUser(Guid objectGuid, string upn, string displayName, string login, Guid? unit = null)
+    public void AddDestination(string id, string label, string host, string protocol, int port)
     {
         lock (_gate)
         {
-            _directory.Add(new Person(objectGuid, upn, displayName, login, unit));
+            _destinations.Add(new Destination(id, label, host, protocol, port));
+        }
+    }
+
+    public void AddDirectoryUser(Guid objectGuid, string upn, string displayName, string login, Guid? unit = null, bool enabled = true)
+    {
+        lock (_gate)
+        {
+            _directory.Add(new Person(objectGuid, upn, displayName, login, unit, enabled));
         }
     }
 
@@ -154,12 +161,15 @@ public sealed class ConfiguratorApi
         }
     }
 
-    /// <summary>Issues a configurator code for <paramref name="account"/>, as the codes route does; returns its text.</summary>
-    public string IssueCode(string account, string email, string tenant, string role, string createdBy = "stand-in")
+    /// <summary>
+    /// Issues a configurator code for <paramref name="account"/>, valid <paramref name="hours"/> hours, as the codes route
+    /// does; returns its text.
+    /// </summary>
+    public string IssueCode(string account, string email, string tenant, string role, string createdBy = "stand-in", int hours = 24)
     {
         lock (_gate)
         {
-            return Issue(_codes, account, email, tenant, role, "ZalvaRa", 24, createdBy).Text;
+            return Issue(_codes, account, email, tenant, role, "ZalvaRa", hours, createdBy).Text;
         }
     }
 
@@ -601,7 +611,7 @@ public sealed class ConfiguratorApi
         Tenanted(HttpMethod.Get, "profiles", "lire", (_, _, tenant) => Ok(new JsonArray(
             [.. ProfilesOf(tenant).Select(profile => new JsonObject { ["nom"] = profile.Name, ["premiere"] = profile.First, ["derniere"] = profile.Last })])));
         Tenanted(HttpMethod.Get, "admin/profiles", "gerer_profils", (_, _, tenant) => Ok(new JsonArray([.. ProfilesOf(tenant).Select(ProfileJson)])));
-        Tenanted(HttpMethod.Get, "destinations", "gerer_profils", (_, _, _) => Ok(new JsonArray([.. _destinations.Select(destination => destination.DeepClone())])));
+        Tenanted(HttpMethod.Get, "destinations", "gerer_profils", (_, _, _) => Ok(new JsonArray([.. _destinations.Select(DestinationJson)])));
         Tenanted(HttpMethod.Post, "admin/profiles", "gerer_profils", (call, _, tenant) =>
         {
             string? name = call.Text("name");
@@ -638,7 +648,7 @@ public sealed class ConfiguratorApi
             return Refuse(HttpStatusCode.Conflict, "plage_chevauche");
         }
 
-        if (destinations.Any(id => !_destinations.Any(known => known["id"]!.GetValue<string>() == id)))
+        if (destinations.Any(id => !_destinations.Exists(known => known.Id == id)))
         {
             return Refuse(HttpStatusCode.BadRequest, "destination_refusee");
         }
@@ -665,6 +675,12 @@ public sealed class ConfiguratorApi
         ["tenant"] = profile.Tenant, ["name"] = profile.Name, ["first"] = profile.First, ["last"] = profile.Last,
         ["apiAllowed"] = profile.ApiAllowed, ["systeme"] = profile.IsSystem,
         ["destinations"] = new JsonArray([.. profile.Destinations.Select(id => JsonValue.Create(id))]),
+    };
+
+    private static JsonObject DestinationJson(Destination destination) => new()
+    {
+        ["id"] = destination.Id, ["label"] = destination.Label, ["host"] = destination.Host, ["proto"] = destination.Protocol,
+        ["port"] = destination.Port,
     };
 
     // ------------------------------------------------------------------ the directory
@@ -714,7 +730,7 @@ public sealed class ConfiguratorApi
     private JsonObject PersonJson(Person person) => new()
     {
         ["objectGuid"] = person.ObjectGuid, ["upn"] = person.Upn, ["displayName"] = person.DisplayName,
-        ["sAMAccountName"] = person.Login, ["enabled"] = true,
+        ["sAMAccountName"] = person.Login, ["enabled"] = person.Enabled,
         ["existingAccesses"] = _peers.Count(peer => peer.ObjectGuid == person.ObjectGuid.ToString() && peer.Status != "revoked"),
     };
 
@@ -795,15 +811,19 @@ public sealed class ConfiguratorApi
     {
         ["id"] = code.Id, ["application"] = code.Application, ["compte"] = code.Account, ["courriel"] = Masked(code.Email),
         ["genre"] = "configurateur", ["tenant"] = code.Tenant, ["creeLe"] = code.CreatedAt, ["creePar"] = code.CreatedBy,
-        ["expireLe"] = code.ExpiresAt, ["etat"] = code.State, ["reclameLe"] = code.ClaimedAt, ["confirmeLe"] = code.ConfirmedAt,
+        ["expireLe"] = code.ExpiresAt, ["etat"] = StateOf(code), ["reclameLe"] = code.ClaimedAt, ["confirmeLe"] = code.ConfirmedAt,
         ["consommeLe"] = code.ConfirmedAt, ["revoqueLe"] = code.RevokedAt, ["nipEnvois"] = code.PinSends,
     };
 
     private static JsonObject AppCodeJson(Code code) => new()
     {
         ["id"] = code.Id, ["application"] = code.Application, ["compte"] = code.Account, ["creeLe"] = code.CreatedAt,
-        ["creePar"] = code.CreatedBy, ["expireLe"] = code.ExpiresAt, ["etat"] = code.State, ["revoqueLe"] = code.RevokedAt,
+        ["creePar"] = code.CreatedBy, ["expireLe"] = code.ExpiresAt, ["etat"] = StateOf(code), ["revoqueLe"] = code.RevokedAt,
     };
+
+    /// <summary>The state a code is listed in: one neither used nor revoked is expired past its expiry.</summary>
+    private static string StateOf(Code code)
+        => code.State is not ("utilise" or "revoque") && code.ExpiresAt < DateTimeOffset.UtcNow ? "expire" : code.State;
 
     // ------------------------------------------------------------------ API keys and tenant administrators
 
@@ -1087,5 +1107,7 @@ public sealed class ConfiguratorApi
         public string[] Destinations { get; set; } = [];
     }
 
-    private sealed record Person(Guid ObjectGuid, string Upn, string DisplayName, string Login, Guid? Unit);
+    private sealed record Destination(string Id, string Label, string Host, string Protocol, int Port);
+
+    private sealed record Person(Guid ObjectGuid, string Upn, string DisplayName, string Login, Guid? Unit, bool Enabled);
 }

@@ -263,6 +263,30 @@ public sealed class PackagerJobsTests
     }
 
     [Fact]
+    public async Task TheDirectoryPickerRefusesADisabledAccount()
+    {
+        using var world = new PackagerWorld();
+        world.Api.AddDirectoryUser(Guid.NewGuid(), "dora@acme.test", "Dora Lind", "dora.lind", enabled: false);
+        var shell = await world.EnrolAsync();
+        string? refusal = null;
+        world.Picking = async picker =>
+        {
+            picker.Query = "dora";
+            await picker.SearchCommand.ExecuteAsync(null);
+            Assert.False(picker.ChooseCommand.CanExecute(null));
+            await picker.ChooseCommand.ExecuteAsync(null);
+            refusal = picker.ErrorText;
+            return picker.Chosen is not null;
+        };
+
+        var form = shell.NewAccess;
+        await ShowAsync(shell, form, form.LoadProfilesCommand);
+        await form.ChooseFromDirectoryCommand.ExecuteAsync(null);
+        Assert.Equal(Text("Directory_ReasonDisabled"), refusal);
+        Assert.Equal(string.Empty, form.Upn);
+    }
+
+    [Fact]
     public async Task ANewInstallKeyIsShownOnce()
     {
         using var world = new PackagerWorld();
@@ -311,6 +335,19 @@ public sealed class PackagerJobsTests
         enrolment.Code.Set(code);
         await enrolment.ContinueCommand.ExecuteAsync(null);
         Assert.Equal(Text("ApiError_code_invalide", "ZalvaRa"), enrolment.Error);
+    }
+
+    [Fact]
+    public async Task AConfiguratorCodePastItsExpiryIsListedAsExpiredWithoutARevokeAction()
+    {
+        using var world = new PackagerWorld();
+        var shell = await world.EnrolAsync();
+        world.Api.IssueCode("late@acme.test", "late@acme.test", Tenant, "VpnOperator", hours: -1);
+        await ShowAsync(shell, shell.Codes, shell.Codes.LoadCommand);
+
+        var expired = shell.Codes.ConfiguratorCodes.Single(item => item.Primary == "late@acme.test");
+        Assert.Equal(Text("Codes_State_expire"), expired.State);
+        Assert.Empty(expired.Actions);
     }
 
     [Fact]
@@ -364,6 +401,7 @@ public sealed class PackagerJobsTests
     public async Task AProfileIsCreatedEditedThenDeleted()
     {
         using var world = new PackagerWorld();
+        world.Api.AddDestination("intranet", "Intranet", "intranet.example.org", "tcp", 443);
         var shell = await world.EnrolAsync();
         var profiles = shell.Profiles;
         await ShowAsync(shell, profiles, profiles.LoadCommand);
