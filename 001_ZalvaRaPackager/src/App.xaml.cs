@@ -104,12 +104,16 @@ public sealed partial class App : Application, IDisposable
             Directory.CreateDirectory(paths.Root);
             Directory.CreateDirectory(paths.Logs);
 
-            // The edition check inside BuildHost throws InvalidOperationException, which is why
-            // that type is caught below alongside the file errors.
+            // The edition check inside BuildHost throws InvalidOperationException when the shell is
+            // first resolved, which is why the shell is resolved here and that type is caught below
+            // alongside the file errors.
             _host = BuildHost(vendor, paths);
+            _host.Services.GetRequiredService<PackagerShellViewModel>();
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
         {
+            _host?.Dispose();
+            _host = null;
             MessageBox.Show(PackagerText.Format("App_FatalMessage", paths.Logs),
                 PackagerStrings.App_FatalTitle, MessageBoxButton.OK, MessageBoxImage.Error);
             // Exit code 1 separates a failed start from the normal exit of a second copy above.
