@@ -109,7 +109,6 @@ public sealed class ConnectionNotificationPlanner
                     ConnectionNotificationKind.Error, "Notify_ErrorTitle", "Notify_ErrorMessage", tunnel, errorCode);
 
             case "disconnected":
-                _lostTunnel = null;
                 return null;
 
             default:
