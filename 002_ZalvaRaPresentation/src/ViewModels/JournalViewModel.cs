@@ -288,7 +288,7 @@ public sealed partial class JournalViewModel : ObservableObject, IDisposable
     {
         if (!_disposed)
         {
-            Add(entry);
+            Add(Shown(entry));
         }
     });
 
