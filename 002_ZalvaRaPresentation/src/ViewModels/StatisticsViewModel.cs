@@ -287,6 +287,12 @@ public sealed partial class StatisticsViewModel : ObservableObject, IDisposable
         try
         {
             TunnelDetails details = await _service.GetTunnelAsync(tunnel, cancellationToken);
+            // The tunnel ended or changed while fetching; Apply already handled the new state.
+            if (!string.Equals(tunnel, _activeTunnel, StringComparison.Ordinal))
+            {
+                return;
+            }
+
             // The tunnel is recorded only after a successful fetch, so a failed load leaves no
             // tunnel marked as shown and Apply retries on the next mismatch.
             _detailsTunnel = tunnel;
