@@ -123,10 +123,10 @@ public sealed partial class UninstallCleanup
     /// </summary>
     public static bool TryParse(IReadOnlyList<string> args, out bool purge)
     {
-        // The single flag is true if either category was requested. For example, --purge-logs
-        // alone gives purge=true.
+        // The single flag is true only if both categories were requested. A request for only one
+        // category cannot be expressed by it, so it purges neither rather than both.
         var parsed = TryParse(args, out var purgeTunnels, out var purgeLogs);
-        purge = purgeTunnels || purgeLogs;
+        purge = purgeTunnels && purgeLogs;
         return parsed;
     }
 
