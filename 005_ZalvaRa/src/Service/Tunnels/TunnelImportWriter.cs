@@ -38,11 +38,13 @@ public sealed class TunnelImportWriter
         // import can neither replace one of its own tunnels nor bring its
         // configurations under IDs that collide.
         var planned = new List<(TunnelConfiguration Configuration, bool Replaced)>();
+        var claimedIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var configuration in configurations)
         {
             var displayName = configuration.EffectiveDisplayName;
             var previous = existing.FirstOrDefault(
-                entry => TunnelDisplayName.AreSame(entry.DisplayName, displayName));
+                entry => !claimedIds.Contains(entry.Id)
+                    && TunnelDisplayName.AreSame(entry.DisplayName, displayName));
 
             // Reusing the ID of the tunnel with the same display name makes the save overwrite
             // that tunnel.
@@ -50,6 +52,7 @@ public sealed class TunnelImportWriter
             // Adding the ID here keeps later configurations in this batch from being given the
             // same new ID.
             usedIds.Add(id);
+            claimedIds.Add(id);
 
             // A copy is stored so that the ID becomes the Name while the display name is carried
             // separately.
