@@ -118,6 +118,12 @@ public sealed partial class TunnelManager : IDisposable
 
                 throw new TunnelOperationException("tunnel_failed", exception);
             }
+            catch (Exception)
+            {
+                Publish(new ConnectionSnapshot("failed", configuration.Name, null, null, 0, 0, "tunnel_failed") { ActiveDisplayName = displayName });
+
+                throw;
+            }
             finally
             {
                 CryptographicOperations.ZeroMemory(text);
@@ -390,6 +396,12 @@ public sealed partial class TunnelManager : IDisposable
             Publish(current with { Status = "failed", ErrorCode = "tunnel_failed" });
 
             throw new TunnelOperationException("tunnel_failed", exception);
+        }
+        catch (Exception)
+        {
+            Publish(current with { Status = "failed", ErrorCode = "tunnel_failed" });
+
+            throw;
         }
 
         LogDisconnected(_logger, name);
