@@ -18,10 +18,11 @@ namespace ZalvaRa.Core.Api.Models {
         public string Detail { get; set; }
         /// <summary>The errors property</summary>
         public global::ZalvaRa.Core.Api.Models.Problem_errors Errors { get; set; }
+        private string _message;
         /// <summary>The message property</summary>
         public override string Message
         {
-            get => base.Message;
+            get => _message ?? base.Message;
         }
         /// <summary>The status property</summary>
         public int? Status { get; set; }
@@ -56,6 +57,7 @@ namespace ZalvaRa.Core.Api.Models {
                 { "code", n => { Code = n.GetStringValue(); } },
                 { "detail", n => { Detail = n.GetStringValue(); } },
                 { "errors", n => { Errors = n.GetObjectValue<global::ZalvaRa.Core.Api.Models.Problem_errors>(global::ZalvaRa.Core.Api.Models.Problem_errors.CreateFromDiscriminatorValue); } },
+                { "message", n => { _message = n.GetStringValue(); } },
                 { "status", n => { Status = n.GetIntValue(); } },
                 { "title", n => { Title = n.GetStringValue(); } },
                 { "type", n => { Type = n.GetStringValue(); } },
@@ -71,6 +73,7 @@ namespace ZalvaRa.Core.Api.Models {
             writer.WriteStringValue("code", Code);
             writer.WriteStringValue("detail", Detail);
             writer.WriteObjectValue<global::ZalvaRa.Core.Api.Models.Problem_errors>("errors", Errors);
+            writer.WriteStringValue("message", _message);
             writer.WriteIntValue("status", Status);
             writer.WriteStringValue("title", Title);
             writer.WriteStringValue("type", Type);
