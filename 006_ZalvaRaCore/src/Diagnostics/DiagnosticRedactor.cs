@@ -128,7 +128,16 @@ namespace ZalvaRa.Core.Diagnostics {
                 // Splitting on "\n" keeps any "\r" at the end of each line, and the join restores
                 // the original line breaks.
                 var lines = text.Split('\n');
+                bool inPem = false;
                 for (int i = 0; i < lines.Length; i++) {
+                    if (inPem) {
+                        // Body lines of a multi-line PEM block are masked up to its end marker.
+                        inPem = lines[i].IndexOf("-----END ", StringComparison.Ordinal) < 0;
+                        lines[i] = Mask;
+                        continue;
+                    }
+                    int begin = lines[i].LastIndexOf("-----BEGIN ", StringComparison.Ordinal);
+                    inPem = begin >= 0 && lines[i].IndexOf("-----END ", begin, StringComparison.Ordinal) < 0;
                     try {
                         lines[i] = Apply(_pem.Replace(lines[i], Mask), names);
                     }
