@@ -53,7 +53,7 @@ public static class PolicyUrl
     {
         ArgumentNullException.ThrowIfNull(url);
 
-        // GetLeftPart(Path) drops query and fragment, and the user information is not part of it.
-        return url.GetLeftPart(UriPartial.Path);
+        // Only scheme, host, port and path are taken: user information, query and fragment are dropped.
+        return url.GetComponents(UriComponents.Scheme | UriComponents.Host | UriComponents.Port | UriComponents.Path, UriFormat.UriEscaped);
     }
 }
