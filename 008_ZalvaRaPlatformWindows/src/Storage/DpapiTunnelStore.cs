@@ -132,12 +132,34 @@ public sealed class DpapiTunnelStore : ILocalTunnelStore
 
             // Deletes only spellings that differ from the new name in casing alone, never the
             // exact name.
+            var backups = new List<(string Name, byte[] Data)>();
+
             foreach (var other in stale)
             {
+                var previous = await _fileSystem.ReadAsync(PathOf(other), cancellationToken).ConfigureAwait(false);
+
+                if (previous is not null)
+                {
+                    backups.Add((other, previous));
+                }
+
                 _fileSystem.Delete(PathOf(other));
             }
 
-            await _fileSystem.WriteAsync(path, encoded, cancellationToken).ConfigureAwait(false);
+            try
+            {
+                await _fileSystem.WriteAsync(path, encoded, cancellationToken).ConfigureAwait(false);
+            }
+            catch
+            {
+                // The removed spellings are written back when the new file cannot be stored.
+                foreach (var (name, data) in backups)
+                {
+                    await _fileSystem.WriteAsync(PathOf(name), data, CancellationToken.None).ConfigureAwait(false);
+                }
+
+                throw;
+            }
         }
         finally
         {
