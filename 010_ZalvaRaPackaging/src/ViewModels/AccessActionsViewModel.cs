@@ -216,7 +216,8 @@ public sealed partial class AccessActionsViewModel : PackagerPageViewModel
     [RelayCommand(CanExecute = nameof(CanClearWelcome))]
     private async Task ClearWelcomeAsync(CancellationToken cancellationToken)
     {
-        if (!await ConfirmAsync("Action_ClearWelcome", "Action_ClearWelcomeConfirm", cancellationToken))
+        AccessItemViewModel target = Target!;
+        if (!await ConfirmAsync("Action_ClearWelcome", "Action_ClearWelcomeConfirm", cancellationToken) || Target?.Id != target.Id)
             return;
         await RunAsync("operate", "clear-welcome", id => Session.Api.ClearWelcomeAsync(id, cancellationToken),
             "Action_WelcomeCleared");
@@ -228,7 +229,8 @@ public sealed partial class AccessActionsViewModel : PackagerPageViewModel
     [RelayCommand(CanExecute = nameof(CanSuspend))]
     private async Task SuspendAsync(CancellationToken cancellationToken)
     {
-        if (!await ConfirmAsync("Action_Suspend", "Action_SuspendConfirm", cancellationToken))
+        AccessItemViewModel target = Target!;
+        if (!await ConfirmAsync("Action_Suspend", "Action_SuspendConfirm", cancellationToken) || Target?.Id != target.Id)
             return;
         await RunAsync("revoke", "suspend", id => Session.Api.SuspendPeerAsync(id, cancellationToken), "Action_Suspended");
     }
@@ -247,7 +249,8 @@ public sealed partial class AccessActionsViewModel : PackagerPageViewModel
     [RelayCommand(CanExecute = nameof(CanRevoke))]
     private async Task RevokeAsync(CancellationToken cancellationToken)
     {
-        if (!await ConfirmAsync("Action_Revoke", "Action_RevokeConfirm", cancellationToken, destructive: true))
+        AccessItemViewModel target = Target!;
+        if (!await ConfirmAsync("Action_Revoke", "Action_RevokeConfirm", cancellationToken, destructive: true) || Target?.Id != target.Id)
             return;
         await RunAsync("revoke", "revoke", id => Session.Api.RevokePeerAsync(id, cancellationToken), "Action_Revoked");
     }
