@@ -102,6 +102,8 @@ public sealed partial class AccessListViewModel : PackagerPageViewModel
 
     public override void OnTenantChanged()
     {
+        // A load still running for the previous tenant must not fill this tenant's list.
+        LoadCommand.Cancel();
         _all.Clear();
         VisibleItems.Clear();
         Selected = null;
@@ -172,6 +174,11 @@ public sealed partial class AccessListViewModel : PackagerPageViewModel
             PackagerLog.ApiCall(_logger, "list-peers", answer.Status, answer.HttpStatus, answer.Code, Session.Tenants.HeaderValue);
             FeatureGate.Observe(Session, "read", answer);
 
+            if (cancellationToken.IsCancellationRequested)
+            {
+                return;
+            }
+
             if (!answer.IsSuccess)
             {
                 // Passing LoadAsync lets the error offer a retry of the same load; the previous
@@ -198,6 +205,8 @@ public sealed partial class AccessListViewModel : PackagerPageViewModel
             // list is still being filled.
             IsLoaded = true;
         }
+        // A load cancelled by a tenant switch ends quietly; the new tenant's load is its own.
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { }
         finally
         {
             // Runs on every path, including the error return and cancellation, so LoadCommand can
@@ -225,7 +234,9 @@ public sealed partial class AccessListViewModel : PackagerPageViewModel
 
         if (answer.IsSuccess)
         {
-            item.Record = answer.Value;
+            item.Record = answer.Value.WithoutSecrets();
+            RebuildProfileChips();
+            ApplyFilter();
             return;
         }
 
