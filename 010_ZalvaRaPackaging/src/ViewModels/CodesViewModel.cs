@@ -15,6 +15,7 @@ namespace ZalvaRa.Packaging.ViewModels;
 public sealed partial class CodesViewModel : PackagerPageViewModel
 {
     private readonly ILogger _logger;
+    private int _loadGeneration;
 
     public CodesViewModel(PackagerSession session) : base(session)
     {
@@ -69,6 +70,7 @@ public sealed partial class CodesViewModel : PackagerPageViewModel
         AppCodes.Clear();
         CodeEditor = null;
         Secret.Clear();
+        _loadGeneration++;
         IsLoaded = false;
         Error = null;
         Status = string.Empty;
@@ -80,11 +82,13 @@ public sealed partial class CodesViewModel : PackagerPageViewModel
     private async Task LoadAsync(CancellationToken cancellationToken)
     {
         IsBusy = true; Error = null;
+        var generation = _loadGeneration;
         try
         {
             if (CanIssueCodes)
             {
                 var answer = await Session.Api.ListConfiguratorCodesAsync(cancellationToken);
+                if (generation != _loadGeneration) return;
                 Logged("list-configurator-codes", answer); FeatureGate.Observe(Session, "codes", answer);
                 // Returning early leaves IsLoaded false, so OnEnter tries again next time. Any
                 // section loaded before the failure keeps its refreshed items.
@@ -94,6 +98,7 @@ public sealed partial class CodesViewModel : PackagerPageViewModel
             if (CanAdministerGlobally)
             {
                 var answer = await Session.Api.ListAppEnrollmentsAsync(cancellationToken);
+                if (generation != _loadGeneration) return;
                 Logged("list-app-enrollments", answer); FeatureGate.Observe(Session, "global", answer);
                 if (!answer.IsSuccess) { this.ShowAdministrationError(answer, LoadAsync); return; }
                 Replace(AppCodes, answer.Value!.Select(AppItem));
@@ -102,6 +107,7 @@ public sealed partial class CodesViewModel : PackagerPageViewModel
                 await ApiClients.LoadCommand.ExecuteAsync(null);
                 await TenantAdmins.LoadCommand.ExecuteAsync(null);
             }
+            if (generation != _loadGeneration) return;
             IsLoaded = true;
         }
         finally { IsBusy = false; Refresh(); }
