@@ -32,7 +32,7 @@ public sealed partial class LockSetupViewModel : ObservableObject
     /// with it.
     /// </summary>
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(NeedsPassword), nameof(NeedsPin), nameof(IsWeak), nameof(Problem))]
+    [NotifyPropertyChangedFor(nameof(NeedsPassword), nameof(NeedsPin), nameof(IsWeak), nameof(Problem), nameof(IsComplete))]
     private LockModeOption _selected;
 
     public LockSetupViewModel(System.Globalization.CultureInfo culture, LocalLockMode current = LocalLockMode.Password)
@@ -52,7 +52,11 @@ public sealed partial class LockSetupViewModel : ObservableObject
         // notification by hand, or IsComplete would go stale.
         foreach (var entry in new[] { Password, PasswordConfirm, Pin })
         {
-            entry.Changed += (_, _) => OnPropertyChanged(nameof(Problem));
+            entry.Changed += (_, _) =>
+            {
+                OnPropertyChanged(nameof(Problem));
+                OnPropertyChanged(nameof(IsComplete));
+            };
         }
     }
 
