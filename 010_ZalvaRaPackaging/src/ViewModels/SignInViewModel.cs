@@ -70,9 +70,12 @@ public sealed partial class SignInViewModel : PackagerPageViewModel
                 NeedsPassword ? Password.Value : null,
                 NeedsTotp ? Totp.Value : null,
                 cancellationToken);
-            // The one-time code is always cleared after an attempt, since it cannot be reused; the
-            // password is kept on failure so it need not be typed again.
-            Totp.Clear();
+            // The one-time code is cleared after an attempt that reached the server, since it cannot be
+            // reused; the password is kept on failure so it need not be typed again.
+            if (result.Status != ApiCallStatus.Network)
+            {
+                Totp.Clear();
+            }
             if (result.IsSuccess)
             {
                 Password.Clear();
