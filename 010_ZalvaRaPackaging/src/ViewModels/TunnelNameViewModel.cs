@@ -14,6 +14,7 @@ namespace ZalvaRa.Packaging.ViewModels;
 public sealed partial class TunnelNameViewModel : PackagerPageViewModel
 {
     private readonly ILogger _logger;
+    private int _tenantGeneration;
 
     /// <summary>
     /// Every derived property reads Current, so each must be re-announced when it changes, or bound
@@ -115,6 +116,7 @@ public sealed partial class TunnelNameViewModel : PackagerPageViewModel
     {
         // Clearing Current makes IsLoaded false, which disables saving and resetting until the new
         // tenant's name is loaded.
+        _tenantGeneration++;
         Current = null;
         Name = string.Empty;
         Error = null;
@@ -127,11 +129,15 @@ public sealed partial class TunnelNameViewModel : PackagerPageViewModel
     {
         IsBusy = true;
         Error = null;
+        int generation = _tenantGeneration;
 
         try
         {
             ApiAnswer<TenantTunnelName> answer = await Session.Api.GetTenantAsync(cancellationToken);
             Logged("get-tenant", answer);
+            // An answer for a tenant that is no longer selected is discarded.
+            if (generation != _tenantGeneration)
+                return;
             // The gate learns from every answer, including failures, so a refusal can change what
             // the page allows.
             FeatureGate.Observe(Session, "read-tenant", answer);
