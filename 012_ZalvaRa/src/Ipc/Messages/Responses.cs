@@ -15,6 +15,7 @@ using System.Text.Json.Serialization;
 [JsonDerivedType(typeof(PackageReport), "PackageReport")]
 [JsonDerivedType(typeof(DiagnosticsReceipt), "DiagnosticsReceipt")]
 [JsonDerivedType(typeof(UpdateStatus), "UpdateStatus")]
+[JsonDerivedType(typeof(HintStagedResponse), "HintStagedResponse")]
 public abstract record ResponseMessage;
 
 /// <summary>Daemon acknowledgement of the initial Hello.</summary>
