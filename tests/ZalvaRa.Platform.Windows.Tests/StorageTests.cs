@@ -43,6 +43,25 @@ public sealed class StorageTests : IDisposable
     }
 
     [Fact]
+    public async Task ARenameInCasingWhoseWriteFailsKeepsTheStoredTunnel()
+    {
+        var directory = Path.Combine(_folder, "Tunnels");
+        var store = new DpapiTunnelStore(directory, new NameBoundEncoder(), new PlainFileSystem());
+        var text = Conf();
+        using var office = ConfParser.Parse("Office", text).Configuration!;
+        using var renamed = ConfParser.Parse("OFFICE", text).Configuration!;
+        await store.SaveAsync(office, CancellationToken.None);
+        // A folder in the new file's place makes its write fail.
+        Directory.CreateDirectory(Path.Combine(directory, "OFFICE.conf.dpapi"));
+
+        await Assert.ThrowsAnyAsync<IOException>(() => store.SaveAsync(renamed, CancellationToken.None));
+
+        Assert.Equal(["Office"], await store.ListAsync(CancellationToken.None));
+        using var kept = await store.TryLoadAsync("Office", CancellationToken.None);
+        Assert.NotNull(kept);
+    }
+
+    [Fact]
     public void AFreshDataFolderIsCreatedWithItsSubfolders()
     {
         var paths = Paths();

@@ -3,6 +3,7 @@ using ZalvaRa.Core.Policy;
 using ZalvaRa.Ipc.Client;
 using ZalvaRa.Ipc.Messages;
 using ZalvaRa.Platform.Ipc;
+using ZalvaRa.Service.Tunnels;
 using ZalvaRa.Tests;
 using static ZalvaRa.Tests.TestConf;
 
@@ -84,6 +85,26 @@ public sealed class IpcRequestTests
         Assert.Equal("disconnecting", (await NextAsync(pushed.Reader, _ => true)).Status);
         Assert.Equal("disconnected", (await NextAsync(pushed.Reader, _ => true)).Status);
         Assert.Empty(harness.ServiceControl.Services);
+    }
+
+    [Fact]
+    public async Task AConnectCancelledWhileConnectingIsReportedAsFailed()
+    {
+        await using var harness = ServiceHarness.Create();
+        var tunnel = await ImportAsync(await harness.ConnectAsync());
+        var manager = harness.Get<TunnelManager>();
+        using var cancel = new CancellationTokenSource();
+        manager.StateChanged += (_, state) =>
+        {
+            if (state.Status == "connecting")
+            {
+                cancel.Cancel();
+            }
+        };
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => manager.ConnectAsync(tunnel.Id, cancel.Token));
+
+        Assert.Equal(("failed", tunnel.Id), (manager.Snapshot.Status, manager.Snapshot.ActiveTunnel));
     }
 
     [Fact]

@@ -2,11 +2,14 @@ using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using ZalvaRa.Core.Deployment;
 using ZalvaRa.Core.Policy;
+using ZalvaRa.Core.Tunnels;
 using ZalvaRa.Ipc.Client;
 using ZalvaRa.Ipc.Messages;
 using ZalvaRa.Service.Policy;
 using ZalvaRa.Service.Setup;
+using ZalvaRa.Service.Tunnels;
 using ZalvaRa.Tests;
+using static ZalvaRa.Tests.TestConf;
 
 namespace ZalvaRa.Service.Tests;
 
@@ -84,5 +87,20 @@ public sealed class PackageInstallTests : IDisposable
         Assert.Equal(PackageInstallResult.SourceUntrusted, untrusted.Error);
         Assert.True(trusted.Succeeded, trusted.Detail);
         Assert.Equal(["Office"], await _data.TunnelNamesAsync());
+    }
+
+    [Fact]
+    public async Task TunnelsImportedTogetherUnderAStoredNameReplaceItOnceAndKeepEachOther()
+    {
+        var writer = new TunnelImportWriter(_data.Tunnels);
+        using var office = ConfParser.Parse("Office", Conf()).Configuration!;
+        using var first = ConfParser.Parse("Office", Conf("10.8.0.3/32")).Configuration!;
+        using var second = ConfParser.Parse("Office", Conf("10.8.0.4/32")).Configuration!;
+        (await writer.StoreAsync([office], CancellationToken.None)).Dispose();
+
+        using var transaction = await writer.StoreAsync([first, second], CancellationToken.None);
+
+        Assert.Equal([true, false], transaction.Stored.Select(stored => stored.Replaced));
+        Assert.Equal(["Office", "Office"], await _data.TunnelNamesAsync());
     }
 }
