@@ -20,7 +20,7 @@ using ZalvaRa.Tests;
 namespace ZalvaRa.Service.Tests;
 
 /// <summary>
-/// [F] Install keys, the device link and profile updates, through the dispatcher and the
+/// Install keys, the device link and profile updates, through the dispatcher and the
 /// management-API stand-in. The key's package is fetched by 005's InstallKeyFetcher over the
 /// stand-in, the Windows AES-GCM (bcrypt) doubled by .NET's.
 /// </summary>

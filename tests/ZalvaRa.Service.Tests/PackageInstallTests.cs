@@ -13,7 +13,7 @@ using static ZalvaRa.Tests.TestConf;
 
 namespace ZalvaRa.Service.Tests;
 
-/// <summary>[E] Deployment packages installed through PackageInstaller.InstallAsync.</summary>
+/// <summary>Deployment packages installed through PackageInstaller.InstallAsync.</summary>
 public sealed class PackageInstallTests : IDisposable
 {
     private readonly ServiceData _data = new();

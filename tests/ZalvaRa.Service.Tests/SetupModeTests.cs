@@ -12,7 +12,7 @@ using static ZalvaRa.Tests.TestConf;
 namespace ZalvaRa.Service.Tests;
 
 /// <summary>
-/// [E] The setup modes' cores as their hosts build them: the source file read from a temporary
+/// The setup modes' cores as their hosts build them: the source file read from a temporary
 /// folder in place of the installer's path, its folder taken as protected.
 /// </summary>
 public sealed class SetupModeTests : IDisposable

@@ -14,7 +14,7 @@ using ZalvaRa.Tests;
 namespace ZalvaRa.Service.Tests;
 
 /// <summary>
-/// [F] Update manifests and packages, and diagnostics uploads, through the dispatcher and the
+/// Update manifests and packages, and diagnostics uploads, through the dispatcher and the
 /// management-API stand-in.
 /// </summary>
 public sealed class UpdateAndDiagnosticsTests : IDisposable

@@ -1,47 +1,39 @@
-using System;
-using System.Threading;
-using System.Threading.Tasks;
+using ZalvaRa.Core.Tunnels;
 
 namespace ZalvaRa.Platform.Tunnel;
 
-public sealed class TunnelBackendException : Exception
-{
-    public TunnelBackendException() { }
-    public TunnelBackendException(string message) : base(message) { }
-    public TunnelBackendException(string message, Exception innerException) : base(message, innerException) { }
-    public TunnelBackendException(string message, int nativeErrorCode) : base(message)
-        => NativeErrorCode = nativeErrorCode;
-
-    public int? NativeErrorCode { get; }
-}
-
 /// <summary>
-/// Tunnel creation input — keeps the raw configuration as UTF-8 bytes.
+/// Faulted is separate from Stopped so that a failed tunnel can be told apart from one stopped on
+/// purpose.
 /// </summary>
-public sealed class TunnelDefinition
+public enum TunnelState
 {
-    public TunnelDefinition(string name, ReadOnlyMemory<byte> configurationUtf8)
-    {
-        ArgumentException.ThrowIfNullOrWhiteSpace(name);
-        if (configurationUtf8.IsEmpty)
-        {
-            throw new ArgumentException("The tunnel configuration must not be empty.", nameof(configurationUtf8));
-        }
+    Stopped,
+    Starting,
+    Running,
+    Stopping,
+    Faulted,
 
-        Name = name;
-        ConfigurationUtf8 = configurationUtf8;
-    }
-
-    public string Name { get; }
-
-    public ReadOnlyMemory<byte> ConfigurationUtf8 { get; }
-
-    public override string ToString()
-        => $"TunnelDefinition {{ Name = {Name}, Configuration = **** }}";
+    // The same states under the names the service and the service control manager use for them:
+    // a tunnel whose service is stopped has no device, and one still starting waits for the
+    // network.
+    Off = Stopped,
+    NoDevice = Stopped,
+    WaitNet = Starting,
+    Up = Running,
+    Active = Running,
+    Failed = Faulted,
+    Error = Faulted,
 }
 
-public sealed record TunnelStatus(
-    TunnelState State,
-    DateTimeOffset? LatestHandshake,
-    long ReceivedBytes,
-    long SentBytes);
+public interface ITunnelBackend
+{
+    Task StartAsync(TunnelDefinition definition, CancellationToken cancellationToken);
+
+    /// <summary>
+    /// Stop and status look a tunnel up by name, so names must be unique per backend.
+    /// </summary>
+    Task StopAsync(string tunnelName, CancellationToken cancellationToken);
+
+    Task<TunnelStatus> GetStatusAsync(string tunnelName, CancellationToken cancellationToken);
+}
