@@ -14,10 +14,7 @@ using ZalvaRa.Platform.Windows.Updates;
 using ZalvaRa.Presentation.Preferences;
 using ZalvaRa.Presentation.Services;
 using ZalvaRa.Presentation.Resources;
-using Clipboard = ZalvaRa.Presentation.Services.IClipboardService;
-using Dialogs = ZalvaRa.Presentation.Services.IDialogService;
-using FilePicker = ZalvaRa.Presentation.Services.IFilePicker;
-using KeyPairGeneration = ZalvaRa.Platform.Crypto.IKeyPairGenerator;
+using ZalvaRa.Platform.Crypto;
 using Microsoft.Extensions.DependencyInjection;
 using ZalvaRa.Ipc.Client;
 using Microsoft.Extensions.Hosting;
@@ -38,7 +35,7 @@ public sealed partial class App : Application, IDisposable
     private IHost? _host;
     private MainWindow? _window;
     private TaskbarIcon? _tray;
-    private TrayIconPresenter? _trayIcon;
+    private TrayIconPresenter? _trayIconPresenter;
     private ApplicationCloseWatcher? _closeWatcher;
     private bool _quitting;
 
@@ -71,8 +68,8 @@ public sealed partial class App : Application, IDisposable
 
         _tray?.Dispose();
         _tray = null;
-        _trayIcon?.Dispose();
-        _trayIcon = null;
+        _trayIconPresenter?.Dispose();
+        _trayIconPresenter = null;
 
         // WPF calls OnExit synchronously, so the async dispose is waited on here.
         if (_host is IAsyncDisposable asyncHost)
@@ -169,7 +166,7 @@ public sealed partial class App : Application, IDisposable
         // The tray icon is the resource declared in App.xaml, so the key must match.
         _tray = (TaskbarIcon)FindResource("TrayIcon");
         _tray.DataContext = shell.Tray;
-        _trayIcon = new TrayIconPresenter(_tray, shell.Tray, this);
+        _trayIconPresenter = new TrayIconPresenter(_tray, shell.Tray, this);
 
         shell.Tray.NotificationRequested += (_, notification) =>
             _tray?.ShowNotification(notification.Title, notification.Message,
@@ -243,12 +240,12 @@ public sealed partial class App : Application, IDisposable
         services.AddSingleton<IpcServiceClient>();
         services.AddSingleton<IServiceClient>(provider => provider.GetRequiredService<IpcServiceClient>());
         services.AddSingleton<IUiDispatcher>(new WpfDispatcher(Dispatcher));
-        services.AddSingleton<Clipboard>(provider => new WpfClipboardService(provider.GetRequiredService<TimeProvider>(), provider.GetRequiredService<IUiDispatcher>()));
+        services.AddSingleton<IClipboardService>(provider => new WpfClipboardService(provider.GetRequiredService<TimeProvider>(), provider.GetRequiredService<IUiDispatcher>()));
         // The getter is read on each call, so dialogs use the window even though it is created
         // after the host.
-        services.AddSingleton<Dialogs>(new WpfDialogService(() => _window));
-        services.AddSingleton<FilePicker>(new WpfFilePicker(() => _window));
-        services.AddSingleton<KeyPairGeneration, TunnelKeyPairGenerator>();
+        services.AddSingleton<IDialogService>(new WpfDialogService(() => _window));
+        services.AddSingleton<IFilePicker>(new WpfFilePicker(() => _window));
+        services.AddSingleton<IKeyPairGenerator, TunnelKeyPairGenerator>();
 
         // The saved theme is applied here, before the window exists, so the first
         // frame already shows the chosen theme instead of switching shortly after.
@@ -265,19 +262,17 @@ public sealed partial class App : Application, IDisposable
         services.AddSingleton<ShellViewModel>(provider => new ShellViewModel(
             provider.GetRequiredService<IServiceClient>(),
             provider.GetRequiredService<IUiDispatcher>(),
-            provider.GetRequiredService<Clipboard>(),
-            provider.GetRequiredService<Dialogs>(),
-            provider.GetRequiredService<FilePicker>(),
-            provider.GetRequiredService<KeyPairGeneration>(),
+            provider.GetRequiredService<IClipboardService>(),
+            provider.GetRequiredService<IDialogService>(),
+            provider.GetRequiredService<IFilePicker>(),
+            provider.GetRequiredService<IKeyPairGenerator>(),
             provider.GetRequiredService<IThemeService>(),
             provider.GetRequiredService<TimeProvider>(),
             provider.GetRequiredService<IUserPreferencesStore>(),
             vendor.ProductName,
             SupportOf(typeof(App).Assembly)));
 
-        var host = builder.Build();
-
-        return host;
+        return builder.Build();
     }
 
     /// <summary>

@@ -46,13 +46,13 @@ internal sealed class CngEnrollmentCertificate
         {
             // Opening the key by name fails with CryptographicException when it no longer exists,
             // which the catch turns into null.
-            using var public_ = X509CertificateLoader.LoadCertificate(record.Der);
+            using var certificate = X509CertificateLoader.LoadCertificate(record.Der);
             using var key = CngKey.Open(
                 record.KeyName, CngProvider.MicrosoftSoftwareKeyStorageProvider);
             using var ecdsa = new ECDsaCng(key);
             // Copies the certificate with the key attached; the using blocks dispose only the
             // intermediate objects.
-            return public_.CopyWithPrivateKey(ecdsa);
+            return certificate.CopyWithPrivateKey(ecdsa);
         }
         catch (CryptographicException)
         {

@@ -109,7 +109,7 @@ public static class PowerTrayIcon
     public static BitmapSource Render(ResourceDictionary resources, string token, bool darkTaskbar, int size)
     {
         ArgumentNullException.ThrowIfNull(resources);
-        var glyph = LayoutOf(size);
+        var layout = LayoutOf(size);
         var foreground = BrushOf(resources, PowerGlyph.BrushKeyOf(token), SystemColors.ControlTextBrush);
         var disc = BrushOf(resources, "PowerDiscBrush", SystemColors.WindowBrush);
         var border = darkTaskbar ? BrushOf(resources, "PowerDiscBorderBrush", SystemColors.ControlDarkBrush) : foreground;
@@ -117,21 +117,21 @@ public static class PowerTrayIcon
         using (var context = visual.RenderOpen())
         {
             // The radius subtracts the border width so the centred stroke stays inside the bitmap.
-            var radius = (glyph.Size - glyph.Border) / 2;
-            context.DrawEllipse(disc, new Pen(border, glyph.Border),
-                new Point(glyph.Size / 2d, glyph.Size / 2d), radius, radius);
-            context.PushTransform(new TranslateTransform(glyph.OffsetX, glyph.OffsetY));
-            context.PushTransform(new ScaleTransform(glyph.Scale, glyph.Scale));
+            var radius = (layout.Size - layout.Border) / 2;
+            context.DrawEllipse(disc, new Pen(border, layout.Border),
+                new Point(layout.Size / 2d, layout.Size / 2d), radius, radius);
+            context.PushTransform(new TranslateTransform(layout.OffsetX, layout.OffsetY));
+            context.PushTransform(new ScaleTransform(layout.Scale, layout.Scale));
             // The thickness is divided by the scale because the pen is scaled by the pushed
             // ScaleTransform too. The result comes out at the intended pixel width.
-            context.DrawGeometry(null, RoundPen(foreground, glyph.ArcThickness / glyph.Scale), PowerGlyph.Arc);
-            context.DrawGeometry(null, RoundPen(foreground, glyph.StemThickness / glyph.Scale), PowerGlyph.Stem);
+            context.DrawGeometry(null, RoundPen(foreground, layout.ArcThickness / layout.Scale), PowerGlyph.Arc);
+            context.DrawGeometry(null, RoundPen(foreground, layout.StemThickness / layout.Scale), PowerGlyph.Stem);
             // Both pops pair with the two pushes above, in reverse order.
             context.Pop();
             context.Pop();
         }
         // At 96 DPI, one device-independent unit is one bitmap pixel.
-        var bitmap = new RenderTargetBitmap(glyph.Size, glyph.Size, 96, 96, PixelFormats.Pbgra32);
+        var bitmap = new RenderTargetBitmap(layout.Size, layout.Size, 96, 96, PixelFormats.Pbgra32);
         bitmap.Render(visual);
         bitmap.Freeze();
         return bitmap;

@@ -143,9 +143,9 @@ internal sealed class ThroughputChart : Canvas
         const double lineInset = LineThickness / 2;
         // The plot keeps a line thickness clear so a stroke at either extreme is not clipped; it
         // never goes negative when the control is smaller than the stroke.
-        var top = Math.Max(0, height - LineThickness);
-        _received.Points = ToPolyline(ThroughputChartLayout.Layout(points, Peak, width, top, false), lineInset);
-        _sent.Points = ToPolyline(ThroughputChartLayout.Layout(points, Peak, width, top, true), lineInset);
+        var plotHeight = Math.Max(0, height - LineThickness);
+        _received.Points = ToPolyline(ThroughputChartLayout.Layout(points, Peak, width, plotHeight, false), lineInset);
+        _sent.Points = ToPolyline(ThroughputChartLayout.Layout(points, Peak, width, plotHeight, true), lineInset);
     }
 
     private static PointCollection ToPolyline(IReadOnlyList<ChartPoint> layout, double inset)
