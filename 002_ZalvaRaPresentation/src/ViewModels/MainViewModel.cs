@@ -16,7 +16,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     /// <summary>Retry cadence while the service is unavailable.</summary>
     public static readonly TimeSpan ReconnectDelay = TimeSpan.FromSeconds(5);
 
-    /// <summary>How long the client stays quiet about an offer it has already shown — plenty to reply from the device, RC8.</summary>
+    /// <summary>How long the client stays quiet about an offer it has already shown — plenty to reply from the device.</summary>
     public static readonly TimeSpan ProfilePromptQuietPeriod = TimeSpan.FromMinutes(1);
 
     private static readonly TimeSpan _clockPeriod = TimeSpan.FromSeconds(1);
@@ -79,7 +79,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     /// <summary>The service state was applied (event or synchronous result).</summary>
     public event EventHandler<ServiceState>? StateApplied;
 
-    /// <summary>Raised by each one-second clock refresh (RC7): the shell re-evaluates purely time-derived UI state — the startup error time-out.</summary>
+    /// <summary>Raised by each one-second clock refresh: the shell re-evaluates purely time-derived UI state — the startup error time-out.</summary>
     public event EventHandler? ClockTicked;
 
     /// <summary>
@@ -103,7 +103,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     /// <summary>Whether any tunnel is configured.</summary>
     public bool HasTunnels => TunnelNames.Count > 0;
 
-    /// <summary>Whether the device profile permits manual tunnels (RC6/RC8).</summary>
+    /// <summary>Whether the device profile permits manual tunnels.</summary>
     [ObservableProperty] private bool _manualTunnelsAllowed;
 
     /// <summary>Whether the service protected administrative actions are listed.</summary>
@@ -132,26 +132,26 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         _ => Strings.Status_Disconnected,
     };
 
-    /// <summary>The semantic value the Sidebar's button colour reads (C12) — never <see cref="StatusText"/>, one state per colour.</summary>
+    /// <summary>The semantic value the Sidebar's button colour reads — never <see cref="StatusText"/>, one state per colour.</summary>
     public string StatusToken => TokenOf(VisualState);
 
     /// <summary>The active tunnel line (raw terms only inside its formatter).</summary>
     public string ActiveTunnelText => ActiveTunnel is null ? string.Empty : LocalizedFormat.Format(Strings.Main_ActiveTunnel, ActiveTunnelDisplayName);
 
-    /// <summary>The name the tunnel is shown under — its own label, the profile's where it has none; the raw id stays the action key (RC8 part 2).</summary>
+    /// <summary>The name the tunnel is shown under — its own label, the profile's where it has none; the raw id stays the action key.</summary>
     public string? ActiveTunnelDisplayName
         => ActiveTunnel is null ? null : ShownNameOf(ActiveTunnel, _activeDisplayName ?? DisplayNameOf(ActiveTunnel));
 
     /// <summary>The profile's own name — null when the install holds none (the end-user default applies).</summary>
     public string? ProfileLabel => _profileLabel;
 
-    /// <summary>The primary action button text — Connect/Disconnect as labels (C4), mirroring <see cref="PrimaryActionHelp"/>.</summary>
+    /// <summary>The primary action button text — Connect/Disconnect as labels, mirroring <see cref="PrimaryActionHelp"/>.</summary>
     public string PrimaryActionText => IsConnectionActive || VisualState == ConnectionVisualState.Disconnecting ? Strings.Main_Disconnect : Strings.Main_Connect;
 
-    /// <summary>The primary action's own description — Connect/Disconnect <em>this</em> tunnel, never bare Disconnect (spec C4).</summary>
+    /// <summary>The primary action's own description — Connect/Disconnect <em>this</em> tunnel, never bare Disconnect.</summary>
     public string PrimaryActionHelp => IsConnectionActive ? Strings.Main_DisconnectHelp : Strings.Main_ConnectHelp;
 
-    /// <summary>Whether the only connect/disconnect action is policy-refused — the Stop screen and Connect's disabled hint both say it (RC8).</summary>
+    /// <summary>Whether the only connect/disconnect action is policy-refused — the Stop screen and Connect's disabled hint both say it.</summary>
     public string? ConnectionLockedReason
         => IsServiceAvailable && !(IsConnectionActive ? CanDisconnect : CanConnect)
             ? Strings.Common_ManagedByOrganization : null;
@@ -163,11 +163,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     /// <summary>The name a tunnel is shown under — its own label, the profile's where it has none.</summary>
     public string ShownNameOf(string id, string? storedName) => ManagedTunnelLabel.ShownName(id, storedName, _labels);
 
-    /// <summary>Whether a policy forbids administering a tunnel (RC8) — the ↵ actions then stay put.</summary>
+    /// <summary>Whether a policy forbids administering a tunnel — the ↵ actions then stay put.</summary>
     public bool IsLocked(string id)
         => TunnelChoices.FirstOrDefault(choice => string.Equals(choice.Id, id, StringComparison.OrdinalIgnoreCase))?.IsLocked == true;
 
-    /// <summary>Names the refusing policy when a tunnel operation is policy-restricted outside profile writes (RC8 part 4).</summary>
+    /// <summary>Names the refusing policy when a tunnel operation is policy-restricted outside profile writes.</summary>
     public string RefusalReasonOf(string operation)
         => ManualTunnelsAllowed && !OperationsManagedByPolicy.Contains(operation, StringComparer.Ordinal)
             ? Strings.Tunnels_AdministratorsOnly : Strings.Common_ManagedByOrganization;
@@ -210,19 +210,19 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private string _sentText = string.Empty;
 
-    /// <summary>Whether the service permits connecting right now (RC6).</summary>
+    /// <summary>Whether the service permits connecting right now.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ConnectionLockedReason))]
     [NotifyCanExecuteChangedFor(nameof(ToggleConnectionCommand))]
     private bool _canConnect;
 
-    /// <summary>Whether the service permits disconnecting right now (RC6).</summary>
+    /// <summary>Whether the service permits disconnecting right now.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ConnectionLockedReason))]
     [NotifyCanExecuteChangedFor(nameof(ToggleConnectionCommand))]
     private bool _canDisconnect;
 
-    /// <summary>Whether a new tunnel may be added (RC5) — the rename action additionally needs <see cref="CanEditTunnels"/>.</summary>
+    /// <summary>Whether a new tunnel may be added — the rename action additionally needs <see cref="CanEditTunnels"/>.</summary>
     [ObservableProperty]
     private bool _canAddTunnels;
 
@@ -242,47 +242,47 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private bool _canViewDetails;
 
-    /// <summary>Whether the install holds a device profile (RC9) — gates the profile-management areas.</summary>
+    /// <summary>Whether the install holds a device profile — gates the profile-management areas.</summary>
     [ObservableProperty]
     private bool _hasProfileKey;
 
-    /// <summary>Whether a newer profile version may be fetched now (RC9).</summary>
+    /// <summary>Whether a newer profile version may be fetched now.</summary>
     [ObservableProperty]
     private bool _canUpdateProfile;
 
-    /// <summary>Whether a device token is stored (RC9/RC10) — the device area reads it.</summary>
+    /// <summary>Whether a device token is stored — the device area reads it.</summary>
     [ObservableProperty]
     private bool _hasDeviceToken;
 
-    /// <summary>Whether an install package may be applied now (RC9).</summary>
+    /// <summary>Whether an install package may be applied now.</summary>
     [ObservableProperty]
     private bool _canImportInstallKey;
 
-    /// <summary>Whether installing the new key would replace the one installed (C5) — a single or configured install; the import copy warns.</summary>
+    /// <summary>Whether installing the new key would replace the one installed — a single or configured install; the import copy warns.</summary>
     [ObservableProperty]
     private bool _needsNewKey;
 
-    /// <summary>The contact greeting, when the profile names one (RC10).</summary>
+    /// <summary>The contact greeting, when the profile names one.</summary>
     [ObservableProperty]
     private string? _greeting;
 
-    /// <summary>«Status: <c>Active</c> — last checked …» / «Last known status: …», when the install has a device token (RC10 T6).</summary>
+    /// <summary>«Status: <c>Active</c> — last checked …» / «Last known status: …», when the install has a device token.</summary>
     [ObservableProperty]
     private string? _deviceStateText;
 
-    /// <summary>The device notice for Suspended/Revoked installs (RC10 T6).</summary>
+    /// <summary>The device notice for Suspended/Revoked installs.</summary>
     [ObservableProperty]
     private string? _deviceNotice;
 
-    /// <summary>The organisation notice when the last policy refresh failed (RC9).</summary>
+    /// <summary>The organisation notice when the last policy refresh failed.</summary>
     [ObservableProperty]
     private string? _policyNotice;
 
-    /// <summary>Whether diagnostics may be sent now (RC9) — off while a protected action awaits.</summary>
+    /// <summary>Whether diagnostics may be sent now — off while a protected action awaits.</summary>
     [ObservableProperty]
     private bool _canSendDiagnostics = true;
 
-    /// <summary>The operations a known restrictive policy permits the local profile to perform (RC8) — names every refusal discreetly.</summary>
+    /// <summary>The operations a known restrictive policy permits the local profile to perform — names every refusal discreetly.</summary>
     [ObservableProperty]
     private IReadOnlyList<string> _operationsManagedByPolicy = Array.Empty<string>();
 
@@ -327,7 +327,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
     }
 
-    /// <summary>Asks the shell to show an offered service version change (RC8) and remembers the notice.</summary>
+    /// <summary>Asks the shell to show an offered service version change and remembers the notice.</summary>
     public void RequestProfileUpdatePrompt(ProfileUpdateOffer offer)
     {
         ArgumentNullException.ThrowIfNull(offer);
@@ -447,7 +447,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         NeedsNewKey = device?.NeedsNewKey == true;
         var firstName = device?.FirstName;
         Greeting = firstName is null ? null : LocalizedFormat.Format(Strings.Main_Greeting, firstName);
-        var profileLabel = ManagedTunnelLabel.Validate(device?.ProfileName); // C9: re-validated here too
+        var profileLabel = ManagedTunnelLabel.Validate(device?.ProfileName); // re-validated here too
         var labels = ManagedTunnelLabel.ValidateList(device?.TunnelLabels?.Select(item => (item.Name, item.Label)));
         // The labels are reapplied only on a real change, because ApplyTunnels rebuilds the lists
         // and raises TunnelsChanged.
@@ -458,7 +458,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             _profileLabel = profileLabel;
             _tunnelLabels = labels;
             OnPropertyChanged(nameof(ProfileLabel));
-            ApplyTunnels(_summaries); // window titles and the lists follow the profile's own name (RC8 part 2)
+            ApplyTunnels(_summaries); // window titles and the lists follow the profile's own name
             OnPropertyChanged(nameof(ActiveTunnelText));
             OnPropertyChanged(nameof(ActiveTunnelDisplayName));
         }
@@ -470,14 +470,14 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             "revoked" => Strings.Device_NoticeRevoked,
             _ => null,
         };
-        // A pending update is offered once per notice (RC8).
+        // A pending update is offered once per notice.
         if (device is { UpdatePending: true } && CanUpdateProfile && device.UpdateNoticeId != _promptedNotice)
         {
             // The notice is marked as offered even when the quiet period suppresses the prompt, so
             // it is not offered later. For example, a prompt at t=0 s followed by a new notice at
             // t=40 s gives 40 s < 60 s: nothing is shown, and that notice is not offered again.
             _promptedNotice = device.UpdateNoticeId;
-            var now = _time.GetUtcNow(); // a prompt just shown keeps the next one waiting for the quiet period (RC8)
+            var now = _time.GetUtcNow(); // a prompt just shown keeps the next one waiting for the quiet period
             if (_lastPromptAt is not { } last || now - last >= ProfilePromptQuietPeriod)
             {
                 RequestProfileUpdatePrompt(new ProfileUpdateOffer(device.UpdateSerial, device.UpdateNoticeId, device.UpdateInterruptsTunnel));
@@ -513,7 +513,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         _ => Strings.Device_StateUnknown,
     };
 
-    /// <summary>Selects <paramref name="name"/> and connects it now (RC7).</summary>
+    /// <summary>Selects <paramref name="name"/> and connects it now.</summary>
     public Task ConnectToAsync(string name, CancellationToken cancellationToken)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(name);
@@ -560,8 +560,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             ? DisplayFormatter.FormatDuration(now - since)
             : string.Empty;
         LastHandshakeText = DisplayFormatter.FormatHandshake(_lastHandshake, now);
-        Update.Refresh(); // ticks the check countdown / the status display (RC7)
-        ClockTicked?.Invoke(this, EventArgs.Empty); // RC7: re-evaluates the startup error time-out
+        Update.Refresh(); // ticks the check countdown / the status display
+        ClockTicked?.Invoke(this, EventArgs.Empty); // re-evaluates the startup error time-out
     }
 
     /// <summary>Applies a service state snapshot (from event or synchronous result).</summary>

@@ -11,7 +11,7 @@ using ZalvaRa.Presentation.Services;
 namespace ZalvaRa.Presentation.ViewModels;
 
 /// <summary>
-/// One tunnel row in the tray's context menu (§2.12). A named record EQUAL by value: the
+/// One tunnel row in the tray's context menu. A named record EQUAL by value: the
 /// context menu may be rebuilt, and an anonymous pair would neither compare
 /// declaratively nor read at a glance.
 /// </summary>
@@ -20,7 +20,7 @@ public sealed record TrayTunnelItemViewModel(string Name, bool IsActive, IAsyncR
 /// <summary>
 /// The tray surface's model: tooltip text, the context menu, and the notices it raises —
 /// decided in the presentation layer so the decision is testable rather than wired opaquely in
-/// code-behind. The tray is a launcher, never a control surface (§3.7): the primary action IS
+/// code-behind. The tray is a launcher, never a control surface: the primary action IS
 /// <see cref="MainViewModel.ToggleConnectionCommand"/>, tunnels switch, statistics and
 /// settings open the window on the matching page, and no value-setting command lives here.
 /// </summary>
@@ -53,13 +53,13 @@ public sealed partial class TrayViewModel : ObservableObject, IDisposable
         RebuildTunnels();
     }
 
-    /// <summary>Raised when the tray should surface an update notice (§13.6).</summary>
+    /// <summary>Raised when the tray should surface an update notice.</summary>
     public event EventHandler<UpdateNotification>? NotificationRequested;
 
-    /// <summary>Raised when the tray should surface an OS connection-state notice (§2.5).</summary>
+    /// <summary>Raised when the tray should surface an OS connection-state notice.</summary>
     public event EventHandler<ConnectionNotification>? ConnectionNotificationRequested;
 
-    /// <summary>The window's stored preferences. The host keeps this current (§2.11); nothing
+    /// <summary>The window's stored preferences. The host keeps this current; nothing
     /// here writes the file.</summary>
     public UserPreferences Preferences
     {
@@ -68,10 +68,10 @@ public sealed partial class TrayViewModel : ObservableObject, IDisposable
         set => _planner.Preferences = value ?? UserPreferences.Default;
     }
 
-    /// <summary>True while the main window is active; passed to the notification planner (§2.5).</summary>
+    /// <summary>True while the main window is active; passed to the notification planner.</summary>
     public bool IsMainWindowActive { get; set; }
 
-    /// <summary>The tunnel switcher section of the context menu (§2.12) — hidden when empty.</summary>
+    /// <summary>The tunnel switcher section of the context menu — hidden when empty.</summary>
     public ObservableCollection<TrayTunnelItemViewModel> Tunnels { get; } = new();
 
     /// <summary>

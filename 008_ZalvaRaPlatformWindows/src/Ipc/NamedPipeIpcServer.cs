@@ -7,11 +7,11 @@ using ZalvaRa.Platform.Ipc;
 
 namespace ZalvaRa.Platform.Windows.Ipc;
 
-/// <summary>Listens on the service pipe and serves one session per client (<c>NEXT-006</c>).</summary>
+/// <summary>Listens on the service pipe and serves one session per client.</summary>
 /// <remarks>
-///     Several instances listen at once (<c>NEXT-029</c>): while one serves a session, the next
+///     Several instances listen at once: while one serves a session, the next
 ///     accepts, so a client is served immediately instead of finding the pipe busy. The number of
-///     concurrent sessions is bounded globally (<c>NUL-021</c>) and per user, since the pipe is
+///     concurrent sessions is bounded globally and per user, since the pipe is
 ///     reachable from every local account. A failure of a session never stops the listener.
 /// </remarks>
 public sealed partial class NamedPipeIpcServer : IIpcServer
@@ -38,7 +38,7 @@ public sealed partial class NamedPipeIpcServer : IIpcServer
     private int _sessions;
     private int _liveInstances;
 
-    /// <param name="maxConnections">The global bound on concurrent sessions (<c>NUL-021</c>).</param>
+    /// <param name="maxConnections">The global bound on concurrent sessions.</param>
     /// <param name="maxConnectionsPerUser">The bound on concurrent sessions of one user.</param>
     public NamedPipeIpcServer(string pipeName, ICallerIdentityResolver resolver,
         ILogger<NamedPipeIpcServer> logger,
@@ -51,9 +51,9 @@ public sealed partial class NamedPipeIpcServer : IIpcServer
                 MaxConnectionsPerUser = maxConnectionsPerUser
             },
             PipeSecurityFactory.Create,
-            // A squatting process must not serve a single byte (NUL-002): an instance is kept
+            // A squatting process must not serve a single byte: an instance is kept
             // only if its verdict matches the expected pipe owner (SYSTEM or Administrators),
-            // otherwise it is discarded and another is created (NEXT-029).
+            // otherwise it is discarded and another is created.
             pipe => ServicePipeServerVerifier.IsTrustedOwner(
                 ServicePipeServerVerifier.ReadOwner(pipe)))
     {
@@ -165,7 +165,7 @@ public sealed partial class NamedPipeIpcServer : IIpcServer
         // The first instance of the name is always created with `FirstPipeInstance`, so the
         // creation fails if another process already holds the name.
         // Once a trusted instance exists, adding one must never mean taking the name over.
-        // Retried with backoff (NUL-030): the supervisor (NUL-020) is what ultimately brings the
+        // Retried with backoff: the service's supervisor is what ultimately brings the
         // listener back; the loop-level backoff complements it for the listener's own lifetime.
         var delay = _limits.InitialRetryDelay;
         while (true)
@@ -209,7 +209,7 @@ public sealed partial class NamedPipeIpcServer : IIpcServer
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
             // Another process may hold the name; the caller backs off and retries,
-            // so the listener is never down for good (NUL-030).
+            // so the listener is never down for good.
             LogCreateFailed(_logger, _pipeName, firstInstance, exception.GetType().Name);
             return null;
         }
@@ -231,7 +231,7 @@ public sealed partial class NamedPipeIpcServer : IIpcServer
 
         if (!own)
         {
-            // The name is held by something that is not the service (NUL-002): the instance
+            // The name is held by something that is not the service: the instance
             // is discarded and another one is created. It must never be equipped.
             LogForeignInstance(_logger, _pipeName);
             // The synchronous release balances the increment taken before the check, keeping
@@ -361,7 +361,7 @@ public sealed partial class NamedPipeIpcServer : IIpcServer
         Interlocked.Decrement(ref _liveInstances);
     }
 
-    // LoggerMessage source generation (NFR-022): no concatenated allocation, no string/template mismatch.
+    // LoggerMessage source generation: no concatenated allocation, no string/template mismatch.
     [LoggerMessage(Level = LogLevel.Information,
         Message = "Listening on pipe {PipeName}.")]
     private static partial void LogListening(ILogger logger, string pipeName);
