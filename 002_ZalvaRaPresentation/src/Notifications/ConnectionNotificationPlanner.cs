@@ -143,16 +143,16 @@ public sealed class ConnectionNotificationPlanner
 
         // The key combines message, tunnel and code, e.g.
         // "Notify_ErrorMessage|OFFICE|tunnel_failed".
-        string reminder = string.Join('|', notification.MessageKey, tunnel?.ToUpperInvariant(), notification.ErrorCode);
+        string repeatKey = string.Join('|', notification.MessageKey, tunnel?.ToUpperInvariant(), notification.ErrorCode);
         // If a toast was shown at 10:00:00, the same key is held back at 10:00:59 and shown again
         // from 10:01:00.
-        if (_shownAt.TryGetValue(reminder, out DateTimeOffset shownAt) && now - shownAt < RepeatInterval)
+        if (_shownAt.TryGetValue(repeatKey, out DateTimeOffset shownAt) && now - shownAt < RepeatInterval)
         {
             return false;
         }
 
         // Only shown toasts restart the interval.
-        _shownAt[reminder] = now;
+        _shownAt[repeatKey] = now;
         return true;
     }
 }

@@ -177,7 +177,7 @@ public sealed partial class JournalViewModel : ObservableObject, IDisposable
         Error = null;
         try
         {
-            var page = await _service.GetEventsAsync(new EventListRequest { Limit = 50 }, cancellationToken);
+            var page = await _service.GetEventsAsync(new EventListRequest { Limit = EventListRequest.MaxLimit }, cancellationToken);
             _all.Clear();
             // The page order is not relied on, so entries are sorted newest first here.
             _all.AddRange(page.Events.Select(entry => new JournalEntryViewModel(Shown(entry))).OrderByDescending(entry => entry.Sequence));
@@ -207,7 +207,7 @@ public sealed partial class JournalViewModel : ObservableObject, IDisposable
             // Asks only for events older than the oldest one held. When nothing is loaded, null
             // requests the newest page.
             var before = _all.Count == 0 ? (long?)null : _all.Min(static entry => entry.Sequence);
-            var page = await _service.GetEventsAsync(new EventListRequest { BeforeSequence = before, Limit = 50 }, cancellationToken);
+            var page = await _service.GetEventsAsync(new EventListRequest { BeforeSequence = before, Limit = EventListRequest.MaxLimit }, cancellationToken);
             foreach (var entry in page.Events)
             {
                 // New entries are skipped once the cap is reached or when their sequence is

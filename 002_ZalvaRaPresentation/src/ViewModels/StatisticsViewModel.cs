@@ -344,7 +344,7 @@ public sealed partial class StatisticsViewModel : ObservableObject, IDisposable
 
         // The bound collection keeps at most 60 points; with 62 present, the two oldest are
         // removed from the front.
-        while (ThroughputPoints.Count > 60)
+        while (ThroughputPoints.Count > ThroughputSeries.Capacity)
         {
             ThroughputPoints.RemoveAt(0);
         }

@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using ZalvaRa.Core.Diagnostics;
 using ZalvaRa.Ipc.Client;
 using ZalvaRa.Ipc.Messages;
 using ZalvaRa.Presentation.Errors;
@@ -14,7 +15,7 @@ using ZalvaRa.Presentation.Services;
 namespace ZalvaRa.Presentation.ViewModels;
 
 /// <summary>
-/// Send diagnostics (§10.5): show exactly what the archive holds, get the user's
+/// Send diagnostics: show exactly what the archive holds, get the user's
 /// explicit button click, send, and get back the reference in a field they can select and copy.
 /// </summary>
 public sealed partial class SupportViewModel : ObservableObject
@@ -22,7 +23,7 @@ public sealed partial class SupportViewModel : ObservableObject
     private readonly IServiceClient _service;
     private readonly IClipboardService _clipboard;
     private readonly TimeProvider _time;
-    /// <summary>The shared state, for the policy seam (§12).</summary>
+    /// <summary>The shared state, for the policy seam.</summary>
     private readonly MainViewModel? _main;
 
     public SupportViewModel(
@@ -65,16 +66,16 @@ public sealed partial class SupportViewModel : ObservableObject
         }
     }
 
-    /// <summary>§12.C — the one seam: whether policy allows sending diagnostics.</summary>
+    /// <summary>The one seam: whether policy allows sending diagnostics.</summary>
     public bool IsSendAllowed => _main?.CanSendDiagnostics ?? true;
 
-    /// <summary>§12.C — named reason when the send path is policy-refused.</summary>
+    /// <summary>Named reason when the send path is policy-refused.</summary>
     public string? SendLockedReason => IsSendAllowed ? null : _main!.RefusalReasonOf("diagnostics");
 
     /// <summary>The product name, injected by the shell.</summary>
     public string ProductName { get; }
 
-    /// <summary>Branded support contacts (§10.5).</summary>
+    /// <summary>Branded support contacts.</summary>
     public SupportContact Contact { get; }
 
     public string IntroText => LocalizedFormat.Format(Strings.Support_Intro, ProductName);
@@ -91,20 +92,20 @@ public sealed partial class SupportViewModel : ObservableObject
         ? null
         : LocalizedFormat.Format(Strings.Support_PhoneTollFree, Contact.PhoneTollFree);
     /// <summary>
-    /// An absent URL yields an empty string rather than empty parentheses; 30 is passed as the
-    /// format's third argument.
+    /// An absent URL yields an empty string rather than empty parentheses; the retention in days is
+    /// passed as the format's third argument.
     /// </summary>
     public string ConsentText => LocalizedFormat.Format(
         Strings.Support_ConsentExplanation,
         ProductName,
         string.IsNullOrWhiteSpace(Contact.Url) ? string.Empty : " (" + Contact.Url + ")",
-        30);
+        DiagnosticUpload.RetentionDays);
 
     /// <summary>
-    /// The §5.1 message limit, enforced at INPUT: excess typed text is refused. Excess arriving
+    /// The message limit, enforced at INPUT: excess typed text is refused. Excess arriving
     /// any other way is truncated in <see cref="SendAsync"/>.
     /// </summary>
-    public static int MaxMessageLength => 2000;
+    public static int MaxMessageLength => DiagnosticUpload.MaxMessageLength;
 
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(SendCommand))]
@@ -135,7 +136,7 @@ public sealed partial class SupportViewModel : ObservableObject
     /// Consent, an idle state and policy must all hold; dropping any one lets a second send overlap
     /// or bypass policy.
     /// </summary>
-    private bool CanSend() => Consent && !IsBusy && IsSendAllowed;   // §12.C: the seam
+    private bool CanSend() => Consent && !IsBusy && IsSendAllowed;
 
     [RelayCommand(CanExecute = nameof(CanSend))]
     private async Task SendAsync(CancellationToken cancellationToken)
@@ -148,7 +149,7 @@ public sealed partial class SupportViewModel : ObservableObject
         Reference = null;
         try
         {
-            // Input enforces §5.1; any excess arriving another way is truncated to the limit.
+            // Input enforces the limit; any excess arriving another way is truncated to the limit.
             string message = Message.Length > MaxMessageLength
                 ? Message[..MaxMessageLength]
                 : Message;
@@ -165,7 +166,7 @@ public sealed partial class SupportViewModel : ObservableObject
             };
             DiagnosticsReceipt receipt = await _service.SendDiagnosticsAsync(request, cancellationToken);
             Reference = receipt.Reference;
-            // The receipt is read INDEPENDENTLY of success (§19): a refusal code
+            // The receipt is read INDEPENDENTLY of success: a refusal code
             // or a warning-only event still surfaces its reference.
             ResultText = OutcomeMessages.Of(receipt, ProductName);
             // An error is judged only by a missing reference, so a refusal that still carries a

@@ -52,7 +52,7 @@ public sealed class DetachedInstallerLauncher : IInstallerLauncher
         fixed (char* application = command.ApplicationPath, line = commandLine, directory = workingDirectory)
         {
             if (!ProcessCreation.CreateProcess(
-                    application, line, (nint)0, (nint)0, false, flags, (nint)0, directory, &startupInfo,
+                    application, line, 0, 0, false, flags, 0, directory, &startupInfo,
                     &information))
             {
                 error = Marshal.GetLastPInvokeError();

@@ -105,7 +105,7 @@ public sealed class EmbeddedUpdateSettings
         }
 
         // Refused by size before reading, so the text is never buffered beyond this bound.
-        if (stream.Length > 28283)
+        if (stream.Length > UpdateSigningKey.MaxListBytes)
         {
             return false;
         }

@@ -170,7 +170,7 @@ public sealed class WindowsAuthenticodeVerifier : IAuthenticodeVerifier
             var signers = GetParameter(message, ParamSignerCertInfo);
             if (signers is null)
                 return null;
-            X509Certificate2 info;
+            X509Certificate2 signer;
             fixed (byte* infoPointer = signers)
             {
                 var certificate = WinTrust.CertFindCertificateInStore(
@@ -179,14 +179,14 @@ public sealed class WindowsAuthenticodeVerifier : IAuthenticodeVerifier
                     return null;
                 try
                 {
-                    info = new X509Certificate2(certificate);
+                    signer = new X509Certificate2(certificate);
                 }
                 finally
                 {
                     WinTrust.CertFreeCertificateContext(certificate);
                 }
             }
-            var content = new SignatureContent(info, ReadStore(store));
+            var content = new SignatureContent(signer, ReadStore(store));
             ReadTimestamp(message, content);
             return content;
         }
@@ -209,10 +209,10 @@ public sealed class WindowsAuthenticodeVerifier : IAuthenticodeVerifier
         fixed (byte* attributesPointer = attributes)
         fixed (byte* digestPointer = encryptedDigest)
         {
-            var containerW = (WinTrust.CryptAttributes*)attributesPointer;
-            for (uint index = 0; index < containerW->Count; index++)
+            var attributeList = (WinTrust.CryptAttributes*)attributesPointer;
+            for (uint index = 0; index < attributeList->Count; index++)
             {
-                var attribute = (WinTrust.CryptAttribute*)((nint)containerW->Attributes
+                var attribute = (WinTrust.CryptAttribute*)((nint)attributeList->Attributes
                     + (nint)((long)index * sizeof(WinTrust.CryptAttribute)));
                 // Only the first attribute with the timestamp OID and at least one value is used;
                 // the break after the try ends the loop whether or not that timestamp verified.

@@ -4,6 +4,7 @@ using System.Reflection;
 using ZalvaRa.Cli.Ipc;
 using ZalvaRa.Cli.Output;
 using ZalvaRa.Cli.Output.Json;
+using ZalvaRa.Core.Diagnostics;
 using ZalvaRa.Ipc.Messages;
 
 namespace ZalvaRa.Cli.Commands;
@@ -42,7 +43,7 @@ internal static class SupportCommand
                     // be given by flag instead.
                     if (context.Console.IsInputRedirected)
                         return output.WriteError(CliErrors.Local("usage", 2, text.Get("Usage_SupportConsentRequired")));
-                    context.Console.Error.WriteLine(text.Format("Support_ConsentText", 30));
+                    context.Console.Error.WriteLine(text.Format("Support_ConsentText", DiagnosticUpload.RetentionDays));
                     if (!Confirm(context))
                         return output.WriteError(CliErrors.Local("cancelled", 130, text.Get("Support_Declined")));
                 }
@@ -52,8 +53,8 @@ internal static class SupportCommand
                 var userMessage = supplied is null ? null : await context.Console.Input.ReadToEndAsync(token).ConfigureAwait(false);
                 // Notes are capped at 2000 characters, e.g. a 5000-character note is cut to its
                 // first 2000 before trimming.
-                if (userMessage is not null && userMessage.Length > 2000)
-                    userMessage = userMessage[..2000];
+                if (userMessage is not null && userMessage.Length > DiagnosticUpload.MaxMessageLength)
+                    userMessage = userMessage[..DiagnosticUpload.MaxMessageLength];
                 var receipt = await gateway.SendDiagnosticsAsync(new DiagnosticsRequest
                 {
                     Consent = true,
