@@ -67,8 +67,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     /// <summary>
     /// Asks the application shell to show the version-change confirmation prompt for
     /// a service offer (the design's wording, revert option and service-managed
-    /// carve-out are the dialog's own). Answered later via <see cref="IServiceClient.AcceptProfileUpdateAsync"/>
-    /// / <see cref="IServiceClient.DeclineProfileUpdateAsync"/>; the buttons stay local
+    /// carve-out are the dialog's own). Answered later via <see cref="IServiceClient.ApplyProfileUpdateAsync"/>;
+    /// the buttons stay local
     /// when the service refuses one, so dismissing never mutates anything.
     /// </summary>
     public event EventHandler<ProfileUpdateOffer>? ProfileUpdatePromptRequested;
