@@ -1,8 +1,7 @@
+using System.Security.Cryptography;
 using ZalvaRa.Core.Policy;
 using ZalvaRa.Platform.Tunnel;
 using ZalvaRa.Service.Policy;
-using CryptographyException = System.Security.Cryptography.CryptographicException;
-using DataFormatException = System.IO.InvalidDataException;
 
 namespace ZalvaRa.Service.Tunnels;
 
@@ -37,7 +36,7 @@ public sealed class PackageTunnelNames
         }
         catch (Exception exception) when (
             exception is IOException or UnauthorizedAccessException
-                or DataFormatException or CryptographyException)
+                or InvalidDataException or CryptographicException)
         {
             return [];
         }
