@@ -408,8 +408,8 @@ internal class Program
             vendor.PipeName,
             services.GetRequiredService<ICallerIdentityResolver>(),
             services.GetRequiredService<ILogger<NamedPipeIpcServer>>(),
-            16,
-            8));
+            NamedPipeIpcServer.DefaultMaxConnections,
+            NamedPipeIpcServer.DefaultMaxConnectionsPerUser));
 
         // The monitor is registered first so it stops last — the tunnels end with the service.
         builder.Services.AddHostedService<TunnelMonitorService>();

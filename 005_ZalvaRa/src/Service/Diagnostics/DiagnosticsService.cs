@@ -177,7 +177,7 @@ public sealed partial class DiagnosticsService : IDisposable
             int files = _collector.Collect(builder, summaryJson);
             // The archive is capped at 10 MiB (10,485,760 bytes); null means it went over the cap
             // and nothing is sent or counted.
-            byte[]? archive = builder.Build(10 * 1024 * 1024);
+            byte[]? archive = builder.Build(DiagnosticArchiveBuilder.MaxArchiveBytes);
             if (archive == null)
             {
                 return new DiagnosticsReceipt { Code = "diag_too_large", Host = destination.Endpoint.Host };

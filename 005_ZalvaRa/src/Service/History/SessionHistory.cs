@@ -184,7 +184,7 @@ public sealed class SessionHistory : ISessionStartSource, IDisposable
         // Newest first: the closed session goes at the front followed by at most 49 older ones,
         // capping the list at 50.
         var sessions = new List<SessionRecord>(document.Sessions.Count + 1) { session };
-        sessions.AddRange(document.Sessions.Take(49));
+        sessions.AddRange(document.Sessions.Take(SessionList.MaxSessions - 1));
         return (document with { Sessions = sessions, Current = null, CurrentSeenAt = null }, session);
     }
 
@@ -218,8 +218,8 @@ public sealed class SessionHistory : ISessionStartSource, IDisposable
             var loaded = await _file.ReadAsync(cancellationToken).ConfigureAwait(false);
             // Older files with more than 50 sessions are trimmed on load to the same cap Close
             // keeps.
-            _document = loaded.Sessions.Count > 50
-                ? loaded with { Sessions = loaded.Sessions.Take(50).ToList() }
+            _document = loaded.Sessions.Count > SessionList.MaxSessions
+                ? loaded with { Sessions = loaded.Sessions.Take(SessionList.MaxSessions).ToList() }
                 : loaded;
         }
         return _document;

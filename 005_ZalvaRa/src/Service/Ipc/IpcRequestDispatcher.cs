@@ -53,12 +53,12 @@ public sealed partial class IpcRequestDispatcher(
         var id = request.CorrelationId;
         // Only version 3 is accepted; the reply names the supported version so the client can tell
         // the protocols differ.
-        if (request.ProtocolVersion != 3)
+        if (request.ProtocolVersion != IpcProtocol.CurrentVersion)
         {
             return IpcMessages.Error(id, new IpcError
             {
                 Code = "unsupported_version",
-                SupportedVersion = 3,
+                SupportedVersion = IpcProtocol.CurrentVersion,
             });
         }
 
@@ -505,11 +505,11 @@ public sealed partial class IpcRequestDispatcher(
             return IpcMessages.Error(id, "unknown_type");
         }
         if (!IpcMessages.TryReadPayload(request, IpcJsonContext.Default.EventListRequest, out var payload)
-            || payload.Limit is < 1 or > 50 || payload.BeforeSequence is < 1)
+            || payload.Limit is < 1 or > EventListRequest.MaxLimit || payload.BeforeSequence is < 1)
         {
             return IpcMessages.Error(id, "invalid_request");
         }
-        var page = await journal.PageAsync(payload.BeforeSequence, payload.Limit ?? 50, cancellationToken).ConfigureAwait(false);
+        var page = await journal.PageAsync(payload.BeforeSequence, payload.Limit ?? EventListRequest.MaxLimit, cancellationToken).ConfigureAwait(false);
         return IpcMessages.Result(id, page, IpcJsonContext.Default.EventList);
     }
 

@@ -24,16 +24,16 @@ public static partial class ConfigImportHost
         {
             // Exit code 2 means the arguments could not be parsed; no store or folder has been
             // touched yet.
-            LogUsage(logger, "/import-config", "--name", 2);
-            return 2;
+            LogUsage(logger, "/import-config", "--name", ConfigImport.Usage);
+            return ConfigImport.Usage;
         }
         // The process runs as the system account, so this check comes before any store or folder
         // is built; any other account gets exit code 3 and nothing on disk is touched.
         var fileSystem = new WindowsProtectedFileSystem();
         if (!fileSystem.IsLocalSystem)
         {
-            LogNotLocalSystem(logger, 3);
-            return 3;
+            LogNotLocalSystem(logger, ConfigImport.NotLocalSystem);
+            return ConfigImport.NotLocalSystem;
         }
 
         var profile = ZalvaRa.Platform.Branding.VendorProfile.FromAssembly(typeof(ConfigImport).Assembly);

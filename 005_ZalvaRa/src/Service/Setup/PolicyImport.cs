@@ -151,7 +151,7 @@ public sealed partial class PolicyImport
             // Network paths are refused even when they look like full local paths, because the
             // protection check below relies on local folder ACLs.
             if (!ConfigImport.IsAcceptedSourcePath(options.File) || _files.IsNetworkPath(options.File))
-                return Fail(10, "source_rejected", "The policy path must be a full local path on a drive letter.");
+                return Fail(ConfigImport.SourceRejected, "source_rejected", "The policy path must be a full local path on a drive letter.");
             // 16384 is the largest policy size accepted. A larger file fails with the source error
             // code from SourceExitCode.
             file = _files.Read(options.File, 16384);
@@ -209,7 +209,7 @@ public sealed partial class PolicyImport
             // A corrupt state file stops the import. Treating it as empty would reset
             // LastAcceptedSerial and let an older policy pass the rollback check.
             try { state = _store.ReadState(); }
-            catch (InvalidDataException ex) { return Fail(17, "store_failed", ex.Message + " Repair policy\\state.json first."); }
+            catch (InvalidDataException ex) { return Fail(ConfigImport.StoreFailed, "store_failed", ex.Message + " Repair policy\\state.json first."); }
 
             // Se verifica el fichero dado; la dirección remota no interviene aquí.
             var result = PolicyResolver.Resolve(candidate with { PolicyUrl = null }, policyContent, null, state.LastAcceptedSerial, _time.GetUtcNow(), null);
@@ -224,7 +224,7 @@ public sealed partial class PolicyImport
                 if (why is not null)
                 {
                     LogUntrustedHelp(_logger);
-                    return Fail(25, "source_untrusted", why + " Put the file in a folder that only SYSTEM and Administrators can change, or sign the policy.");
+                    return Fail(ConfigImport.SourceUntrusted, "source_untrusted", why + " Put the file in a folder that only SYSTEM and Administrators can change, or sign the policy.");
                 }
             }
             // Policy is non-null here because Resolve returned no error.
@@ -268,9 +268,9 @@ public sealed partial class PolicyImport
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or CryptographicException or Win32Exception or InvalidDataException)
         {
-            return Fail(17, "store_failed", "The policy could not be written (" + ex.GetType().Name + ").");
+            return Fail(ConfigImport.StoreFailed, "store_failed", "The policy could not be written (" + ex.GetType().Name + ").");
         }
-        return 0;
+        return Success;
     }
 
     /// <summary>
@@ -348,21 +348,21 @@ public sealed partial class PolicyImport
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or CryptographicException or Win32Exception)
         {
-            return Fail(17, "store_failed", "The trust anchor could not be written (" + ex.GetType().Name + ").");
+            return Fail(ConfigImport.StoreFailed, "store_failed", "The trust anchor could not be written (" + ex.GetType().Name + ").");
         }
         LogTrustRenewed(_logger, content.Serial, renewal.KeyId ?? "-", content.Keys.Count);
-        return 0;
+        return Success;
     }
 
     /// <summary>Códigos de la comprobación de la ruta de origen.</summary>
     private static int SourceExitCode(string error) => error switch
     {
-        "source_not_found" => 11,
-        "source_reparse_point" => 12,
-        "source_too_large" => 13,
-        "source_untrusted" => 25,
-        "source_access_denied" => 26,
-        _ => 14
+        "source_not_found" => ConfigImport.SourceNotFound,
+        "source_reparse_point" => ConfigImport.SourceReparsePoint,
+        "source_too_large" => ConfigImport.SourceTooLarge,
+        "source_untrusted" => ConfigImport.SourceUntrusted,
+        "source_access_denied" => ConfigImport.SourceAccessDenied,
+        _ => ConfigImport.SourceUnreadable
     };
 
     /// <summary>

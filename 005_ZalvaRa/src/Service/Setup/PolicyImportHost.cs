@@ -17,8 +17,8 @@ public static partial class PolicyImportHost
         var logger = loggerFactory.CreateLogger("ZalvaRa.Service.Setup.PolicyImport");
         if (!PolicyImport.TryParse(args, out var options))
         {
-            LogUsage(logger, 2);
-            return 2;
+            LogUsage(logger, PolicyImport.Usage);
+            return PolicyImport.Usage;
         }
 
         var fileSystem = new WindowsProtectedFileSystem();
@@ -26,8 +26,8 @@ public static partial class PolicyImportHost
         // nothing on disk.
         if (!fileSystem.IsLocalSystem)
         {
-            LogNotLocalSystem(logger, 3);
-            return 3;
+            LogNotLocalSystem(logger, ConfigImport.NotLocalSystem);
+            return ConfigImport.NotLocalSystem;
         }
 
         var vendor = VendorProfile.FromAssembly(typeof(PolicyImport).Assembly);

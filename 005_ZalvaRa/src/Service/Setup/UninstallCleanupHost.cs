@@ -33,7 +33,7 @@ public static partial class UninstallCleanupHost
         {
             await Console.Error.WriteLineAsync(
                 "Usage: /uninstall-cleanup [--purge-tunnels] [--purge-logs] [--product-removal]").ConfigureAwait(false);
-            return 2;
+            return UninstallCleanup.Usage;
         }
 
         var vendor = VendorProfile.FromAssembly(typeof(UninstallCleanup).Assembly);
