@@ -9,7 +9,7 @@ namespace ZalvaRa.Service.History;
 /// A JSON file in the service folder: read and written through the protected file system, and
 /// rewritten whole rather than edited in place.
 ///
-/// The shared base machinery of the follow-ups: the history file and the settings file share the
+/// The shared base machinery: the history file and the settings file share the
 /// reading, the sizing, the corruption recovery and the write.
 /// </summary>
 internal sealed partial class ProtectedJsonFile<T> where T : class

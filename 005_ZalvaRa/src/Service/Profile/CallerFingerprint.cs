@@ -5,7 +5,7 @@ using ZalvaRa.Platform.Windows.Storage;
 namespace ZalvaRa.Service.Profile;
 
 /// <summary>
-/// Anonymizes the signed-in user id before it leaves the computer (A56): the
+/// Anonymizes the signed-in user id before it leaves the computer: the
 /// request carries this fingerprint instead of the id. The vendor's requests
 /// still need a stable per-user identifier — and the identifier must differ on
 /// every computer, because a single shared hash would let one user whose user

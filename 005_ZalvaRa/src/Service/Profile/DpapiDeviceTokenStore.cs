@@ -7,7 +7,7 @@ namespace ZalvaRa.Service.Profile;
 
 /// <summary>
 /// The device token encrypted with the service's own identity, DPAPI
-/// LocalMachine under the KEK secret store (A1/DEC-10), in the
+/// LocalMachine under the KEK secret store, in the
 /// service's private folder.
 ///
 /// The service is the only writer: DPAPI LocalMachine lets any administrator
@@ -15,17 +15,17 @@ namespace ZalvaRa.Service.Profile;
 /// token this application cannot read is treated as absent.
 ///
 /// The stored text is the canonical token, optionally followed by '|' and the
-/// hash of the registered key (A42/R3/B7) — still one sealed string and one
+/// hash of the registered key — still one sealed string and one
 /// file. Records written without a hash are read as a token alone.
 ///
-/// Uninstalling deletes the file with the rest of the service folder (B3).
+/// Uninstalling deletes the file with the rest of the service folder.
 /// </summary>
 public sealed class DpapiDeviceTokenStore : IDeviceTokenStore
 {
     /// <summary>File name in the service folder.</summary>
     public const string FileName = "device-token.dpapi";
 
-    /// <summary>DPAPI descriptor of the local participant (A1/DEC-10 LocalMachine store).</summary>
+    /// <summary>DPAPI descriptor of the local participant (LocalMachine store).</summary>
     public const string Description = "zalvara-device-token";
 
     private const char Separator = '|';

@@ -7,7 +7,7 @@ using ZalvaRa.Service.Device;
 namespace ZalvaRa.Service.Security;
 
 /// <summary>
-/// Pinned trust of the vendor's own server, as the service sees it (8.4 STP-12).
+/// Pinned trust of the vendor's own server, as the service sees it.
 ///
 /// This is the service's counterpart of the Installer's safe channel
 /// (<c>PinnedServerTrust</c>), on the <c>System.Net.Security</c> stack the

@@ -383,7 +383,7 @@ public sealed partial class ConfigImport
         return Path.GetFileNameWithoutExtension(sourcePath);
     }
 
-    /// <summary>The token of the section-18.1 contract for a process exit code.</summary>
+    /// <summary>The token of the import contract for a process exit code.</summary>
     public static string ErrorCodeOf(int exitCode)
         => _errorCodes.TryGetValue(exitCode, out string? errorCode) ? errorCode : "unknown";
 
@@ -748,7 +748,7 @@ public sealed partial class ConfigImport
         return (Success, result.ConnectId, summary.Length == 0 ? "-" : summary, singleId);
     }
 
-    /// <summary>The section-18.1 contract for a source read failure (all of them precede any
+    /// <summary>The import contract for a source read failure (all of them precede any
     /// decoding; the decode failure stays SourceUnreadable).</summary>
     private static int ExitCodeOf(string readError) => readError switch
     {
@@ -911,7 +911,7 @@ public sealed partial class ConfigImport
 }
 
 /// <summary>
-/// Parsed <c>/import-config</c> command line (section 18.1 of the contract):
+/// Parsed <c>/import-config</c> command line:
 /// <paramref name="SourcePath"/> is validated as a Windows path and never as a user path;
 /// <paramref name="Name"/> still has to pass the validator (exit code <see cref="ConfigImport.NameInvalid"/>);
 /// <paramref name="StoreInstallKey"/> keeps a key handed through the run-once folder once the

@@ -4,7 +4,7 @@ using ZalvaRa.Ipc.Messages;
 namespace ZalvaRa.Service.Setup;
 
 /// <summary>
-/// What a package install came to, as the UI is shown it (VPNRC-0213): on success
+/// What a package install came to, as the UI is shown it: on success
 /// the report it built, or the refusal, its detail, and what the package held back.
 /// </summary>
 public sealed record PackageInstallResult(

@@ -71,7 +71,7 @@ public static partial class UninstallCleanupHost
     }
 
     /// <summary>
-    /// The "keep tunnels" option as decided by the installed policy (A59).
+    /// The "keep tunnels" option as decided by the installed policy.
     ///
     /// The policy is the same one that drives connections, loaded the same way
     /// (<see cref="FilePolicyStore"/>). If it cannot be used — it could not be
@@ -130,7 +130,7 @@ public static partial class UninstallCleanupHost
 
     /// <summary>
     /// The installed policy, read from the service's policy store and
-    /// refreshed through the same provider the service uses (A55).
+    /// refreshed through the same provider the service uses.
     /// </summary>
     private static PolicySnapshot ReadInstalledPolicy(
         WindowsDataPaths paths, ILoggerFactory loggerFactory)
