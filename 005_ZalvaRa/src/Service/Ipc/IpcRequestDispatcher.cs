@@ -276,9 +276,9 @@ public sealed partial class IpcRequestDispatcher(
             // Computed before the save, while the stored file still holds the old text. A save
             // that leaves every written byte the same keeps the tunnel's "from a package" record;
             // any real change drops it.
-            var wasLocked = existing is not null && SameConfiguration(existing, tunnel);
+            var unchanged = existing is not null && SameConfiguration(existing, tunnel);
             await store.SaveAsync(tunnel, cancellationToken).ConfigureAwait(false);
-            if (!wasLocked)
+            if (!unchanged)
             {
                 await ForgetPackageTunnelAsync(tunnel.Name).ConfigureAwait(false);
             }

@@ -86,8 +86,8 @@ public sealed partial class PolicyImport
         var requireSignature = false;
         for (var i = 1; i < args.Count; i++)
         {
-            var a = args[i];
-            if (string.Equals(a, RequireSignatureOption, StringComparison.OrdinalIgnoreCase))
+            var argument = args[i];
+            if (string.Equals(argument, RequireSignatureOption, StringComparison.OrdinalIgnoreCase))
             {
                 // A second --require-signature is refused like any other repeated option.
                 if (requireSignature) return false;
@@ -101,9 +101,9 @@ public sealed partial class PolicyImport
             var value = args[++i];
             // An unknown option, a repeat, or a --file value that is not a plausible path all fall
             // through to the final else and fail the parse.
-            if (string.Equals(a, FileOption, StringComparison.OrdinalIgnoreCase) && file is null && ConfigImport.IsPlausiblePath(value)) file = value;
-            else if (string.Equals(a, PublicKeyOption, StringComparison.OrdinalIgnoreCase) && publicKey is null) publicKey = value;
-            else if (string.Equals(a, UrlOption, StringComparison.OrdinalIgnoreCase) && url is null) url = value;
+            if (string.Equals(argument, FileOption, StringComparison.OrdinalIgnoreCase) && file is null && ConfigImport.IsPlausiblePath(value)) file = value;
+            else if (string.Equals(argument, PublicKeyOption, StringComparison.OrdinalIgnoreCase) && publicKey is null) publicKey = value;
+            else if (string.Equals(argument, UrlOption, StringComparison.OrdinalIgnoreCase) && url is null) url = value;
             else return false;
         }
         // A bare switch with no option at all counts as a usage error, not as a successful import

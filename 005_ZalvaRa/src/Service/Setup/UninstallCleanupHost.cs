@@ -45,16 +45,16 @@ public static partial class UninstallCleanupHost
         // Disposed when the method returns, after the cleanup has finished awaiting, so every
         // logger created from it stays valid for the whole run.
         using var loggerFactory = InstallerConsole.CreateLoggerFactory();
-        var manager = new ScmServiceControlManager();
+        var scm = new ScmServiceControlManager();
         var paths = new WindowsDataPaths(vendor);
-        var api = new TunnelServiceManager(manager, vendor, executablePath, loggerFactory.CreateLogger<TunnelServiceManager>());
+        var tunnels = new TunnelServiceManager(scm, vendor, executablePath, loggerFactory.CreateLogger<TunnelServiceManager>());
         var record = new RegistryUninstallRuleRecord(InstallerRegistry.ProductKey(typeof(UninstallCleanup).Assembly, vendor));
         ILogger logger = loggerFactory.CreateLogger(typeof(UninstallCleanupHost).FullName!);
 
         // The three callbacks are lambdas, so the policy read, the device unlink and the startup
         // revocation only happen when the core invokes them, in its own order.
         var cleanup = new UninstallCleanup(
-            api, manager, ListServiceNames, vendor, paths, executablePath,
+            tunnels, scm, ListServiceNames, vendor, paths, executablePath,
             loggerFactory.CreateLogger<UninstallCleanup>(),
             keepTunnelsPolicy: () => InstalledKeepTunnels(
                 () => ReadInstalledPolicy(paths, loggerFactory), record, logger),

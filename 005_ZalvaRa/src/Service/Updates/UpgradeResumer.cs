@@ -59,14 +59,14 @@ public sealed partial class UpgradeResumer(
         var now = _time.GetUtcNow().UtcDateTime;
         // The refreshed policy is awaited before any decision; if the refresh throws, nothing is
         // reconnected or restarted.
-        var provider = await _policy.RefreshAsync(cancellationToken).ConfigureAwait(false);
+        var snapshot = await _policy.RefreshAsync(cancellationToken).ConfigureAwait(false);
 
         // The policy is read again first: if the administrator no longer allows
         // this to connect at all, connecting again after an update would be one way
         // around that decision.
         var tunnel = record.TunnelToReconnect(
             now,
-            provider.Policy,
+            snapshot.Policy,
             _manager.Snapshot.HasActiveTunnel);
 
         if (tunnel is not null)
