@@ -19,8 +19,7 @@ public static partial class ConfigImportHost
     {
         using var loggerFactory = InstallerConsole.CreateLoggerFactory();
         var logger = loggerFactory.CreateLogger("ZalvaRa.Service.Setup.ConfigImport");
-        var parsed = ConfigImport.TryParse(args, out var options);
-        if (!parsed)
+        if (!ConfigImport.TryParse(args, out var options))
         {
             // Exit code 2 means the arguments could not be parsed; no store or folder has been
             // touched yet.

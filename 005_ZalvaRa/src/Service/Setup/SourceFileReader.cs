@@ -48,7 +48,7 @@ public static class SourceFileReader
 
             using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
             // One byte past the cap tells a file that grew after the length check apart.
-            var content = new byte[Math.Min(stream.Length, (long)maxLength) + 1];
+            var content = new byte[Math.Min(stream.Length, maxLength) + 1];
             var read = stream.ReadAtLeast(content, content.Length, throwOnEndOfStream: false);
             info.Refresh();
             if (read > maxLength)
