@@ -60,7 +60,7 @@ public static class TunnelIdGenerator
             var counter = '-' + suffix.ToString(CultureInfo.InvariantCulture);
             // The base is cut so that the base plus the counter fits 32 characters; with -10 the
             // base keeps 29 characters.
-            var withCounter = TrimEnds(candidate[..Math.Min(candidate.Length, 32 - counter.Length)]) + counter;
+            var withCounter = TrimEnds(candidate[..Math.Min(candidate.Length, TunnelName.Length - counter.Length)]) + counter;
             if (!TunnelName.IsValid(withCounter))
             {
                 // Where the counter at the end makes the name invalid, it is put in front of
@@ -138,7 +138,7 @@ public static class TunnelIdGenerator
         slug = TrimEnds(slug);
 
         // The second trim removes a dash or full stop the 32-character cut can leave at the end.
-        return TrimEnds(slug[..Math.Min(slug.Length, 32)]);
+        return TrimEnds(slug[..Math.Min(slug.Length, TunnelName.Length)]);
     }
 
     private static string TrimEnds(string value) => value.Trim('.', '-');

@@ -284,11 +284,11 @@ public static class UpdateManifestVerifier
         UpdateSigningKey key, byte[] message, Fields fields)
     {
         bool ed25519Valid =
-            SignatureEncoding.TryDecodeCanonical(fields.Signature, 64, out byte[] classical)
+            SignatureEncoding.TryDecodeCanonical(fields.Signature, Ed25519Verifier.SignatureLength, out byte[] classical)
             && Ed25519Verifier.Verify(key.Ed25519PublicKey, message, classical);
         bool mlDsaValid =
             SignatureEncoding.TryDecodeCanonical(
-                fields.SignatureMlDsa, 4627, out byte[] postQuantum)
+                fields.SignatureMlDsa, MlDsa87Verifier.SignatureLength, out byte[] postQuantum)
             && MlDsa87Verifier.Verify(key.MlDsaSubjectPublicKeyInfo, message, postQuantum);
         // Non-short-circuiting & so both signatures are always checked; the manifest passes only
         // when Ed25519 and ML-DSA-87 both verify against the same message.

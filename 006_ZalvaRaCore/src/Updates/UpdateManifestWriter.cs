@@ -87,7 +87,7 @@ public static class UpdateManifestWriter
             throw new ArgumentException("The digest must be 64 lower-case hexadecimal digits.", nameof(content));
 
         // The upper bound is 536,870,912 bytes, 512 MiB; zero and negative sizes are refused.
-        if (content.SizeBytes is < 1 or > 536_870_912L)
+        if (content.SizeBytes is < 1 or > UpdateManifestVerifier.MaxPackageBytes)
             throw new ArgumentException("The package size is out of range.", nameof(content));
 
         var lifetime = content.ExpiresAt - content.IssuedAt;

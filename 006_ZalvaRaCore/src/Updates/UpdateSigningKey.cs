@@ -67,8 +67,8 @@ public sealed class UpdateSigningKey
         // fail; Base64 never contains '.', so the split cannot cut inside a key.
         var parts = (pair ?? string.Empty).Trim().Split(PairSeparator);
         if (parts.Length != 2
-            || !SignatureEncoding.TryDecodeCanonical(parts[0], 32, out var ed25519)
-            || !SignatureEncoding.TryDecodeCanonical(parts[1], 2614, out var mlDsa)
+            || !SignatureEncoding.TryDecodeCanonical(parts[0], Ed25519Verifier.PublicKeyLength, out var ed25519)
+            || !SignatureEncoding.TryDecodeCanonical(parts[1], MlDsa87Verifier.SubjectPublicKeyInfoLength, out var mlDsa)
             || !MlDsa87Verifier.IsSubjectPublicKeyInfo(mlDsa))
             return false;
 

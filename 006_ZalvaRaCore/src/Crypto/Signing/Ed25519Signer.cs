@@ -29,7 +29,7 @@ public sealed class Ed25519Signer : IDisposable
     {
         _seed = seed;
 
-        var publicKey = new byte[SeedLength];
+        var publicKey = new byte[Ed25519Verifier.PublicKeyLength];
         // The public key is derived once at construction. It is not cleared on Dispose because it
         // is not secret.
         Ed25519.GeneratePublicKey(_seed, 0, publicKey, 0);
@@ -127,7 +127,7 @@ public sealed class Ed25519Signer : IDisposable
         ObjectDisposedException.ThrowIf(_disposed, this);
 
         // The signature length is 2 × 32 = 64 bytes.
-        var signature = new byte[Ed25519.PublicKeySize * 2];
+        var signature = new byte[Ed25519Verifier.SignatureLength];
         // The message is copied into an array because the library API takes arrays.
         Ed25519.Sign(_seed, 0, message.ToArray(), 0, message.Length, signature, 0);
         return signature;
