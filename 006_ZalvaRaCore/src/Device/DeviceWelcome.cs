@@ -169,16 +169,17 @@ public sealed partial class DeviceWelcome
     }
 
     /// <summary>
-    /// The carried tunnel labels, at most <see cref="MaxFirstNameLength"/> entries. Only entries
-    /// with a GUID id, a name and a display name are kept, and the list is validated as a whole.
+    /// The carried tunnel labels, at most <see cref="ManagedTunnelLabel.MaxTunnels"/> entries.
+    /// Only entries with a GUID id, a name and a display name are kept, and the list is validated
+    /// as a whole.
     /// </summary>
     private static IReadOnlyList<TunnelLabel>? TunnelLabels(JsonElement element)
     {
-        // The entry cap reuses MaxFirstNameLength, 64, and an array longer than that drops the
-        // whole list rather than cutting it short.
+        // The entry cap is ManagedTunnelLabel.MaxTunnels, 64, and an array longer than that
+        // drops the whole list rather than cutting it short.
         if (!element.TryGetProperty("tunnels", out var value)
             || value.ValueKind != JsonValueKind.Array
-            || value.GetArrayLength() > MaxFirstNameLength)
+            || value.GetArrayLength() > ManagedTunnelLabel.MaxTunnels)
         {
             return null;
         }

@@ -42,13 +42,13 @@ public sealed class TunnelConfigurationValidator : AbstractValidator<TunnelConfi
         // is only the string the user reads.
         RuleFor(configuration => configuration.Name)
             .Must(TunnelName.IsValid)
-            .WithResource<TunnelConfiguration, string>("Tunnel_NameInvalid", MaxListEntries);
+            .WithResource<TunnelConfiguration, string>("Tunnel_NameInvalid", TunnelName.Length);
         // A display name is optional, so a null one is never checked; an empty or all-blank one
         // that is held is refused by the display-name check.
         RuleFor(configuration => configuration.DisplayName)
             .Must(TunnelDisplayName.IsValid)
             .When(configuration => configuration.DisplayName is not null)
-            .WithResource<TunnelConfiguration, string>("Tunnel_DisplayNameInvalid", MaxPeers);
+            .WithResource<TunnelConfiguration, string>("Tunnel_DisplayNameInvalid", TunnelDisplayName.MaxLength);
 
         // The interface section is checked as a whole by its own validator once it is not null.
         RuleFor(configuration => configuration.Interface).NotNull().SetValidator(new InterfaceSectionValidator());
@@ -146,8 +146,8 @@ public sealed class TunnelConfigurationValidator : AbstractValidator<TunnelConfi
             // A port of zero is allowed, and the port is bounded by the same sixteen-bit maximum
             // as the keepalive.
             RuleFor(section => section.ListenPort)
-                .Must(port => port is null or >= 0 and <= MaxKeepalive)
-                .WithResource<InterfaceSection, int?>("Tunnel_ListenPortOutOfRange", MaxKeepalive);
+                .Must(port => port is null or >= 0 and <= NetworkSyntax.MaxPort)
+                .WithResource<InterfaceSection, int?>("Tunnel_ListenPortOutOfRange", NetworkSyntax.MaxPort);
         }
     }
 
@@ -179,7 +179,7 @@ public sealed class TunnelConfigurationValidator : AbstractValidator<TunnelConfi
             // A fallback port with no endpoint has nothing to fall back on.
             RuleFor(peer => peer.FallbackPort)
                 .Must(port => port is null || NetworkSyntax.IsPort(port.Value))
-                .WithResource<PeerSection, int?>("Tunnel_FallbackPortOutOfRange", MaxKeepalive);
+                .WithResource<PeerSection, int?>("Tunnel_FallbackPortOutOfRange", NetworkSyntax.MaxPort);
             // A whitespace-only endpoint counts as absent here, so a fallback port beside it is
             // refused.
             RuleFor(peer => peer.FallbackPort)
