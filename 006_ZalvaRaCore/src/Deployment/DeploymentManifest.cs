@@ -76,28 +76,28 @@ public static class DeploymentManifest
                 throw new FormatException($"The tunnel {displayName} must have exactly one server with an endpoint to be packaged.");
             }
 
-            var tunnel = configuration.Interface;
+            var device = configuration.Interface;
             var peer = configuration.Peers[0];
             var node = new JsonObject
             {
                 ["displayName"] = TunnelDisplayName.Normalize(displayName),
-                ["privateKey"] = tunnel.PrivateKey?.ToBase64String(),
-                ["addresses"] = ToArray(tunnel.Addresses),
+                ["privateKey"] = device.PrivateKey?.ToBase64String(),
+                ["addresses"] = ToArray(device.Addresses),
                 ["peerPublicKey"] = peer.PublicKey?.ToBase64String(),
                 ["endpoint"] = peer.Endpoint,
                 ["allowedIPs"] = ToArray(peer.AllowedIps),
             };
             // Empty DNS and search-domain lists are omitted instead of written as empty arrays.
-            if (tunnel.DnsServers.Count > 0)
+            if (device.DnsServers.Count > 0)
             {
-                node["dns"] = ToArray(tunnel.DnsServers);
+                node["dns"] = ToArray(device.DnsServers);
             }
-            if (tunnel.DnsSearchDomains.Count > 0)
+            if (device.DnsSearchDomains.Count > 0)
             {
-                node["searchDomains"] = ToArray(tunnel.DnsSearchDomains);
+                node["searchDomains"] = ToArray(device.DnsSearchDomains);
             }
 
-            if (tunnel.Mtu is { } mtu) node["mtu"] = mtu;
+            if (device.Mtu is { } mtu) node["mtu"] = mtu;
             if (peer.PresharedKey is not null) node["presharedKey"] = peer.PresharedKey.ToBase64String();
             if (peer.FallbackPort is { } fallback) node["fallbackPort"] = fallback;
             if (peer.PersistentKeepalive is { } keepalive) node["persistentKeepalive"] = keepalive;

@@ -47,8 +47,8 @@ namespace ZalvaRa.Core.Diagnostics {
                 return false;
             // Truncation happens before redaction and keeps the last MaxEntryChars characters
             // behind the note. A key split by the cut may therefore escape the patterns.
-            string cleaned = text.Length > MaxEntryChars ? TruncatedNote + text[^MaxEntryChars..] : text;
-            _entries.Add(new KeyValuePair<string, string>(name, DiagnosticRedactor.Redact(cleaned, _identities)));
+            string kept = text.Length > MaxEntryChars ? TruncatedNote + text[^MaxEntryChars..] : text;
+            _entries.Add(new KeyValuePair<string, string>(name, DiagnosticRedactor.Redact(kept, _identities)));
             return true;
         }
 

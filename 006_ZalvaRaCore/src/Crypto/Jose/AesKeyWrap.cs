@@ -29,7 +29,7 @@ public static class AesKeyWrap
                 "The key to wrap must be a multiple of 8 bytes, at least 16.", nameof(key));
         }
 
-        var eight = key.Length / 8;
+        var blockCount = key.Length / 8;
         var r = key.ToArray();
         var a = DefaultIv;
         var block = new byte[16];
@@ -42,16 +42,16 @@ public static class AesKeyWrap
             // 32-byte key.
             for (var j = 0; j <= 5; j++)
             {
-                for (var i = 1; i <= eight; i++)
+                for (var i = 1; i <= blockCount; i++)
                 {
                     BinaryPrimitives.WriteUInt64BigEndian(block, a);
                     r.AsSpan((i - 1) * 8, 8).CopyTo(block.AsSpan(8));
 
                     var encrypted = aes.EncryptEcb(block, PaddingMode.None);
-                    // The step counter t equals eight times j plus i, counting from 1 to 6 times
-                    // the block count. XORing it into A makes each step distinct, and unwrapping
-                    // must undo the steps in reverse order.
-                    a = BinaryPrimitives.ReadUInt64BigEndian(encrypted) ^ (ulong)(eight * j + i);
+                    // The step counter t equals the block count times j plus i, counting from 1 to
+                    // 6 times the block count. XORing it into A makes each step distinct, and
+                    // unwrapping must undo the steps in reverse order.
+                    a = BinaryPrimitives.ReadUInt64BigEndian(encrypted) ^ (ulong)(blockCount * j + i);
                     encrypted.AsSpan(8, 8).CopyTo(r.AsSpan((i - 1) * 8));
 
                     // Each intermediate cipher block is cleared once its halves have been copied

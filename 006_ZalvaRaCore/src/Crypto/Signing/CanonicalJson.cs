@@ -46,8 +46,7 @@ public static class CanonicalJson
         [System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out byte[]? utf8,
         out CanonicalJsonError error)
     {
-        var ok = TryEncode(element, out var canonical, out error);
-        utf8 = ok ? Encoding.UTF8.GetBytes(canonical!) : null;
+        utf8 = TryEncode(element, out var canonical, out error) ? Encoding.UTF8.GetBytes(canonical!) : null;
         return utf8 is not null;
     }
 
