@@ -1,12 +1,12 @@
 namespace ZalvaRa.Core.Policy;
 
 /// <summary>
-/// Local decisions of trust about the policy, as stored in the SQLite profile
-/// (PolicyDesign.md 3.6) and loaded by <c>TrustStore.Load</c>. These are <b>not</b>
+/// Local decisions of trust about the policy, as stored in <c>policy\trust.json</c>
+/// (PolicyDesign.md 3.6) and loaded by <c>FilePolicyStore.ReadTrust</c>. These are <b>not</b>
 /// part of <see cref="TunnelPolicy"/>: they never come from the downloaded policy.
 /// </summary>
 /// <param name="Keys">
-/// Pinned P-256 keys (24.2 active and, temporarily, 24.1 retired during rotation).
+/// Pinned P-256 keys (the active ones and, during a rotation, the retired ones).
 /// </param>
 /// <param name="RequireSignature">Trust file present: the local policy cannot be plain JSON.</param>
 /// <param name="PolicyUrl">

@@ -8,7 +8,7 @@ namespace ZalvaRa.Core.Policy;
 /// <param name="Policy">Policy in force.</param>
 /// <param name="Source">Origin of the policy: <c>managed</c>, <c>remote</c>, <c>local</c>, <c>restrictive</c> or <c>default</c>.</param>
 /// <param name="Error">
-/// Error code (see <c>PolicyVerificationError</c>) when the policy is absent or denies.
+/// Error code (see <see cref="PolicyErrors"/>) when the policy is absent or denies.
 /// <see langword="null"/> in normal updates.
 /// </param>
 /// <param name="Detail">Description suitable for logs, without tokens or signatures.</param>

@@ -10,26 +10,26 @@ using System.Text;
 using System.Text.Json;
 
 /// <summary>
-/// Identifier of the anchor in force (PR#9, "Migration and emergency from existing
-/// deployments"): a migration is <b>a declared change of identity of the trust</b>, so the user
+/// Identifier of the anchor in force (migration and emergency from existing
+/// deployments): a migration is <b>a declared change of identity of the trust</b>, so the user
 /// approves <b>by value</b>, in whatever channel. With a pinned URL it prevails the signature
 /// that was obtained through that same URL; the file comes from a side channel and this
 /// fingerprint is the contract of that channel.
 ///
 /// <para>The decision that is influenced by it, and so <b>freezes</b> the fingerprint and the URL,
-/// is containment.VerifyReplacement (point 20.2); what is here is only the way to read a file
+/// is containment.VerifyReplacement; what is here is only the way to read a file
 /// in order to compute its fingerprint. The fingerprint is exactly what the containment pins: if
 /// they disagreed, every migration would be refused.</para>
 ///
-/// <para><b>What enters the fingerprint.</b> The public keys in base64 (points 20.3, 24.2, 27.1);
+/// <para><b>What enters the fingerprint.</b> The public keys in base64;
 /// the URL of the policy in its exact string; <c>requireSignature</c> as read, and the serial
 /// already verified by the install as the only one of the policy whose versions are totally
-/// ordered (point 20.3). In an emergency bundle the values are kept as received: the fingerprint
+/// ordered. In an emergency bundle the values are kept as received: the fingerprint
 /// protects against replacement of the contents.</para>
 /// </summary>
 public static class TrustAnchorFingerprint
 {
-    /// <summary>Marker for the anchor found damaged (point 24.1): the fingerprint of a broken
+    /// <summary>Marker for the anchor found damaged: the fingerprint of a broken
     /// file is not computed from the partial content.</summary>
     public const string Corrupt = "corrupt";
 
@@ -38,7 +38,7 @@ public static class TrustAnchorFingerprint
     ///
     /// <para>Computed over a <b>canonical JSON</b> — ordered properties, ordinal order of the
     /// keys, nulls by their name — because the fingerprint must be stable between versions and
-    /// cultures; the serial, a number, uses the invariant culture (point 20.3). SHA-256 of
+    /// cultures; the serial, a number, uses the invariant culture. SHA-256 of
     /// UTF-8, in <b>base64url</b> (43 characters).</para>
     /// </summary>
     public static string Of (
@@ -134,7 +134,7 @@ public static class TrustAnchorFingerprint
 
     /// <summary>
     /// Shape of a fingerprint: 43 base64url characters. Used by the idempotence verification
-    /// (point 25.6) to tell an anchor already fingerprinted from one to be computed.
+    /// to tell an anchor already fingerprinted from one to be computed.
     /// </summary>
     public static bool IsFingerprint (string? value)
         => value is { Length: 43 } && value.All (character

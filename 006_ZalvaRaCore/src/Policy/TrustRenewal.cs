@@ -23,7 +23,7 @@ public sealed record TrustRenewalResult (TrustRenewalContent? Content, string? E
 }
 
 /// <summary>
-/// Requests for renewal of the trust anchor (point 24.4). The file almost always comes
+/// Requests for renewal of the trust anchor. The file almost always comes
 /// through a side channel and its authenticity is in the signature, not in the path where it
 /// was taken: an attacker who replaces the file does not know the current private key.
 ///
@@ -33,7 +33,7 @@ public sealed record TrustRenewalResult (TrustRenewalContent? Content, string? E
 public static class TrustRenewal
 {
     /// <summary>JWS type of the renewal: this document cannot be taken for the policy, and
-    /// vice versa (point 5.3).</summary>
+    /// vice versa.</summary>
     public const string Type = "zalvara-trust+jwt";
 
     /// <summary>Purpose inside the payload: <b>it is not a signed policy</b>.</summary>
@@ -50,7 +50,7 @@ public static class TrustRenewal
 
     /// <summary>
     /// Largest serial of the anchor (2^53 - 1): only anti-rollback <b>with an absolute order</b>
-    /// (point 20.3). Timestamps of expiration are not used for ordering.
+    /// Timestamps of expiration are not used for ordering.
     /// </summary>
     public const long MaxSerial = 9_007_199_254_740_991;
 
@@ -106,7 +106,7 @@ public static class TrustRenewal
     /// <summary>
     /// Indicates whether the content is a renewal, <b>by the <c>typ</c> declared in the
     /// header</b> — without verifying the signature. This lets the client send the content to
-    /// the right validation path (point 20.2) without being able to misunderstand one format for
+    /// the right validation path without being able to misunderstand one format for
     /// another by ambiguity.
     /// </summary>
     public static bool IsRenewalToken (ReadOnlySpan<byte> content)
