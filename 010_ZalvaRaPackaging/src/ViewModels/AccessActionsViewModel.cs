@@ -399,22 +399,22 @@ public sealed partial class AccessActionsViewModel : PackagerPageViewModel
 
     private string RevokeAllMessage(AccessItemViewModel target, IReadOnlyList<AccessItemViewModel> affected)
     {
-        var line = new StringBuilder(Text("Action_RevokeAllPreview", target.Upn, affected.Count));
+        var message = new StringBuilder(Text("Action_RevokeAllPreview", target.Upn, affected.Count));
         // At most RevokeAllListed lines are listed; with 27 profiles 20 are listed and one more
         // line counts the other 7.
         foreach (AccessItemViewModel item in affected.Take(RevokeAllListed))
         {
             // Every line names device and profile; administrator profiles get their own wording.
-            line.Append(Text("Common_BulletLine", Text(item.IsAdminProfile ? "Action_RevokeAllAdminLine" : "Action_RevokeAllLine",
+            message.Append(Text("Common_BulletLine", Text(item.IsAdminProfile ? "Action_RevokeAllAdminLine" : "Action_RevokeAllLine",
                 item.Device, item.Profile, item.StatusText)));
         }
         if (affected.Count > RevokeAllListed)
-            line.Append(Text("Common_BulletLine", Text("Action_RevokeAllMore", affected.Count - RevokeAllListed)));
+            message.Append(Text("Common_BulletLine", Text("Action_RevokeAllMore", affected.Count - RevokeAllListed)));
         // The note is added whenever any affected profile is an administrator profile, even one
         // beyond the listed lines.
         if (affected.Any(item => item.IsAdminProfile))
-            line.Append("\n\n").Append(Text("Action_RevokeAllAdminNote"));
-        return line.ToString();
+            message.Append("\n\n").Append(Text("Action_RevokeAllAdminNote"));
+        return message.ToString();
     }
 
     // An administrator profile additionally needs the admin-profile grant.

@@ -193,8 +193,8 @@ public sealed partial class EnrollmentViewModel : PackagerPageViewModel
         {
             // If sealing or saving fails with one of the exceptions listed below, _content and the
             // lock fields are kept so the user can try again. Any other exception propagates.
-            var sealed_ = Session.Lock.SealNew(_content, Lock.Selected.Mode, Lock.PasswordValue, Lock.PinValue);
-            Environment.Enrollments.SavePending(sealed_);
+            var sealedBlob = Session.Lock.SealNew(_content, Lock.Selected.Mode, Lock.PasswordValue, Lock.PinValue);
+            Environment.Enrollments.SavePending(sealedBlob);
         }
         catch (Exception failure) when (failure is IOException or UnauthorizedAccessException
             or CryptographicException)

@@ -79,8 +79,8 @@ public sealed partial class TenantAdminsViewModel : PackagerPageViewModel
         foreach (var admin in answer.Value)
         {
             // A null tenant list shows as an empty string rather than failing the join.
-            var id = string.Join(Text("Common_ListSeparator"), admin.Tenants ?? []);
-            Items.Add(new AdminItemViewModel(admin.Account, admin.Account, id, string.Empty, string.Empty, Text("Access_ActionsFor", admin.Account)).With(
+            var tenantsText = string.Join(Text("Common_ListSeparator"), admin.Tenants ?? []);
+            Items.Add(new AdminItemViewModel(admin.Account, admin.Account, tenantsText, string.Empty, string.Empty, Text("Access_ActionsFor", admin.Account)).With(
                 new ListAction(
                     Text("List_ActionEdit"),
                     new RelayCommand(() =>

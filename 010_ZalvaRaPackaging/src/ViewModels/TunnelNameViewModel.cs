@@ -217,12 +217,12 @@ public sealed partial class TunnelNameViewModel : PackagerPageViewModel
         }
     }
 
-    private void Apply(TenantTunnelName tenant)
+    private void Apply(TenantTunnelName tunnelName)
     {
-        Current = tenant;
+        Current = tunnelName;
         // When the default is in effect the field is left empty so that the entry and IsUnchanged
         // agree with it.
-        Name = tenant.IsDefault == true ? string.Empty : tenant.TunnelDisplayName ?? string.Empty;
+        Name = tunnelName.IsDefault == true ? string.Empty : tunnelName.TunnelDisplayName ?? string.Empty;
     }
 
     private void RefreshGate()

@@ -76,7 +76,7 @@ public sealed partial class UnlockViewModel : PackagerPageViewModel
             return false;
         }
 
-        LocalUnlockResult result = Session.Lock.TryUnlock(blob, NeedsPassword ? Password.Value : null, NeedsPin ? Pin.Value : null, out byte[]? protectedInner);
+        LocalUnlockResult result = Session.Lock.TryUnlock(blob, NeedsPassword ? Password.Value : null, NeedsPin ? Pin.Value : null, out byte[]? content);
         PackagerLog.LocalUnlock(_logger, result);
         // The entries are cleared after every attempt, whatever the result, so a refused secret
         // must be typed again.
@@ -86,9 +86,9 @@ public sealed partial class UnlockViewModel : PackagerPageViewModel
         switch (result)
         {
             case LocalUnlockResult.Unlocked:
-                // Unlocked guarantees protectedInner is set; proven is passed through as read
+                // Unlocked guarantees content is set; proven is passed through as read
                 // alongside this same blob.
-                string? problem = Session.Open(protectedInner!, proven);
+                string? problem = Session.Open(content!, proven);
                 if (problem is not null)
                 {
                     // The lock opened, but what it guards is unusable.
