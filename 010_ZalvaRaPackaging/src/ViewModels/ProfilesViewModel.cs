@@ -50,12 +50,12 @@ public sealed partial class ProfilesViewModel : PackagerPageViewModel
 
     public override string Title => Text("Nav_Profiles");
 
-    public bool CanManage => FeatureGate.IsAllowed(Session, ListKey);
+    public bool CanManage => FeatureGate.IsAllowed(Session, FeatureKeys.Profiles);
 
     /// <summary>
     /// Why a change is refused, when none can be made.
     /// </summary>
-    public string ManageReason => FeatureGate.Reason(Session, ListKey);
+    public string ManageReason => FeatureGate.Reason(Session, FeatureKeys.Profiles);
 
     public override void OnEnter()
     {
@@ -98,7 +98,7 @@ public sealed partial class ProfilesViewModel : PackagerPageViewModel
             Logged("list-admin-profiles", profiles);
             // Every answer is shown to the gate, which may change what CanManage reports
             // afterwards.
-            FeatureGate.Observe(Session, ListKey, profiles);
+            FeatureGate.Observe(Session, FeatureKeys.Profiles, profiles);
             if (!profiles.IsSuccess)
             {
                 ShowApiError(profiles, LoadAsync);
@@ -165,7 +165,7 @@ public sealed partial class ProfilesViewModel : PackagerPageViewModel
                 ? await Session.Api.CreateProfileAsync(request, cancellationToken)
                 : await Session.Api.UpdateProfileAsync(editor.Name, request, cancellationToken);
             Logged(editor.IsNew ? "create-profile" : "update-profile", saved);
-            FeatureGate.Observe(Session, ListKey, saved);
+            FeatureGate.Observe(Session, FeatureKeys.Profiles, saved);
             if (!saved.IsSuccess)
             {
                 ShowApiError(saved, null);
@@ -208,7 +208,7 @@ public sealed partial class ProfilesViewModel : PackagerPageViewModel
 
         var deleted = await Session.Api.DeleteProfileAsync(item.Name, cancellationToken);
         Logged("delete-profile", deleted);
-        FeatureGate.Observe(Session, ListKey, deleted);
+        FeatureGate.Observe(Session, FeatureKeys.Profiles, deleted);
         if (!deleted.IsSuccess)
         {
             ShowApiError(deleted, null);
@@ -220,7 +220,7 @@ public sealed partial class ProfilesViewModel : PackagerPageViewModel
         Status = Text("Profile_Deleted");
     }
 
-    private bool CanWrite() => !IsBusy && FeatureGate.IsAllowed(Session, ListKey);
+    private bool CanWrite() => !IsBusy && FeatureGate.IsAllowed(Session, FeatureKeys.Profiles);
 
     private ProfileEditorViewModel Watch(ProfileEditorViewModel editor)
     {
