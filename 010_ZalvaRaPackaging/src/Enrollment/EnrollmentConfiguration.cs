@@ -240,7 +240,7 @@ public sealed class EnrollmentConfiguration
             return true;
         }
 
-        string? fingerprint = Text(authentication, "certificat_client_sha256", 64);
+        string? fingerprint = Text(authentication, "certificat_client_sha256", EnrollmentProof.FingerprintLength);
         if (fingerprint is null || !EnrollmentProof.IsFingerprint(fingerprint))
         {
             error = "configuration_invalid";

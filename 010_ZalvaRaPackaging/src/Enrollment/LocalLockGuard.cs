@@ -28,7 +28,7 @@ public sealed class LocalLockGuard
     /// Five consecutive failed openings wipe the local copy; a successful unlock or a fresh seal
     /// resets the count to zero.
     /// </summary>
-    private const int MaxAttempts = 5;
+    private const int MaxAttempts = LocalLock.MaxFailures;
 
     private readonly ILockStateStore _state;
     private readonly Action _wipe;

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Text.Json;
+using ZalvaRa.Packaging.ViewModels;
 
 namespace ZalvaRa.Packaging.Services;
 
@@ -35,7 +36,7 @@ public static class PackagerSettingsSerializer
 
             // Keep only non-blank view ids of at most 64 characters, dedupe, cap.
             parsed.CardViews = parsed.CardViews
-                .Where(list => !string.IsNullOrWhiteSpace(list) && list.Length <= 64)
+                .Where(list => !string.IsNullOrWhiteSpace(list) && list.Length <= ListViewKeys.MaxLength)
                 .Distinct(StringComparer.Ordinal)
                 .Take(16)
                 .ToList();

@@ -87,8 +87,8 @@ public sealed partial class DirectoryPickerViewModel : ObservableObject
 
     /// <summary>Gets the 25 or 100 limit using the requested culture.</summary>
     public string TruncatedText => _paneIsUnit
-        ? Text("Directory_UnitTruncated", 100)
-        : Text("Directory_Truncated", 25);
+        ? Text("Directory_UnitTruncated", DirectoryQuery.MaxUnitUsers)
+        : Text("Directory_Truncated", DirectoryQuery.MaxResults);
 
     /// <summary>Gets the live validation text.</summary>
     public string QueryProblem => Query.Length == 0
@@ -223,7 +223,7 @@ public sealed partial class DirectoryPickerViewModel : ObservableObject
         ShowPane(true);
         return RunAsync(_paneCalls, async token =>
         {
-            var answer = await _session.Api.ListDirectoryUnitUsersAsync(unit.Id, 100, token);
+            var answer = await _session.Api.ListDirectoryUnitUsersAsync(unit.Id, DirectoryQuery.MaxUnitUsers, token);
             token.ThrowIfCancellationRequested();
             Logged("list-directory-unit-users", answer);
             if (!answer.IsSuccess)
@@ -264,8 +264,8 @@ public sealed partial class DirectoryPickerViewModel : ObservableObject
         return RunAsync(_paneCalls, async token =>
         {
             var answer = _session.Capabilities.CanSearchDirectoryInBody
-                ? await _session.Api.SearchDirectoryInBodyAsync(normalized, 25, token)
-                : await _session.Api.SearchDirectoryAsync(normalized, 25, token);
+                ? await _session.Api.SearchDirectoryInBodyAsync(normalized, DirectoryQuery.MaxResults, token)
+                : await _session.Api.SearchDirectoryAsync(normalized, DirectoryQuery.MaxResults, token);
             token.ThrowIfCancellationRequested();
             Logged("search-directory", answer);
             if (!answer.IsSuccess)
@@ -502,9 +502,9 @@ public sealed partial class DirectoryPickerViewModel : ObservableObject
     private string ProblemText(DirectoryQueryProblem problem) => problem switch
     {
         DirectoryQueryProblem.None => string.Empty,
-        DirectoryQueryProblem.TooShort => Text("Directory_QueryTooShort", 2),
-        DirectoryQueryProblem.TooLong => Text("Directory_QueryTooLong", 64),
-        DirectoryQueryProblem.TooManyWords => Text("Directory_QueryTooManyWords", 5),
+        DirectoryQueryProblem.TooShort => Text("Directory_QueryTooShort", DirectoryQuery.MinLength),
+        DirectoryQueryProblem.TooLong => Text("Directory_QueryTooLong", DirectoryQuery.MaxLength),
+        DirectoryQueryProblem.TooManyWords => Text("Directory_QueryTooManyWords", DirectoryQuery.MaxWords),
         _ => Text("Directory_QueryCharacter"),
     };
 

@@ -76,8 +76,8 @@ public sealed partial class TunnelNameViewModel : PackagerPageViewModel
                 return IsDefault || !IsLoaded ? string.Empty : Text("TunnelName_Empty");
             // Length is counted in Unicode scalar values, so a character outside the basic plane
             // counts once rather than as two UTF-16 units.
-            if (name.EnumerateRunes().Count() > 64)
-                return Text("TunnelName_TooLong", 64);
+            if (name.EnumerateRunes().Count() > TunnelDisplayName.MaxLength)
+                return Text("TunnelName_TooLong", TunnelDisplayName.MaxLength);
             if (!ConfiguratorApiClient.IsTunnelDisplayName(name))
                 return Text("TunnelName_Invalid");
             return string.Empty;
