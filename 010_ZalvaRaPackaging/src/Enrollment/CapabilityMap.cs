@@ -86,7 +86,7 @@ public static class CapabilityMap
                 ? label
                 : null;
 
-        ConfiguratorCapabilities built = new ConfiguratorCapabilities
+        return new ConfiguratorCapabilities
         {
             Scope = scope,
             CanRead = IsTrue(possibilities, Read),
@@ -114,8 +114,6 @@ public static class CapabilityMap
             Subjects = SubjectsOf(possibilities),
             Role = role
         };
-
-        return built;
     }
 
     /// <summary>

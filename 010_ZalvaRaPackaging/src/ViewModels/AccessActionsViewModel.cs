@@ -325,20 +325,19 @@ public sealed partial class AccessActionsViewModel : PackagerPageViewModel
                 this.ShowApiError(listed);
                 return;
             }
-            var concerned = new List<AccessItemViewModel>();
             // A profile is listed only if it is not revoked and, by account, parses to the same
             // object GUID; otherwise source and id must both match ordinally. The list call
             // filters by GUID only when byAccount, so the subject case relies on this filter
             // alone.
-            concerned.AddRange(listed.Value
+            // Administrator profiles come first, so they fall inside the first RevokeAllListed
+            // lines of the confirmation text.
+            RevokeAllPreview = listed.Value
                 .Where(record => record.Status != "revoked" &&
                                  (byAccount ? IsAccount(record, out Guid recordGuid) && recordGuid == objectGuid
                                             : IsSameSubject(record, target.Record)))
                 .Select(record => new AccessItemViewModel(record.WithoutSecrets(), Culture))
-                .OrderByDescending(item => item.IsAdminProfile));  // administrator profiles come first in the list
-            // Administrator profiles come first, so they fall inside the first RevokeAllListed
-            // lines of the confirmation text.
-            RevokeAllPreview = concerned;
+                .OrderByDescending(item => item.IsAdminProfile)  // administrator profiles come first in the list
+                .ToList();
 
             // With nothing left to revoke, no dialog is shown and no revoke request is sent.
             if (RevokeAllPreview.Count == 0)

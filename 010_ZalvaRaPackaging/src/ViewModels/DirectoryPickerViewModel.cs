@@ -126,12 +126,12 @@ public sealed partial class DirectoryPickerViewModel : ObservableObject
 
     internal void RequestExpand(DirectoryOuItemViewModel unit)
     {
-        ((IRelayCommand<DirectoryOuItemViewModel>)ExpandCommand).Execute(unit);
+        ExpandCommand.Execute(unit);
     }
 
     internal void RequestShowUnit(DirectoryOuItemViewModel unit)
     {
-        ((IRelayCommand<DirectoryOuItemViewModel>)ShowUnitCommand).Execute(unit);
+        ShowUnitCommand.Execute(unit);
     }
 
     [RelayCommand(CanExecute = nameof(IsTreeAvailable))]

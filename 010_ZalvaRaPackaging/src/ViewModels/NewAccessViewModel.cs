@@ -295,8 +295,7 @@ public sealed partial class NewAccessViewModel : PackagerPageViewModel
         if (!answer.IsSuccess) { this.ShowApiError(answer, LoadProfilesAsync); return; }
         var admin = FeatureGate.IsAllowed(Session, "admin-profile");
         // Without the admin-profile right, Admin is left out of the list, so it cannot be picked.
-        List<string> names = [.. answer.Value.Select(profile => profile.Name).Where(name => admin || !string.Equals(name, "Admin", StringComparison.Ordinal))];
-        Profiles = names;
+        Profiles = answer.Value.Select(profile => profile.Name).Where(name => admin || !string.Equals(name, "Admin", StringComparison.Ordinal)).ToList();
         // An existing choice is kept. A single profile is chosen for the operator.
         Profile ??= Profiles.Count == 1 ? Profiles[0] : null; // none or several: the operator chooses
     }

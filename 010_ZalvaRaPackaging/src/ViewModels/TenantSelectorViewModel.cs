@@ -59,12 +59,8 @@ public sealed partial class TenantSelectorViewModel : ObservableObject
 
     public void Prepare()
     {
-        var options = new List<TenantOption>();
-
-        options.AddRange(_session.AllowedTenants.Select(t => new TenantOption(t, LabelOf(t))));
-
         // Snapshot into a new list so the Options change notification fires and CanSelect updates.
-        Options = [.. options];
+        Options = [.. _session.AllowedTenants.Select(t => new TenantOption(t, LabelOf(t)))];
         Message = string.Empty;
 
         var configuration = _session.Configuration;

@@ -176,8 +176,7 @@ public sealed partial class TunnelNameViewModel : PackagerPageViewModel
     [RelayCommand(CanExecute = nameof(CanReset))]
     private async Task ResetAsync(CancellationToken cancellationToken)
     {
-        string question = Text("TunnelName_ResetConfirm");
-        ConfirmationRequest request = new(Text("TunnelName_Reset"), question, Text("TunnelName_Reset"), Text("Common_Cancel"), false);
+        ConfirmationRequest request = new(Text("TunnelName_Reset"), Text("TunnelName_ResetConfirm"), Text("TunnelName_Reset"), Text("Common_Cancel"), false);
         if (!await Environment.Confirmations.ConfirmAsync(request, cancellationToken))
             return;
 

@@ -92,16 +92,14 @@ public sealed partial class UnlockViewModel : PackagerPageViewModel
                 if (problem is not null)
                 {
                     // The lock opened, but what it guards is unusable.
-                    string text = Text(problem == "configuration_api_address_refused" ? "Unlock_ApiAddressRefused" : "Unlock_Damaged");
-                    ShowMessage(text, problem, null);
+                    ShowMessage(Text(problem == "configuration_api_address_refused" ? "Unlock_ApiAddressRefused" : "Unlock_Damaged"), problem, null);
                     return false;
                 }
                 Unlocked?.Invoke(this, EventArgs.Empty);
                 return true;
 
             case LocalUnlockResult.Refused:
-                string left = Text("Unlock_AttemptsLeft", Session.Lock.AttemptsLeft);
-                ShowMessage(left, "unlock_refused", null);
+                ShowMessage(Text("Unlock_AttemptsLeft", Session.Lock.AttemptsLeft), "unlock_refused", null);
                 return false;
 
             case LocalUnlockResult.Wiped:
