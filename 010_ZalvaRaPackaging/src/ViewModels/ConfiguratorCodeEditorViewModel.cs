@@ -5,7 +5,7 @@ using ZalvaRa.Packaging.Enrollment;
 using ZalvaRa.Packaging.Resources;
 namespace ZalvaRa.Packaging.ViewModels;
 
-/// <summary>Edition from the opener's tenant scope of a code-editable package (§ 8).</summary>
+/// <summary>Edition from the opener's tenant scope of a code-editable package.</summary>
 public sealed partial class ConfiguratorCodeEditorViewModel(
     CultureInfo culture, string tenant, string? apiUrl, bool global,
     IReadOnlyList<string> tenants) : ObservableObject
@@ -53,7 +53,7 @@ public sealed partial class ConfiguratorCodeEditorViewModel(
     [ObservableProperty, NotifyPropertyChangedFor(nameof(Problem))]
     private string _role = "VpnOperator";
 
-    /// <summary>Entra identity source: the default of a code (§ 12.1).</summary>
+    /// <summary>Entra identity source: the default of a code.</summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(Problem))]
     private bool _subjectAd = true;
 
@@ -72,7 +72,7 @@ public sealed partial class ConfiguratorCodeEditorViewModel(
     /// <summary>Rebind to the latest certificate: on by default, it is the purpose of the procedure.</summary>
     [ObservableProperty] private bool _rebind = true;
 
-    /// <summary>API base URL inherited from the initiating code (§ 8.5).</summary>
+    /// <summary>API base URL inherited from the initiating code.</summary>
     public string ApiUrl { get; } = apiUrl ?? string.Empty;
 
     /// <summary>
@@ -83,10 +83,10 @@ public sealed partial class ConfiguratorCodeEditorViewModel(
         ? ["VpnOperator", "VpnReader", "VpnTenantAdmin", "VpnAdmin"]
         : ["VpnOperator", "VpnReader"];
 
-    /// <summary>Set only when the opener is limited to its own tenant scope (§ 8.2).</summary>
+    /// <summary>Set only when the opener is limited to its own tenant scope.</summary>
     public string RolesHint => _global ? string.Empty : Text(nameof(PackagerText.Codes_RolesLimited));
 
-    // ── Form validation (§ 8.5) ───────────────────────────────────────────────
+    // ── Form validation ───────────────────────────────────────────────
 
     public string Problem =>
         (Application.Trim().Length is 0 or > 128 || Account.Trim().Length is 0 or > 128)
@@ -106,7 +106,7 @@ public sealed partial class ConfiguratorCodeEditorViewModel(
     /// </summary>
     public bool IsValid => Problem.Length == 0;
 
-    /// <summary>Payload of the code-authorized rebind request (§ 3.1, § 8.2).</summary>
+    /// <summary>Payload of the code-authorized rebind request.</summary>
     public ConfiguratorCodeRequest ToRequest() => new()
     {
         Application = Application.Trim(),

@@ -45,7 +45,7 @@ public sealed partial class ConnectionViewModel : PackagerPageViewModel
     public bool IsSignedIn => CurrentStep is null && Session.IsSignedIn;
     public string SignedInText => Text("SignIn_SignedIn", Session.Configuration?.Account ?? string.Empty);
 
-    /// <summary>Chooses enrollment when the terminal has no account (spec section 7.2).</summary>
+    /// <summary>Chooses enrollment when the terminal has no account.</summary>
     public void Start()
     {
         // Order matters: a signed-in session outranks an unlocked one, which outranks a stored
