@@ -17,9 +17,9 @@ namespace ZalvaRa.Core.Api.Models {
         /// <summary>The latestHandshake property</summary>
         public DateTimeOffset? LatestHandshake { get; set; }
         /// <summary>The rxBytes property</summary>
-        public int? RxBytes { get; set; }
+        public long? RxBytes { get; set; }
         /// <summary>The txBytes property</summary>
-        public int? TxBytes { get; set; }
+        public long? TxBytes { get; set; }
         /// <summary>
         /// Instantiates a new <see cref="AgentReport_interfaces_peers"/> and sets the default values.
         /// </summary>
@@ -48,8 +48,8 @@ namespace ZalvaRa.Core.Api.Models {
                 { "endpoint", n => { Endpoint = n.GetStringValue(); } },
                 { "id", n => { Id = n.GetGuidValue(); } },
                 { "latestHandshake", n => { LatestHandshake = n.GetDateTimeOffsetValue(); } },
-                { "rxBytes", n => { RxBytes = n.GetIntValue(); } },
-                { "txBytes", n => { TxBytes = n.GetIntValue(); } },
+                { "rxBytes", n => { RxBytes = n.GetLongValue(); } },
+                { "txBytes", n => { TxBytes = n.GetLongValue(); } },
             };
         }
         /// <summary>
@@ -61,10 +61,9 @@ namespace ZalvaRa.Core.Api.Models {
             writer.WriteStringValue("endpoint", Endpoint);
             writer.WriteGuidValue("id", Id);
             writer.WriteDateTimeOffsetValue("latestHandshake", LatestHandshake);
-            // rxBytes and txBytes are 32-bit ints, so each holds at most 2,147,483,647 bytes
-            // (about 2 GiB).
-            writer.WriteIntValue("rxBytes", RxBytes);
-            writer.WriteIntValue("txBytes", TxBytes);
+            // rxBytes and txBytes are 64-bit, so long-lived tunnels keep counts past 2 GiB.
+            writer.WriteLongValue("rxBytes", RxBytes);
+            writer.WriteLongValue("txBytes", TxBytes);
             writer.WriteAdditionalData(AdditionalData);
         }
     }

@@ -25,10 +25,10 @@ namespace ZalvaRa.Core.Api.Models {
         public DateTimeOffset? LatestHandshake { get; set; }
 
         /// <summary>The rxBytes property</summary>
-        public int? RxBytes { get; set; }
+        public long? RxBytes { get; set; }
 
         /// <summary>The txBytes property</summary>
-        public int? TxBytes { get; set; }
+        public long? TxBytes { get; set; }
 
         /// <summary>
         /// Instantiates a new <see cref="ClientStats_tunnels"/> and sets the default values.
@@ -56,8 +56,8 @@ namespace ZalvaRa.Core.Api.Models {
                 { "endpointRole", n => { EndpointRole = n.GetEnumValue<ClientStats_tunnels_endpointRole>(); } },
                 { "id", n => { Id = n.GetGuidValue(); } },
                 { "latestHandshake", n => { LatestHandshake = n.GetDateTimeOffsetValue(); } },
-                { "rxBytes", n => { RxBytes = n.GetIntValue(); } },
-                { "txBytes", n => { TxBytes = n.GetIntValue(); } },
+                { "rxBytes", n => { RxBytes = n.GetLongValue(); } },
+                { "txBytes", n => { TxBytes = n.GetLongValue(); } },
             };
         }
 
@@ -71,8 +71,8 @@ namespace ZalvaRa.Core.Api.Models {
             writer.WriteGuidValue("id", Id);
             writer.WriteDateTimeOffsetValue("latestHandshake", LatestHandshake);
             // Rx is written before tx, and the extra data is written after the typed fields.
-            writer.WriteIntValue("rxBytes", RxBytes);
-            writer.WriteIntValue("txBytes", TxBytes);
+            writer.WriteLongValue("rxBytes", RxBytes);
+            writer.WriteLongValue("txBytes", TxBytes);
             writer.WriteAdditionalData(AdditionalData);
         }
     }
